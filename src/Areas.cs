@@ -233,7 +233,7 @@ namespace IxraTia
                 for (int i = 0; i < count; i++)
                 {
                     var at = site.OnGround(spot + new Vector3(site.Range(-7f, 7f), 0f, site.Range(-7f, 7f)));
-                    Scenery.Pine(props, at, site.Range(7f, 14f), site.Random, snow: true);
+                    Scenery.Pine(props, at, site.Range(7f, 14f), site.Random, snowy: true);
                 }
             }
 
@@ -267,7 +267,7 @@ namespace IxraTia
             }
 
             ModuleScatter.Beside(site, 5f, 4f, 70f, (p, s) => Scenery.Pine(props, p, site.Range(8f, 15f), site.Random,
-                snow: true));
+                snowy: true));
             AreaFog(site, Whiteout, 0.02f);
         }
 

@@ -120,7 +120,7 @@ namespace IxraTia
                 if (w.Grounded)
                 {
                     slip = Mathf.Max(slip, Mathf.Abs(w.SlipLateral));
-                    if (w.Surface != GroundSurface.Road) onGravel = true;
+                    if (w.Surface != SurfaceType.Concrete) onGravel = true;
                 }
             // Sideways body speed counts even when no wheel reports slip.
             slip = Mathf.Max(slip, Mathf.Abs(Vector3.Dot(vel, transform.right)));

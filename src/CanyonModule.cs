@@ -179,7 +179,7 @@ public class CanyonModule : CourseModule {
 		}
 		ModuleScatter.Beside(site, 9f, 1f, 14f,
 			(q, h) => Scenery.Bush(props, q, site.Range(0.5f, 1.1f), site.Random,
-				new Color(0.45f, 0.45f, 0.25f)), attempts: 1f);
+				new Color(0.45f, 0.45f, 0.25f)), margin: 1f);
 
 		site.SpawnNature(rocks, "boulders", hueSpread: true);
 		site.Spawn(props, "props");

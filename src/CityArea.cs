@@ -227,7 +227,7 @@ namespace IxraTia
                 var b = lineB[j];
                 // The wall reaches 0.4 below each corner's own height, so it still meets the
                 // ground on a slope.
-                props.Panel(Flat(a, a.y - 0.4f), Flat(b, b.y - 0.4f), Flat(b, eave), Flat(a, eave), outer, wall, beam: true);
+                props.Panel(Flat(a, a.y - 0.4f), Flat(b, b.y - 0.4f), Flat(b, eave), Flat(a, eave), outer, wall, collide: true);
                 Plinth(a, b, -0.4f, 1.1f, outer, StoneBase, proud: 0.03f);
                 float len = Vector3.Distance(a, b);
                 var dir = (b - a).normalized;
@@ -274,7 +274,7 @@ namespace IxraTia
                 // Square pyramid roof on the tower, turned 45°.
                 var mid = (lineA[rows / 2] + lineB[rows / 2]) * 0.5f;
                 float width = Vector3.Distance(lineA[rows / 2], lineB[rows / 2]);
-                props.Prism(Flat(mid, eave), 13f, width * 0.62f, RoofGrey, 4, 0.2f, smooth: false, spin: site.Facing((k0 + k1) / 2) * Quaternion.Euler(0f, 45f, 0f));
+                props.Prism(Flat(mid, eave), 13f, width * 0.62f, RoofGrey, 4, 0.2f, tilt: site.Facing((k0 + k1) / 2) * Quaternion.Euler(0f, 45f, 0f));
 
                 // A pale panel high up on both long sides.
                 foreach (float sign in new[] { -1f, 1f })
@@ -307,7 +307,7 @@ namespace IxraTia
 
                     var a = line[j];
                     var b = line[j + 1];
-                    props.Panel(Flat(a, a.y - 0.4f), Flat(b, b.y - 0.4f), Flat(b, eave), Flat(a, eave), outer, wall, beam: true);
+                    props.Panel(Flat(a, a.y - 0.4f), Flat(b, b.y - 0.4f), Flat(b, eave), Flat(a, eave), outer, wall, collide: true);
                     Plinth(a, b, -0.4f, 1.1f, outer, StoneBase, proud: 0.03f);
                     if (timbered)
                         for (int f = 1; f <= floors; f++)

@@ -347,7 +347,8 @@ namespace IxraTia
                 }
                 // The last bracket has no bay after it, so it gets no diagonals.
                 if (i == count) continue;
-                var next = FrameOnCurve((i + 0.5f) * step), after = FrameOnCurve((i + 1) * step);
+                var next = FrameOnCurve((i + 0.5f) * step);
+                var after = FrameOnCurve((i + 1) * step);
                 var node = next.Offset(0f, k_TrussChordY);
                 // Each bay gets a V of diagonals from both rails' bottom nodes, 0.023 below the
                 // track, down to the chord at mid-bay and back up to the next bracket.

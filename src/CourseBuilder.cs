@@ -889,7 +889,8 @@ namespace IxraTia
                 // keeps the closing segment counting up rather than mapping the whole texture
                 // backwards across one segment.
                 float v = (k == n ? c.Length : c.Distance[i]) / 4f;
-                var l = c.Edge(i, -half), r = c.Edge(i, half);
+                var l = c.Edge(i, -half);
+                var r = c.Edge(i, half);
                 // Each row adds a left vertex at 2k and a right one at 2k+1, and the triangle
                 // indices below rely on that pairing.
                 road.Vertex(l, Vector3.up, new Vector2(0, v));

@@ -201,7 +201,7 @@ namespace IxraTia
         {
             float a = Range(rng, 1.8f, 2.4f), b = Range(rng, 1.9f, 2.6f);
             return new PathBuilder(0).Straight(10f).Rise(45f, a)
-                .Rise(40f, 0.3f).Rise(45f, b).Rise(45f).Build(12f, ModuleFlags.None);
+                .Rise(40f, 0.3f).Rise(45f, b).Rise(45f, 0f).Build(12f, ModuleFlags.None);
         }
     }
 
@@ -233,7 +233,7 @@ namespace IxraTia
         {
             // Negated once and reused, so both slopes take the same value.
             float a = -Range(rng, 2.4f, 3.2f);
-            return new PathBuilder(0).Straight(10f).Rise(45f, a).Rise(30f, a).Rise(45f)
+            return new PathBuilder(0).Straight(10f).Rise(45f, a).Rise(30f, a).Rise(45f, 0f)
                 .Build(12f, ModuleFlags.None);
         }
     }

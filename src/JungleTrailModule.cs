@@ -62,7 +62,7 @@ public class JungleTrailModule : CourseModule {
 					// A vine curtain: prisms hanging down.
 					props.Prism(vine + Vector3.down * 0.3f, site.Range(0.7f, 1.6f),
 						site.Range(0.7f, 1.4f), site.Random.NextDouble() < 0.5 ? Fern : FernLight,
-						sides: 6, skew: 0.15f);
+						sides: 6, topRadius: 0.15f);
 				} else {
 					// Fern leaves drooping outward.
 					for (int k2 = 0; k2 < 3; k2++) {
@@ -79,14 +79,14 @@ public class JungleTrailModule : CourseModule {
 		// Three bands of jungle trees, each further out and taller than the last (9–14, 11–17,
 		// 13–20).
 		ModuleScatter.Beside(site, 4f, 0.5f, 5f,
-			(p, s) => Scenery.Jungle(props, p, site.Range(9f, 14f), site.Random), attempts: 1f);
+			(p, s) => Scenery.Jungle(props, p, site.Range(9f, 14f), site.Random), margin: 1f);
 		ModuleScatter.Beside(site, 3f, 5f, 18f,
-			(p, s) => Scenery.Jungle(props, p, site.Range(11f, 17f), site.Random), attempts: 2f);
+			(p, s) => Scenery.Jungle(props, p, site.Range(11f, 17f), site.Random), margin: 2f);
 		ModuleScatter.Beside(site, 3.5f, 18f, 45f,
-			(p, s) => Scenery.Jungle(props, p, site.Range(13f, 20f), site.Random), attempts: 2f);
+			(p, s) => Scenery.Jungle(props, p, site.Range(13f, 20f), site.Random), margin: 2f);
 		ModuleScatter.Beside(site, 2f, 1f, 25f,
 			(p, s) => Scenery.Bush(props, p, site.Range(1f, 2.4f), site.Random,
-				site.Random.NextDouble() < 0.5 ? Scenery.JungleGreen : Scenery.JungleLight), attempts: 1f);
+				site.Random.NextDouble() < 0.5 ? Scenery.JungleGreen : Scenery.JungleLight), margin: 1f);
 
 		// Canopy bundles high overhead, with vines hanging down into the trail.
 		for (int k = 0; k < site.SampleCount; k += 3) {

@@ -154,7 +154,7 @@ namespace IxraTia
             for (int i = 0; i < design.blocks.Count; i++)
             {
                 var block = design.blocks[i];
-                if (block.type == BlockType.Solid || block.type == BlockType.Wedge) block.color = color;
+                if (block.type == BlockType.Box || block.type == BlockType.Wedge) block.color = color;
                 // Variant % 3 picks 0 for paint only, 1 for an electric motor and 2 for off-road
                 // wheels. Negative variants give a negative remainder, which means paint only.
                 if (variant % 3 == 1 && block.type == BlockType.SmallEngine)

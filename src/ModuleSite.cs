@@ -114,14 +114,27 @@ namespace IxraTia
         }
 
         // Scenery in the ground material, colliding by default, its surface read
-        // from the vertex paint.
-        public GameObject SpawnNature(MeshBuild mesh, string name, bool collide = true)
+        // from the vertex paint. With hueSpread the paint drifts toward dirt in
+        // patches, so a large mass of rock is not one flat tone.
+        public GameObject SpawnNature(MeshBuild mesh, string name, bool collide = true, bool hueSpread = false)
         {
             if (mesh.TriangleCount == 0) return null;
 
             var go = new GameObject(Placement.Module.Name + " " + name);
             go.transform.SetParent(Root, false);
             var m = mesh.ToMesh(name, true);
+            if (hueSpread)
+            {
+                // About a fifth of the way at most, so a channel painted 0.65 or more stays above
+                // the 0.5 that Surface reads and only the look changes. The patches follow the
+                // position, not the shared random sequence, so later draws are not shifted.
+                var colors = m.colors;
+                var vertices = m.vertices;
+                for (int i = 0; i < colors.Length; i++)
+                    colors[i] = Color.Lerp(colors[i], Nature.DirtPaint,
+                        Mathf.PerlinNoise(vertices[i].x * 0.15f, vertices[i].z * 0.15f) * 0.2f);
+                m.colors = colors;
+            }
             go.AddComponent<MeshFilter>().sharedMesh = m;
             go.AddComponent<MeshRenderer>().sharedMaterial = Ground;
             if (collide)

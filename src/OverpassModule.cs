@@ -66,7 +66,7 @@ public class OverpassModule : CourseModule {
 
 		// Leafy trees either side.
 		ModuleScatter.Beside(site, 9f, 4f, 30f,
-			(p, s) => Scenery.Leafy(props, p, site.Range(6f, 9f), site.Random, Scenery.LeafGreen), attempts: 4f);
+			(p, s) => Scenery.Leafy(props, p, site.Range(6f, 9f), site.Random, Scenery.LeafGreen), margin: 4f);
 
 		site.Spawn(props, "props");
 	}
@@ -126,7 +126,7 @@ public class OverpassModule : CourseModule {
 				Vector3 o = at + sideways * (side * (site.Half(nj) + 0.25f));
 				props.Box(new Vector3(o.x, course.Points[site.At(nj)].y + 0.55f, o.z),
 					Quaternion.LookRotation(tan, Vector3.up), new Vector3(0.6f, 1.1f, 30f), Scenery.Steel,
-					isSolid: true);
+					collide: true);
 			}
 			return;
 		}
@@ -156,14 +156,14 @@ public class OverpassModule : CourseModule {
 		// The box is centred half its 7.1m length up the slope and 0.5 below the surface, so its
 		// top face lies on the slope.
 		props.Box(rampBase + up3 * 3.55f - normal * 0.5f,
-			Quaternion.LookRotation(up3, normal), new Vector3(6f, 1f, 7.1f), launch, isSolid: true);
+			Quaternion.LookRotation(up3, normal), new Vector3(6f, 1f, 7.1f), launch, collide: true);
 		// The vertical face at the ramp's end, down to the road surface.
 		Vector3 face = rampBase + along * (7.1f * Mathf.Cos(0.43633232f));
 		// This is about 3.0m high, over a horizontal run of about 6.43m.
 		float faceHeight = 7.1f * Mathf.Sin(0.43633232f);
 		props.Box(face - along * 0.5f + Vector3.up * (faceHeight * 0.5f - 0.25f),
 			Quaternion.LookRotation(along, Vector3.up),
-			new Vector3(6f, faceHeight - 0.5f, 1f), stands, isSolid: true);
+			new Vector3(6f, faceHeight - 0.5f, 1f), stands, collide: true);
 		// The landing strip, 14m wide, at the bridge's height behind the crossing.
 		float planHalf = roadHalf;
 		const float runway = 48f;
@@ -173,12 +173,12 @@ public class OverpassModule : CourseModule {
 		Vector3 landing = rampStart - along * ((runway + planHalf) * 0.5f) + across * 5f;
 		Quaternion landingRotation = Quaternion.LookRotation(along, Vector3.up);
 		props.Box(new Vector3(landing.x, overpassHeight - 0.5f, landing.z),
-			landingRotation, new Vector3(14f, 1f, behind), new Color(0.5f, 0.52f, 0.55f), isSolid: true);
+			landingRotation, new Vector3(14f, 1f, behind), new Color(0.5f, 0.52f, 0.55f), collide: true);
 		// A solid wall along both sides of the landing strip.
 		foreach (float side in new float[] { -1f, 1f }) {
 			// Walls 0.6m thick at ±6.7m have their outer faces flush with the 14m strip's edges.
 			props.Box(new Vector3(landing.x, overpassHeight + 0.5f, landing.z) + across * (side * 6.7f),
-				landingRotation, new Vector3(0.6f, 1.1f, behind), stands, isSolid: true);
+				landingRotation, new Vector3(0.6f, 1.1f, behind), stands, collide: true);
 		}
 		// Stilts from the landing strip down to the ground, in three pairs.
 		foreach (float gone in new float[] { planHalf + 4f, (runway + planHalf) * 0.5f, runway - 4f }) {
@@ -193,7 +193,7 @@ public class OverpassModule : CourseModule {
 		Vector3 wend = course.Points[site.At(nj)] - alsoBridgeAcross * (span * (roadHalf + roadPast * 0.5f));
 		props.Box(new Vector3(wend.x, overpassHeight + 0.55f, wend.z),
 			Quaternion.LookRotation(bridgeDir, Vector3.up),
-			new Vector3(0.6f, 1.1f, 30f), stands, isSolid: true);
+			new Vector3(0.6f, 1.1f, 30f), stands, collide: true);
 	}
 }
 }

@@ -30,7 +30,7 @@ namespace IxraTia
             int ford = Mathf.Clamp(n * 2 / 3, 2, n - 3);
             int end = ford + 4;
             // Water sits 0.07 above the road at the ford.
-            float water = site.Point(ford).y + 0.07f;
+            float water = site.Point(ford, 0).y + 0.07f;
             float half = site.Half(ford) + 9;
             var a = site.Point(ford, -half, 0); var b = site.Point(ford, half, 0);
             var c = site.Point(end, half, 0); var d = site.Point(end, -half, 0);
@@ -39,7 +39,7 @@ namespace IxraTia
             props.Panel(a, b, c, d, Vector3.up, new Color(0.25f, 0.5f, 0.65f, 0.7f), true, false, true);
             foreach (float s in new[] { -1f, 1f })
                 for (int k = 0; k < 4; k++)
-                    Nature.Outcrop(rocks, site.Beside(ford + k, s * (half + site.Range(0, 3))), site.Range(1, 2.4f), site.Random);
+                    Nature.Outcrop(rocks, site.Beside(ford + k, s * (half + site.Range(0, 3))), site.Range(1, 2.4f), site.Random, Nature.RockPaint);
 
             // mud patches on the road
             var mud = new Color(0.22f, 0.14f, 0.09f, 0.92f);

@@ -56,15 +56,15 @@ public class ForestModule : SceneryModule {
 		PropBuilder props = new PropBuilder();
 		MeshBuild rocks = new MeshBuild();
 		ModuleScatter.Beside(site, 3f,  3f, 12f,
-			(p, s) => Scenery.Pine(props, p, site.Range(9f, 15f), site.Random), attempts: 2f);
+			(p, s) => Scenery.Pine(props, p, site.Range(9f, 15f), site.Random), margin: 2f);
 		ModuleScatter.Beside(site, 2.5f, 12f, 50f,
-			(p, s) => Scenery.Pine(props, p, site.Range(11f, 18f), site.Random), attempts: 2f);
+			(p, s) => Scenery.Pine(props, p, site.Range(11f, 18f), site.Random), margin: 2f);
 		ModuleScatter.Beside(site, 4f,  0f, 30f,
 			(p, s) => Scenery.Bush(props, p, site.Range(0.6f, 1.3f), site.Random,
-				new Color(0.2f, 0.36f, 0.16f)), attempts: 1f);
+				new Color(0.2f, 0.36f, 0.16f)), margin: 1f);
 		ModuleScatter.Beside(site, 14f, 3f, 30f,
 			(p, s) => Nature.Outcrop(rocks, p, site.Range(1.5f, 4f), site.Random, Nature.RockPaint),
-			attempts: 2f);
+			margin: 2f);
 		site.SpawnNature(rocks, "rocks", hueSpread: true);
 		site.Spawn(props, "props");
 	}
@@ -115,7 +115,7 @@ public class AutumnModule : SceneryModule {
 		ModuleScatter.Beside(site, 3f,  3f, 45f,
 			(p, s) => Scenery.Leafy(props, p, site.Range(6f, 11f), site.Random,
 				Leaves[site.Random.Next(Leaves.Length)],
-				Leaves[site.Random.Next(Leaves.Length)]), attempts: 2f);
+				Leaves[site.Random.Next(Leaves.Length)]), margin: 2f);
 		// The slabs are 0.1m thick and raised 0.05m, so they sit on the ground. A 0–90° yaw is
 		// enough, because a further 90° only swaps the two sizes, and both come from the same
 		// range.
@@ -123,7 +123,7 @@ public class AutumnModule : SceneryModule {
 			(p, s) => props.Box(p + Vector3.up * 0.05f,
 				Quaternion.Euler(0f, site.Range(0f, 90f), 0f),
 				new Vector3(site.Range(1f, 2.5f), 0.1f, site.Range(1f, 2.5f)),
-				Leaves[site.Random.Next(Leaves.Length)]), attempts: 0.5f);
+				Leaves[site.Random.Next(Leaves.Length)]), margin: 0.5f);
 		site.Spawn(props, "props");
 	}
 }

@@ -18,7 +18,7 @@ namespace IxraTia
                 .ArcRise(26, 180 * side, 13, 4, 7)                       // first 180: over the brim
                 .Rise(85, 20)                                            // down the cliff face
                 .Straight(80).ArcRise(30, -180 * side, 12, 4, 7)
-                .Rise(130).Straight(40)
+                .Rise(130, 0).Straight(40)
                 .Build(14);
         }
 
@@ -62,7 +62,7 @@ namespace IxraTia
                     // the road's half-width.
                     float du = inner * (site.Half(i) + 9 + k * 8 + site.Range(0, 3));
                     var at = site.Beside(i, du);
-                    Nature.Outcrop(rocks, at + Vector3.down * 3, site.Range(13, 20) + k * 4, site.Random);
+                    Nature.Outcrop(rocks, at + Vector3.down * 3, site.Range(13, 20) + k * 4, site.Random, Nature.RockPaint);
                 }
 
             // the sheet in light
@@ -84,7 +84,7 @@ namespace IxraTia
 
             // the pool it falls into
             Scenic.WaterStrip(props, site, mid - reach, mid + reach, inner * (site.Half(mid) + 4.2f), inner * (site.Half(mid) + 8),
-                i => site.Point(i).y + 0.05f);
+                i => site.Point(i, 0).y + 0.05f, Scenic.Water);
 
             // mist over the pool
             var top2 = site.Point(mid, inner * (site.Half(mid) + 6), 5);
@@ -95,7 +95,7 @@ namespace IxraTia
                 {
                     if (s == inner && site.Random.NextDouble() < 0.7) return;
                     if (site.Random.NextDouble() < 0.6) Scenery.Pine(props, p, site.Range(8, 14), site.Random);
-                    else Nature.Outcrop(rocks, p, site.Range(2, 6), site.Random);
+                    else Nature.Outcrop(rocks, p, site.Range(2, 6), site.Random, Nature.RockPaint);
                 });
 
             site.SpawnNature(rocks, "rocks", true);
@@ -132,7 +132,7 @@ namespace IxraTia
                 .ArcRise(80, 200 * side, 16, 0, 5)    // over the rim, around the lava
                 .Straight(14)
                 .ArcRise(80, 160 * side, 12, 0, 5)    // and back down the outside
-                .Rise(80).Straight(40)
+                .Rise(80, 0).Straight(40)
                 .Build(14, ModuleFlags.NoWalls);
         }
 

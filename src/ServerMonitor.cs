@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace IxraTia
 {

@@ -17,7 +17,7 @@ namespace IxraTia
                 .ArcRise(40, 210 * side, -8, 0, 4).ArcRise(80, 210 * side, -16, 0, 4)
                 .ArcRise(120, 210 * side, -24, 0, 4)
                 .Straight(20)
-                .Rise(260)                                               // the drop
+                .Rise(260, 0)                                            // the drop
                 .Straight(30)
                 .Build(14);
         }
@@ -30,7 +30,7 @@ namespace IxraTia
             // rock outcrops either side
             ModuleScatter.Beside(site, 5, 1, 30, (p, _) =>
                 {
-                    Nature.Outcrop(rocks, p, site.Range(2, 7), site.Random);
+                    Nature.Outcrop(rocks, p, site.Range(2, 7), site.Random, Nature.RockPaint);
                 });
 
             // gold cranes beside the descent

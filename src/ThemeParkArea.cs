@@ -214,7 +214,7 @@ namespace IxraTia
                 CoasterSupports.Build(layout, groundAt, offRoad, 250000);
             supports.AddComponent<MeshRenderer>().sharedMaterials = new[]
             {
-                Surfaces.For(layout.Wooden ? SurfaceKind.Wood : SurfaceKind.Steel, layout.SupportsColor),
+                Surfaces.For(layout.Wooden ? SurfaceKind.Wood : SurfaceKind.Galvanized, layout.SupportsColor),
                 Surfaces.For(SurfaceKind.Concrete, new Color(0.62f, 0.62f, 0.6f)),
                 Surfaces.For(SurfaceKind.Wood, layout.Wooden || layout.Type == "Hybrid" ? layout.SupportsColor : Scenery.Wood)
             };

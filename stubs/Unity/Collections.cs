@@ -1,0 +1,7 @@
+// Part of a stand-in for Unity's engine (Unity.Collections), written for IxraTia from what its code calls.
+// It is not Unity.
+namespace Unity.Collections
+{
+    /// <summary>How long a native buffer lives; the stand-in's buffers are managed memory whatever is asked.</summary>
+    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+}

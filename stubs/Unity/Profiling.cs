@@ -1,0 +1,9 @@
+// Part of a stand-in for Unity's engine, written for IxraTia from what its code calls. It is not Unity.
+namespace UnityEngine.Profiling
+{
+    /// <summary>Memory figures: the managed heap's, as the stand-in has no native engine heap.</summary>
+    public static class Profiler
+    {
+        public static long GetTotalReservedMemoryLong() => System.GC.GetGCMemoryInfo().HeapSizeBytes;
+    }
+}

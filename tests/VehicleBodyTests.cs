@@ -1,0 +1,100 @@
+// Tests of the car (issue 6): the starter design built as a VehicleBody, standing and driving on its
+// raycast wheels, the scripted DriveTest on a TestGround, and an ImpactProbe riding on a car.
+using UnityEngine;
+using Xunit;
+
+namespace IxraTia.Tests
+{
+    public class VehicleBodyTests : EngineTest
+    {
+        /// <summary>Runs the frame loop for the given seconds of 20 ms frames.</summary>
+        static void Run(float seconds)
+        {
+            for (int i = 0; i < Mathf.RoundToInt(seconds / 0.02f); i++) EngineLoop.Step(0.02f);
+        }
+
+        /// <summary>The starter car dropped 5 cm onto a flat floor and left two seconds to settle.</summary>
+        static VehicleBody SettledStarter()
+        {
+            var ground = new GameObject("Ground");
+            ground.transform.position = new Vector3(0f, -0.5f, 0f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
+            var car = VehicleBody.Spawn(VehicleDesign.Starter(), new Vector3(0f, 0.05f, 0f), Quaternion.identity);
+            Run(2f);
+            return car;
+        }
+
+        [Fact]
+        public void StarterCarSettlesOnItsFourWheels()
+        {
+            var car = SettledStarter();
+
+            Assert.Equal(4, car.Wheels.Count);
+            Assert.Equal(4, car.GroundedWheels);
+            Assert.True(car.Body.linearVelocity.magnitude < 0.05f, "still moving at " + car.Body.linearVelocity.magnitude + " m/s");
+            // Sitting on its springs: lower than where it was dropped, its wheels not through the floor.
+            Assert.InRange(car.Body.position.y, -0.2f, 0f);
+            Assert.True(Vector3.Dot(car.transform.up, Vector3.up) > 0.99f, "tilted: up is " + car.transform.up);
+        }
+
+        [Fact]
+        public void FullPedalDrivesItStraightAhead()
+        {
+            var car = SettledStarter();
+            car.Pedal = 1f;
+            Run(3f);
+
+            Assert.True(car.SpeedKmh > 20f, "only " + car.SpeedKmh + " km/h");
+            Assert.True(car.Body.position.z > 10f, "only got to z = " + car.Body.position.z);
+            Assert.InRange(car.Body.position.x, -1f, 1f);
+        }
+
+        [Fact]
+        public void SteerInputTurnsItRight()
+        {
+            var car = SettledStarter();
+            car.Pedal = 1f;
+            car.SteerInput = 1f;
+            Run(3f);
+
+            float heading = Vector3.SignedAngle(Vector3.forward, Vector3.ProjectOnPlane(car.transform.forward, Vector3.up), Vector3.up);
+            Assert.True(heading > 30f, "heading only turned " + heading + " degrees");
+        }
+
+        [Fact]
+        public void LockedCarStaysPutWithThePedalDown()
+        {
+            var car = SettledStarter();
+            Vector3 start = car.Body.position;
+            car.Locked = true;
+            car.Pedal = 1f;
+            Run(3f);
+
+            Assert.True((car.Body.position - start).magnitude < 0.05f, "moved " + (car.Body.position - start).magnitude + " m");
+        }
+
+        [Fact]
+        public void DriveTestCompletesItsScriptOnTheTestGround()
+        {
+            new GameObject("Test ground").AddComponent<TestGround>();
+            var test = DriveTest.Run(VehicleDesign.Starter(), new Vector3(0f, 0.05f, 0f), 0f);
+
+            StepUntil(() => test.Done, 1300, "the drive test finishing its 24 s");
+            Assert.Contains("accelerate", test.Report);
+            Assert.Contains("handbrake turn", test.Report);
+            Assert.Contains("flipped False", test.Report);
+        }
+
+        [Fact]
+        public void ImpactProbeOnACarReportsWhatItMeasured()
+        {
+            var car = SettledStarter();
+            var probe = car.gameObject.AddComponent<ImpactProbe>();
+            car.Pedal = 1f;
+            Run(2f);
+
+            Assert.True(probe.MaxSpeed > 5f, "peak speed " + probe.MaxSpeed);
+            Assert.StartsWith("maxSpeed=" + probe.MaxSpeed.ToString("0.0"), probe.Report());
+        }
+    }
+}
