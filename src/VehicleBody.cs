@@ -27,16 +27,20 @@ namespace IxraTia
         const float FastSpeed = 30f;        // m/s
         const float SteerRate = 5f;         // lock-to-centre in 0.2 s: a key press is not a step change at the wheels
         const float RollAssist = 0.5f;      // tyre forces act halfway up to the centre of mass, so the tall blocky cars lean less
-        const float HandbrakeGrip = 0.4f;   // lateral grip left on the locked rear wheels, so they slide round
+        const float HandbrakeGrip = 0.4f;   // lateral grip left on the locked non-steering wheels, so they slide round
 
+        /// <summary>The one body all the blocks ride on.</summary>
         public Rigidbody Body { get; private set; }
+        /// <summary>One per attached wheel block, in the design's order.</summary>
         public readonly List<RaycastWheel> Wheels = new List<RaycastWheel>();
+        /// <summary>Wheels that found ground at the last physics step.</summary>
         public int GroundedWheels { get; private set; }
 
         /// <summary>-1..1: forward drive, or a brake against the way the car rolls and then reverse.</summary>
         public float Pedal;
         /// <summary>-1..1, right positive.</summary>
         public float SteerInput;
+        /// <summary>Locks the wheels that don't steer and lets them slide.</summary>
         public bool Handbrake;
         /// <summary>Held still on its brakes, whatever the pedal says: the grid before GO, a parked bot.</summary>
         public bool Locked;
@@ -45,6 +49,7 @@ namespace IxraTia
         public bool Proxy { get; private set; }
         /// <summary>The replayed velocity CarProxy sets, since a kinematic body reports none.</summary>
         public Vector3 ProxyVelocity { get; set; }
+        /// <summary>How fast the car goes, replayed or simulated.</summary>
         public Vector3 Velocity => Proxy ? ProxyVelocity : Body.linearVelocity;
         /// <summary>Along the car's nose, negative when reversing.</summary>
         public float SpeedKmh => Vector3.Dot(Velocity, transform.forward) * 3.6f;
@@ -54,6 +59,7 @@ namespace IxraTia
         /// <summary>Replaces ResetUpright when the player asks for a reset (the course, the module strip).</summary>
         public Action<VehicleBody> ResetOverride;
 
+        /// <summary>The seat block; null without one.</summary>
         public Transform Seat { get; private set; }
         /// <summary>The driver's eyes in the car's own space; zero when there is no seat.</summary>
         public Vector3 HeadLocal { get; private set; }
@@ -62,6 +68,7 @@ namespace IxraTia
 
         /// <summary>The wheels on a suspension block, with the rig that shows their travel.</summary>
         readonly List<(RaycastWheel Wheel, SuspensionRig Rig, Quaternion Rotation)> springs = new List<(RaycastWheel, SuspensionRig, Quaternion)>();
+        /// <summary>How many wheels hang on a suspension block.</summary>
         public int SpringCount => springs.Count;
         /// <summary>Metres of stroke the spring's wheel is using.</summary>
         public float SpringCompression(int i) => springs[i].Wheel.Compression;
@@ -265,7 +272,7 @@ namespace IxraTia
         {
             float dt = Time.fixedDeltaTime;
             float forward = Vector3.Dot(Velocity, transform.forward);
-            steer = Mathf.MoveTowards(steer, Mathf.Clamp(SteerInput, -1f, 1f), SteerRate * dt);
+            steer = Mathf.MoveTowards(steer, SteerInput, SteerRate * dt);
             steerAngle = steer * Mathf.Lerp(MaxSteer, FastSteer, Mathf.Abs(forward) / FastSpeed);
 
             // Every wheel senses before any pushes: the grounded count shares out the forces.
@@ -280,7 +287,7 @@ namespace IxraTia
                 return;
             }
 
-            float pedal = Locked ? 0f : Mathf.Clamp(Pedal, -1f, 1f);
+            float pedal = Locked ? 0f : Pedal;
             // A pedal against the way the car rolls brakes it; once nearly stopped, it drives that way.
             bool braking = pedal * forward < 0f && Mathf.Abs(forward) > 1f;
             float brake = Locked ? 1f : braking ? Mathf.Abs(pedal) : 0f;

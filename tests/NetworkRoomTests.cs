@@ -47,6 +47,8 @@ namespace IxraTia.Tests
         [Fact]
         public void OlderClientIsRefusedAsOutOfDate()
         {
+            // Beside the server in this engine, since being refused needs none of the server's sends
+            // through NetworkManager.Singleton.
             var go = new GameObject("Older game");
             UnityTransport transport = go.AddComponent<UnityTransport>();
             transport.SetConnectionData("127.0.0.1", port);
@@ -54,7 +56,7 @@ namespace IxraTia.Tests
             string payload = System.Text.Encoding.UTF8.GetString(NetProtocol.ConnectPayload("Old", -1));
             older.NetworkConfig = new NetworkConfig
             {
-                NetworkTransport = transport, ConnectionData = System.Text.Encoding.UTF8.GetBytes("11" + payload.Substring(2))
+                NetworkTransport = transport, ConnectionData = System.Text.Encoding.UTF8.GetBytes("11" + payload.Substring(payload.IndexOf('|')))
             };
             Assert.True(older.StartClient());
 

@@ -74,15 +74,38 @@ namespace IxraTia.Tests
         }
 
         [Fact]
+        public void PlayerInputDrivesItAndItsResetKeyGoesToTheOverride()
+        {
+            var car = SettledStarter();
+            VehicleBody reset = null;
+            car.ResetOverride = c => reset = c;
+            car.UsePlayerInput(new VehicleInput());
+            UnityEngine.InputSystem.InputState.Hold("w");
+            Run(1f);
+
+            Assert.Equal(1f, car.Pedal);
+            Assert.True(car.SpeedKmh > 5f, "only " + car.SpeedKmh + " km/h");
+            Assert.Null(reset);
+
+            UnityEngine.InputSystem.InputState.Tap("r");
+            Run(0.1f);
+            Assert.Same(car, reset);
+        }
+
+        [Fact]
         public void DriveTestCompletesItsScriptOnTheTestGround()
         {
             new GameObject("Test ground").AddComponent<TestGround>();
             var test = DriveTest.Run(VehicleDesign.Starter(), new Vector3(0f, 0.05f, 0f), 0f);
 
             StepUntil(() => test.Done, 1300, "the drive test finishing its 24 s");
-            Assert.Contains("accelerate", test.Report);
+            // A line a second through every phase, then the summary. The script soon drives off the flat floor
+            // (and off the ground's edge), so only the first second says where the car stands.
+            string[] lines = test.Report.Trim().Split('\n');
+            Assert.StartsWith("1.0s accelerate:", lines[0]);
+            Assert.Contains("wheels 4/4", lines[0]);
             Assert.Contains("handbrake turn", test.Report);
-            Assert.Contains("flipped False", test.Report);
+            Assert.StartsWith("top ", lines[^1]);
         }
 
         [Fact]

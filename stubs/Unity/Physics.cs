@@ -22,10 +22,11 @@ namespace UnityEngine
         private TriangleTree tree;
         private (Transform transform, Vector3 position, Quaternion rotation, Vector3 scale)[] pose;
         private Matrix4x4 toWorld, toLocal;
-        private float winding;                  // -1 when the pose mirrors the shape, which turns its faces round
+        private bool mirrored;                  // the pose turns the shape inside out; its faces keep their sides
         private Vector3 worldMin, worldMax;     // the box around the shape in the world
         private Vector3 ballSpread;             // half the local box around a world ball of radius 1
 
+        /// <summary>Made by AddComponent; the queries look at it until it is destroyed.</summary>
         public Collider() => All.Add(this);
 
         public bool enabled { get; set; } = true;
@@ -35,7 +36,7 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            return enabled && gameObject.activeInHierarchy && RaycastWorld(ray.origin, ray.direction, maxDistance, out hitInfo);
+            return enabled && RaycastWorld(ray.origin, ray.direction, maxDistance, out hitInfo);
         }
 
         /// <summary>The body this collider moves with, if any.</summary>
@@ -71,7 +72,7 @@ namespace UnityEngine
             toWorld = transform.localToWorldMatrix;
             toLocal = toWorld.inverse;
             Vector3 x = toWorld.MultiplyVector(Vector3.right), y = toWorld.MultiplyVector(Vector3.up), z = toWorld.MultiplyVector(Vector3.forward);
-            winding = Vector3.Dot(Vector3.Cross(x, y), z) < 0f ? -1f : 1f;
+            mirrored = Vector3.Dot(Vector3.Cross(x, y), z) < 0f;
             Vector3 centre = toWorld.MultiplyPoint3x4((tree.Min + tree.Max) * 0.5f), half = Geometry.Spread(toWorld, (tree.Max - tree.Min) * 0.5f);
             worldMin = centre - half;
             worldMax = centre + half;
@@ -90,13 +91,15 @@ namespace UnityEngine
             return i == pose.Length;
         }
 
-        private Vector3 WorldCorner(int triangle, int corner) => toWorld.MultiplyPoint3x4(tree.Corner(triangle, corner));
+        // A triangle's corner in the world; a mirrored pose takes the last two in turn, so they wind as before.
+        private Vector3 WorldCorner(int triangle, int corner)
+            => toWorld.MultiplyPoint3x4(tree.Corner(triangle, mirrored && corner > 0 ? 3 - corner : corner));
 
         /// <summary>The nearest front face along a world ray of unit direction, within maxDistance.</summary>
         internal bool RaycastWorld(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
         {
             hit = default;
-            if (!Refresh() || !Geometry.RayHitsBox(origin, direction, worldMin, worldMax, maxDistance)) return false;
+            if (!Refresh() || !Geometry.RayHitsBox(origin, direction, worldMin, worldMax, maxDistance) || !gameObject.activeInHierarchy) return false;
             // The local direction is not rescaled, so distances along it stay the world's.
             Vector3 o = toLocal.MultiplyPoint3x4(origin), d = toLocal.MultiplyVector(direction);
             float best = maxDistance, u = 0f, v = 0f;
@@ -104,7 +107,7 @@ namespace UnityEngine
             tree.Visit((min, max) => Geometry.RayHitsBox(o, d, min, max, best), triangle =>
             {
                 if (Geometry.RayHitsTriangle(o, d, tree.Corner(triangle, 0), tree.Corner(triangle, 1), tree.Corner(triangle, 2),
-                        winding, ref best, out float tu, out float tv))
+                        ref best, out float tu, out float tv))
                     (found, u, v) = (triangle, tu, tv);
             });
             if (found < 0) return false;
@@ -127,7 +130,7 @@ namespace UnityEngine
         {
             hit = default;
             var grow = new Vector3(radius, radius, radius);
-            if (!Refresh() || !Geometry.RayHitsBox(origin, direction, worldMin - grow, worldMax + grow, maxDistance)) return false;
+            if (!Refresh() || !Geometry.RayHitsBox(origin, direction, worldMin - grow, worldMax + grow, maxDistance) || !gameObject.activeInHierarchy) return false;
             Vector3 o = toLocal.MultiplyPoint3x4(origin), d = toLocal.MultiplyVector(direction), reach = ballSpread * radius;
             float best = maxDistance;
             Vector3 point = default;
@@ -150,7 +153,7 @@ namespace UnityEngine
         /// <summary>Whether the world sphere reaches the shape.</summary>
         internal bool Overlaps(Vector3 centre, float radius)
         {
-            if (!Refresh() || !Geometry.SphereMeetsBox(centre, radius, worldMin, worldMax)) return false;
+            if (!Refresh() || !Geometry.SphereMeetsBox(centre, radius, worldMin, worldMax) || !gameObject.activeInHierarchy) return false;
             Vector3 o = toLocal.MultiplyPoint3x4(centre), reach = ballSpread * radius;
             if (Holds(o)) return true;
             bool touches = false;
@@ -210,6 +213,7 @@ namespace UnityEngine
 
         static Rigidbody() => EngineLoop.FixedStep += Simulate;
 
+        /// <summary>Made by AddComponent; moved at each fixed step until it is destroyed.</summary>
         public Rigidbody() => all.Add(this);
 
         public float mass { get; set; } = 1;
@@ -412,15 +416,15 @@ namespace UnityEngine
             return n;
         }
 
-        // The colliders a query with this mask and trigger rule looks at.
+        // The colliders a query with this mask and trigger rule looks at; each query leaves out those of
+        // inactive objects once the shape is found in its way, as that is the dearer test.
         private static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction q)
         {
             var all = Collider.All;
             for (int i = 0; i < all.Count; i++)
             {
                 var c = all[i];
-                if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore)
-                    && c.gameObject.activeInHierarchy)
+                if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore))
                     yield return c;
             }
         }

@@ -395,7 +395,8 @@ namespace UnityEngine
 
     public enum TextAlignment { Left, Center, Right }
 
-    /// <summary>Text in the world: kept.</summary>
+    /// <summary>Text in the world: kept. Like Unity's, it brings its renderer with it.</summary>
+    [RequireComponent(typeof(MeshRenderer))]
     public sealed class TextMesh : Component
     {
         public string text { get; set; } = "";

@@ -1,0 +1,109 @@
+// Tests of the desktop game's menu jobs through the terminal device's stand-ins for screen, keyboard and
+// mouse: the scene is made as player/Program.cs makes it, and clicks, keys and the mouse go in the way
+// the terminal's commands put them.
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace IxraTia.Tests
+{
+    public class DesktopMenuTests : EngineTest
+    {
+        /// <summary>The game's objects wired as the start wires them, with the menu drawn once.</summary>
+        private static GarageGame MakeGame()
+        {
+            var ground = new GameObject("Ground").AddComponent<BoxCollider>();
+            ground.center = new Vector3(0f, -0.5f, 0f);
+            ground.size = new Vector3(1200f, 1f, 1200f);
+            LobbyBuilder lobby = Make<LobbyBuilder>("Lobby", Vector3.zero);
+            BlockBuilder builder = Make<BlockBuilder>("Block builder", Vector3.zero);
+            CourseBuilder course = Make<CourseBuilder>("Course", new Vector3(-4000f, 0f, 4000f));
+            DesktopCamera desktop = Make<DesktopCamera>("Desktop camera", Vector3.zero);
+            desktop.gameObject.tag = "MainCamera";
+            GarageGame game = Make<GarageGame>("Garage game", Vector3.zero);
+            game.Builder = builder;
+            game.Lobby = lobby;
+            game.Course = course;
+            game.DesktopCamera = desktop;
+            foreach (Component c in new Component[] { lobby, builder, course, desktop, game })
+                c.gameObject.SetActive(true);
+            EngineLoop.Step(0.02f);
+            return game;
+        }
+
+        private static T Make<T>(string name, Vector3 position) where T : Component
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.transform.position = position;
+            return go.AddComponent<T>();
+        }
+
+        /// <summary>Clicks "Play offline" on the menu as `click Play offline` does and waits for the lobby.</summary>
+        private static void PlayOffline(GarageGame game)
+        {
+            GUI.PendingClicks.Add("Play offline");
+            StepUntil(() => game.State == GarageGame.Phase.Lobby, 20, "the lobby after Play offline");
+        }
+
+        [Fact]
+        public void PlayOfflineFillsTheGaragesWithBotsAndEntersTheLobby()
+        {
+            GarageGame game = MakeGame();
+            Assert.Equal(GarageGame.Phase.Menu, game.State);
+
+            PlayOffline(game);
+
+            Assert.Equal(GarageGame.Mode.Offline, game.Net);
+            Assert.True(game.Local.IsLocal);
+            Assert.Equal(game.Settings.Bots, game.Slots.Count(s => s.Bot != null));
+            Assert.Equal(1 + game.Settings.Bots, game.Slots.Count);
+            Assert.Contains(GUI.Drawn, i => i.Kind == "button" && i.Text == "Leave room");
+        }
+
+        [Fact]
+        public void TabDrivesTheLocalCarOutAndWMovesIt()
+        {
+            // A player with a car saved from last time, so there is something to drive.
+            PlayerPrefs.SetString("IxraTia.Car", VehicleDesign.Starter().ToJson());
+            GarageGame game = MakeGame();
+            PlayOffline(game);
+
+            InputState.Tap("tab");
+            StepUntil(() => game.Driving, 5, "the car driving out after Tab");
+            Assert.Same(game.Vehicle, game.DesktopCamera.Follow);
+
+            Vector3 pad = game.Local.Garage.PadPosition;
+            InputState.Hold("w");
+            StepUntil(() => Vector3.Distance(game.Vehicle.transform.position, pad) > 3f, 300, "the car rolling out under W");
+        }
+
+        [Fact]
+        public void ABlockDraggedFromTheMenuOntoThePadLandsOnTheDesign()
+        {
+            GarageGame game = MakeGame();
+            PlayOffline(game);
+            EngineLoop.StepUntil(() => false, 30);      // the camera settles on the pad
+            int before = game.Builder.Design.Count;
+
+            // Press on the first tile's name as printed (GUI rectangles count from the top left).
+            string first = BlockCatalog.DisplayName(BlockCatalog.All[0]);
+            Rect tile = GUI.Drawn.First(i => i.Kind == "label" && i.Text == first).Rect;
+            InputState.MovePointer(new Vector2(tile.center.x, Screen.height - tile.center.y));
+            EngineLoop.Step(0.02f);
+            InputState.Hold("leftButton");
+            EngineLoop.Step(0.02f);
+            Assert.True(game.Builder.Dragging);
+
+            Camera camera = game.DesktopCamera.GetComponent<Camera>();
+            InputState.MovePointer(camera.WorldToScreenPoint(game.Builder.transform.position));
+            EngineLoop.Step(0.02f);
+            InputState.Release("leftButton");
+            EngineLoop.Step(0.02f);
+
+            Assert.Equal(before + 1, game.Builder.Design.Count);
+            Assert.Equal(BlockCatalog.All[0], game.Builder.Design.blocks.Last().type);
+        }
+    }
+}
