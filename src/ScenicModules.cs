@@ -238,7 +238,7 @@ namespace IxraTia
                 .Straight(Range(rng, 170f, 230f))
                 .ArcRise(34f, 180f * side, 9f, 0f, 5f)
                 .Straight(14f)
-                .ArcRise(34f, 180f * side, 0f, 0f, 5f)
+                .ArcRise(34f, -180f * side, 0f, 0f, 5f)
                 .Straight(30f)
                 .Build(14f, ModuleFlags.None);
         }

@@ -30,6 +30,16 @@ namespace IxraTia.Tests
         }
 
         [Fact]
+        public void PlannedDamIsPlacedOnTheCourse()
+        {
+            int dam = System.Array.FindIndex(CourseModules.All, m => m is DamModule);
+
+            CourseData course = CourseGenerator.Generate(3, 1, -1, new List<int> { dam });
+
+            Assert.Contains(course.Modules, p => p.Module is DamModule);
+        }
+
+        [Fact]
         public void RoomSettingsSurviveSaveAndLoadWithOutOfRangeValuesClamped()
         {
             var settings = new RoomSettings { Bots = 12, DirtLevel = -3, PowerCores = 0, BuildMinutes = 60, Laps = 2, ModuleCount = 0, Modules = 1 << 30 };
