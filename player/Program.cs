@@ -18,7 +18,13 @@ namespace IxraTia
         public static int Main()
         {
             EngineLoop.Boot(typeof(GarageGame).Assembly);
+            MakeScene();
+            return EngineLoop.Run();
+        }
 
+        /// <summary>Makes and wires what the game's scene holds, then wakes it; the tests start the game this way too.</summary>
+        public static GarageGame MakeScene()
+        {
             var sun = new GameObject("Sun").AddComponent<Light>();
             sun.type = LightType.Directional;
             sun.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
@@ -45,7 +51,7 @@ namespace IxraTia
 
             foreach (Component c in new Component[] { lobby, builder, course, desktop, game })
                 c.gameObject.SetActive(true);
-            return EngineLoop.Run();
+            return game;
         }
 
         private static T Make<T>(string name, Vector3 position) where T : Component

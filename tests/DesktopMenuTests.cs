@@ -13,31 +13,9 @@ namespace IxraTia.Tests
         /// <summary>The game's objects wired as the start wires them, with the menu drawn once.</summary>
         private static GarageGame MakeGame()
         {
-            var ground = new GameObject("Ground").AddComponent<BoxCollider>();
-            ground.center = new Vector3(0f, -0.5f, 0f);
-            ground.size = new Vector3(1200f, 1f, 1200f);
-            LobbyBuilder lobby = Make<LobbyBuilder>("Lobby", Vector3.zero);
-            BlockBuilder builder = Make<BlockBuilder>("Block builder", Vector3.zero);
-            CourseBuilder course = Make<CourseBuilder>("Course", new Vector3(-4000f, 0f, 4000f));
-            DesktopCamera desktop = Make<DesktopCamera>("Desktop camera", Vector3.zero);
-            desktop.gameObject.tag = "MainCamera";
-            GarageGame game = Make<GarageGame>("Garage game", Vector3.zero);
-            game.Builder = builder;
-            game.Lobby = lobby;
-            game.Course = course;
-            game.DesktopCamera = desktop;
-            foreach (Component c in new Component[] { lobby, builder, course, desktop, game })
-                c.gameObject.SetActive(true);
+            GarageGame game = Program.MakeScene();
             EngineLoop.Step(0.02f);
             return game;
-        }
-
-        private static T Make<T>(string name, Vector3 position) where T : Component
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            go.transform.position = position;
-            return go.AddComponent<T>();
         }
 
         /// <summary>Clicks "Play offline" on the menu as `click Play offline` does and waits for the lobby.</summary>

@@ -147,7 +147,7 @@ namespace IxraTia.Tests
         /// </summary>
         private sealed class Computer : AssemblyLoadContext
         {
-            private static readonly string[] Own = { "UnityEngine", "Unity.Netcode", "IxraTia.Game", "IxraTia.Tests" };
+            private static readonly string[] Own = { "UnityEngine", "Unity.Netcode", "IxraTia.Game", "IxraTia", "IxraTia.Tests" };
             private readonly string data = Path.Combine(Path.GetTempPath(), "ixratia-tests", Guid.NewGuid().ToString("N"));
             private readonly Type seat;
 
@@ -174,21 +174,8 @@ namespace IxraTia.Tests
         {
             private static GarageGame game;
 
-            /// <summary>What the start (player/Program.cs) makes of the scene: the ground, the lobby, the builder, the course and the game, woken once wired.</summary>
-            public static GarageGame MakeGame()
-            {
-                var ground = new GameObject("Ground").AddComponent<BoxCollider>();
-                ground.center = new Vector3(0f, -0.5f, 0f);
-                ground.size = new Vector3(1200f, 1f, 1200f);
-                GarageGame made = Make<GarageGame>("Garage game");
-                made.Lobby = Make<LobbyBuilder>("Lobby");
-                made.Builder = Make<BlockBuilder>("Block builder");
-                made.Course = Make<CourseBuilder>("Course");
-                made.Course.transform.position = new Vector3(-4000f, 0f, 4000f);
-                foreach (Component c in new Component[] { made.Lobby, made.Builder, made.Course, made })
-                    c.gameObject.SetActive(true);
-                return made;
-            }
+            /// <summary>What the start (player/Program.cs) makes of the scene, woken once wired.</summary>
+            public static GarageGame MakeGame() => Program.MakeScene();
 
             /// <summary>Each garage's player, in garage order, as "index:name".</summary>
             public static string NamesOf(GarageGame of) => string.Join(", ", of.Slots.OrderBy(s => s.Index).Select(s => s.Index + ":" + s.Name));
@@ -227,13 +214,6 @@ namespace IxraTia.Tests
             {
                 game.Builder.UseDesign(VehicleDesign.Starter());
                 game.ToggleBuildDrive();
-            }
-
-            private static T Make<T>(string name) where T : Component
-            {
-                var go = new GameObject(name);
-                go.SetActive(false);
-                return go.AddComponent<T>();
             }
         }
     }
