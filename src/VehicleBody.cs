@@ -1,11 +1,10 @@
+// The drivable car: a design's blocks on one rigid body that stands and drives on raycast wheels.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 namespace IxraTia
 {
-    // The drivable car: a design's blocks on one rigid body that stands and drives on raycast wheels.
-
     /// <summary>
     /// A car built from a design: the blocks in the player's colour, one rigid body carrying their mass, and a
     /// raycast wheel for every wheel block. Whoever drives it (the player's input, an autopilot, a bot, the race)

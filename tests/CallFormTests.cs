@@ -1,4 +1,4 @@
-// Tests of the rules decided by the calls mended in issue 3: the heights that course modules'
+// Tests of the rules decided by the calls mended to meet their callees: the heights that course modules'
 // paths arrive at, what a bot's design paints, and rock paint spread without a surface change.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Tests of the car (issue 6): the starter design built as a VehicleBody, standing and driving on its
+// Tests of the car: the starter design built as a VehicleBody, standing and driving on its
 // raycast wheels, the scripted DriveTest on a TestGround, and an ImpactProbe riding on a car.
 using UnityEngine;
 using Xunit;

@@ -1,4 +1,4 @@
-// Tests of issue 4: the walls CourseBuilder builds along a course's road, and the steel truss
+// Tests of the walls CourseBuilder builds along a course's road, and the steel truss
 // CoasterSupports stands a coaster's steel lift on.
 using System;
 using System.Linq;
