@@ -205,8 +205,6 @@ namespace Unity.Netcode
     public enum NetworkDelivery
     {
         Unreliable,
-        UnreliableSequenced,
-        Reliable,
         ReliableSequenced,
         ReliableFragmentedSequenced
     }

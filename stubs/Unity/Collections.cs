@@ -3,5 +3,5 @@
 namespace Unity.Collections
 {
     /// <summary>How long a native buffer lives; the stand-in's buffers are managed memory whatever is asked.</summary>
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 }

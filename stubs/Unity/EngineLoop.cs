@@ -39,12 +39,6 @@ namespace UnityEngine
         /// <summary>Called after FixedUpdate at each fixed step with the step's length: the physics.</summary>
         internal static event Action<float> FixedStep;
 
-        /// <summary>Whether Application.Quit was called.</summary>
-        public static bool QuitRequested => quitRequested;
-
-        /// <summary>The code Application.Quit was given.</summary>
-        public static int ExitCode => exitCode;
-
         /// <summary>Runs every [RuntimeInitializeOnLoadMethod] in the loaded assemblies, once.</summary>
         public static void Boot(params Assembly[] assemblies)
         {
@@ -96,7 +90,6 @@ namespace UnityEngine
             {
                 fixedAccumulator -= Time.fixedDeltaTime;
                 Time.deltaTime = Time.fixedDeltaTime;
-                Time.fixedTimeAsDouble += Time.fixedDeltaTime;
                 Send("FixedUpdate");
                 FixedStep?.Invoke(Time.fixedDeltaTime);
                 ResumeRoutines(y => y is WaitForFixedUpdate);
@@ -246,16 +239,6 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutine(Coroutine co)
-        {
-            if (co != null) co.done = true;
-        }
-
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (var co in routines) if (co.owner == owner) co.done = true;
-        }
-
         private static void ResumeRoutines(Func<object, bool> waitsHere)
         {
             foreach (var co in routines.ToArray())
@@ -367,11 +350,6 @@ namespace UnityEngine
         /// <summary>The fixed step's length.</summary>
         public static float fixedDeltaTime { get; set; } = 0.02f;
 
-        /// <summary>The time of the last fixed step.</summary>
-        public static float fixedTime => (float)fixedTimeAsDouble;
-
-        internal static double fixedTimeAsDouble;
-
         /// <summary>Seconds since the start, not scaled.</summary>
         public static float unscaledTime => (float)unscaledTimeAsDouble;
 
@@ -394,7 +372,7 @@ namespace UnityEngine
 
         internal static void ResetClock()
         {
-            timeAsDouble = fixedTimeAsDouble = unscaledTimeAsDouble = 0;
+            timeAsDouble = unscaledTimeAsDouble = 0;
             frameCount = 0;
             timeScale = 1;
             fixedDeltaTime = 0.02f;
@@ -402,7 +380,7 @@ namespace UnityEngine
     }
 
     /// <summary>The platforms the stand-in can say it runs on.</summary>
-    public enum RuntimePlatform { WindowsPlayer, OSXPlayer, LinuxPlayer, LinuxServer, Android, IPhonePlayer, WindowsEditor, OSXEditor, LinuxEditor, WebGLPlayer }
+    public enum RuntimePlatform { WindowsPlayer, OSXPlayer, LinuxPlayer, LinuxServer }
 
     /// <summary>The running program.</summary>
     public static class Application
@@ -429,12 +407,6 @@ namespace UnityEngine
 
         /// <summary>Frames a second the loop paces to; -1 for the default (60).</summary>
         public static int targetFrameRate { get; set; } = -1;
-
-        /// <summary>Whether the game runs while not focused; always, here.</summary>
-        public static bool runInBackground { get; set; } = true;
-
-        /// <summary>The game's version.</summary>
-        public static string version => "1.0";
 
         /// <summary>
         /// Where PlayerPrefs and saved files go: IXRATIA_DATA_PATH if set (so tests and several local

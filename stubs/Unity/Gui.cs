@@ -19,12 +19,11 @@ namespace UnityEngine
     }
 
     /// <summary>Where each line of text is placed in its rectangle.</summary>
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerRight }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
     public enum TextClipping { Overflow, Clip }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
+    public enum ScaleMode { StretchToFill, ScaleToFit }
 
     /// <summary>Spacing around an element.</summary>
     public sealed class RectOffset
@@ -37,8 +36,6 @@ namespace UnityEngine
         }
 
         public int left, right, top, bottom;
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 
     /// <summary>A style state's colours, kept.</summary>
@@ -79,18 +76,12 @@ namespace UnityEngine
         public TextClipping clipping { get; set; }
         public float fixedHeight { get; set; }
         public float fixedWidth { get; set; }
-        public bool stretchWidth { get; set; } = true;
-        public ImagePosition imagePosition { get; set; }
-        public Font font { get; set; }
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public GUIStyleState hover { get; set; } = new GUIStyleState();
-        public GUIStyleState active { get; set; } = new GUIStyleState();
         public GUIStyleState onNormal { get; set; } = new GUIStyleState();
         public GUIStyleState onHover { get; set; } = new GUIStyleState();
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
-        public RectOffset border { get; set; } = new RectOffset();
-        public RectOffset overflow { get; set; } = new RectOffset();
     }
 
     /// <summary>The default styles.</summary>
@@ -101,7 +92,6 @@ namespace UnityEngine
         public GUIStyle toggle { get; } = new GUIStyle { fontSize = 12 };
         public GUIStyle box { get; } = new GUIStyle { fontSize = 12, alignment = TextAnchor.UpperCenter };
         public GUIStyle textField { get; } = new GUIStyle { fontSize = 12 };
-        public GUIStyle window { get; } = new GUIStyle { fontSize = 12 };
     }
 
     /// <summary>Text with an optional image.</summary>
@@ -110,9 +100,7 @@ namespace UnityEngine
         public static GUIContent none => new GUIContent("");
 
         public GUIContent(string text) => this.text = text;
-        public GUIContent(string text, Texture image) : this(text) => this.image = image;
         public string text;
-        public Texture image;
     }
 
     /// <summary>Immediate-mode controls at given rectangles.</summary>
@@ -135,11 +123,7 @@ namespace UnityEngine
 
         public static GUISkin skin { get; set; } = new GUISkin();
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
-        public static int depth { get; set; }
-        public static bool changed { get; set; }
 
         internal static void BeginPass()
         {
@@ -180,7 +164,6 @@ namespace UnityEngine
                 if (hit)
                 {
                     PendingClicks.Remove(c);
-                    changed = true;
                     return true;
                 }
             }
@@ -202,10 +185,7 @@ namespace UnityEngine
         /// <summary>The text with rich-text tags taken out.</summary>
         public static string Plain(string text) => System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]+>", "").Trim();
 
-        public static void Label(Rect position, string text) => Record("label", text, position);
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", text, position);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record("label", content.text, position);
-        public static void Box(Rect position, string text) => Record("box", text, position);
         public static void Box(Rect position, GUIContent content) => Record("box", content.text, position);
         public static void Box(Rect position, string text, GUIStyle style) => Record("box", text, position);
         public static void Box(Rect position, GUIContent content, GUIStyle style) => Record("box", content.text, position);
@@ -217,15 +197,12 @@ namespace UnityEngine
         public static bool Toggle(Rect position, bool value, string text) => Clicked(Record("toggle", text, position, value)) ? !value : value;
         public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Toggle(position, value, text);
 
-        public static string TextField(Rect position, string text, int maxLength = int.MaxValue, GUIStyle style = null) => Field(Record("field", text, position), text, maxLength);
-
         internal static string Field(GuiItem item, string text, int maxLength)
         {
             int index = Drawn.Count;
             if (item.Enabled && PendingText.TryGetValue(index, out string typed))
             {
                 PendingText.Remove(index);
-                changed = true;
                 return typed.Length > maxLength ? typed.Substring(0, maxLength) : typed;
             }
             return text;
@@ -245,18 +222,7 @@ namespace UnityEngine
             return scrollPosition;
         }
 
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
-            => BeginScrollView(position, scrollPosition, viewRect);
-
         public static void EndScrollView() => offset = offsets.Count > 0 ? offsets.Pop() : Vector2.zero;
-
-        public static void BeginGroup(Rect position)
-        {
-            offsets.Push(offset);
-            offset += new Vector2(position.x, position.y);
-        }
-
-        public static void EndGroup() => EndScrollView();
     }
 
     /// <summary>A size hint for a GUILayout element.</summary>
@@ -286,19 +252,12 @@ namespace UnityEngine
 
         public static GUILayoutOption Width(float w) => new GUILayoutOption { width = w };
         public static GUILayoutOption Height(float h) => new GUILayoutOption { height = h };
-        public static GUILayoutOption MinWidth(float w) => new GUILayoutOption { width = w };
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
 
         public static void BeginArea(Rect screenRect) => groups.Push(new Group { area = screenRect });
-        public static void BeginArea(Rect screenRect, GUIStyle style) => BeginArea(screenRect);
         public static void EndArea() { if (groups.Count > 1) groups.Pop(); }
 
         public static void BeginHorizontal(params GUILayoutOption[] options) => BeginRow(true, options);
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => BeginRow(true, options);
         public static void EndHorizontal() => EndRow();
-        public static void BeginVertical(params GUILayoutOption[] options) => BeginRow(false, options);
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => BeginRow(false, options);
-        public static void EndVertical() => EndRow();
 
         private static void BeginRow(bool horizontal, GUILayoutOption[] options)
         {
@@ -318,26 +277,12 @@ namespace UnityEngine
         public static void Space(float pixels) => Advance(Top.horizontal ? pixels : 0, Top.horizontal ? 0 : pixels);
         public static void FlexibleSpace() { }
 
-        public static void Label(string text, params GUILayoutOption[] options) => GUI.Record("label", text, Next(options, Measure(text), 20));
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Record("label", text, Next(options, Measure(text), Height(style, 20)));
-        public static void Box(string text, params GUILayoutOption[] options) => GUI.Record("box", text, Next(options, Measure(text), 22));
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Button(Next(options, Measure(text) + 12, 22), text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Button(Next(options, Measure(text) + 12, Height(style, 22)), text);
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Toggle(Next(options, Measure(text) + 20, 20), value, text);
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Toggle(Next(options, Measure(text) + 20, 20), value, text);
 
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options)
             => GUI.Field(GUI.Record("field", text, Next(options, 120, 22)), text, maxLength);
-
-        public static string TextField(string text, params GUILayoutOption[] options) => TextField(text, int.MaxValue, null, options);
-
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options)
-        {
-            BeginRow(false, options);
-            return scrollPosition;
-        }
-
-        public static void EndScrollView() => EndRow();
 
         private static Group Top => groups.Peek();
 
@@ -376,14 +321,13 @@ namespace UnityEngine
         }
     }
 
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8 }
+    public enum EventType { MouseDown = 0, Repaint = 7 }
 
     /// <summary>The GUI event of this pass: a mouse-down when a mouse button went down this frame, else a repaint.</summary>
     public sealed class Event
     {
         public EventType type { get; private set; }
         public int button { get; private set; }
-        public Vector2 mousePosition { get; private set; }
 
         /// <summary>The event being handled.</summary>
         public static Event current
@@ -393,8 +337,6 @@ namespace UnityEngine
                 var mouse = InputSystem.Mouse.current;
                 var e = new Event { type = EventType.Repaint };
                 if (mouse == null) return e;
-                Vector2 p = mouse.position.ReadValue();
-                e.mousePosition = new Vector2(p.x, Screen.height - p.y);
                 if (mouse.leftButton.wasPressedThisFrame) e.type = EventType.MouseDown;
                 else if (mouse.rightButton.wasPressedThisFrame) { e.type = EventType.MouseDown; e.button = 1; }
                 return e;

@@ -16,7 +16,6 @@ namespace UnityEngine.InputSystem
     {
         private static readonly HashSet<string> held = new HashSet<string>();
         private static readonly HashSet<string> down = new HashSet<string>();
-        private static readonly HashSet<string> up = new HashSet<string>();
         private static readonly HashSet<string> queuedTaps = new HashSet<string>();
         private static readonly HashSet<string> queuedDown = new HashSet<string>();
         private static readonly HashSet<string> queuedUp = new HashSet<string>();
@@ -52,7 +51,7 @@ namespace UnityEngine.InputSystem
         /// <summary>Lets every key go and forgets queued moves (for tests, whose clock starts again).</summary>
         public static void Clear()
         {
-            held.Clear(); down.Clear(); up.Clear(); tapped.Clear();
+            held.Clear(); down.Clear(); tapped.Clear();
             queuedTaps.Clear(); queuedDown.Clear(); queuedUp.Clear();
             queuedMove = null;
             queuedScroll = default;
@@ -79,15 +78,11 @@ namespace UnityEngine.InputSystem
             if (frame == Time.frameCount) return;
             frame = Time.frameCount;
             // Keys tapped last frame come up now.
-            up.Clear();
             foreach (var k in down.Where(k => !queuedDown.Contains(k) && tapped.Contains(k)).ToList())
-            {
                 held.Remove(k);
-                up.Add(k);
-            }
             down.Clear();
             tapped.Clear();
-            foreach (var k in queuedUp) if (held.Remove(k)) up.Add(k);
+            foreach (var k in queuedUp) held.Remove(k);
             foreach (var k in queuedDown.Concat(queuedTaps))
                 if (held.Add(k)) down.Add(k);
             foreach (var k in queuedTaps) tapped.Add(k);
@@ -104,14 +99,10 @@ namespace UnityEngine.InputSystem
 
         internal static bool IsHeld(string key) { Sync(); return held.Contains(key); }
         internal static bool WentDown(string key) { Sync(); return down.Contains(key); }
-        internal static bool WentUp(string key) { Sync(); return up.Contains(key); }
         internal static Vector2 Delta { get { Sync(); return PointerDelta; } }
         internal static Vector2 ScrollNow { get { Sync(); return Scroll; } }
         internal static Vector2 PointerNow { get { Sync(); return Pointer; } }
     }
-
-    /// <summary>Names the keys the game reads through Keyboard's indexer.</summary>
-    public enum Key { None, Space, Enter, Tab, Escape, Backspace, Delete, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, F5 }
 
     /// <summary>An input device.</summary>
     public abstract class InputDevice { }
@@ -126,7 +117,6 @@ namespace UnityEngine.InputSystem
 
         private static KeyControl K(string name) => new KeyControl(name);
 
-        public KeyControl this[Key key] => K(key.ToString().ToLowerInvariant());
         public KeyControl backspaceKey => K("backspace");
         public KeyControl cKey => K("c");
         public KeyControl deleteKey => K("delete");
@@ -178,15 +168,7 @@ namespace UnityEngine.InputSystem
         public TouchControl[] touches { get; } = new TouchControl[0];
     }
 
-    /// <summary>A gamepad: none here.</summary>
-    public sealed class Gamepad : InputDevice
-    {
-        public static Gamepad current => null;
-    }
-
-    public enum InputActionType { Value, Button, PassThrough }
-
-    public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
+    public enum InputActionType { Value, Button }
 
     /// <summary>
     /// A named input read through its bindings: keyboard keys ("&lt;Keyboard&gt;/w") and 1DAxis composites of
@@ -207,7 +189,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionType type { get; }
         public bool enabled { get; private set; }
-        public InputActionPhase phase => !enabled ? InputActionPhase.Disabled : IsPressed() ? InputActionPhase.Performed : InputActionPhase.Waiting;
 
         /// <summary>Adds a binding path.</summary>
         public BindingSyntax AddBinding(string path)
@@ -254,8 +235,6 @@ namespace UnityEngine.InputSystem
 
         public bool IsPressed() => enabled && Mathf.Abs(ReadValue<float>()) > 0.5f;
         public bool WasPressedThisFrame() => enabled && keys.Any(InputState.WentDown);
-        public bool WasReleasedThisFrame() => enabled && keys.Any(InputState.WentUp);
-        public bool triggered => WasPressedThisFrame();
 
         /// <summary>Adds processors and the like to a binding; kept no further.</summary>
         public readonly struct BindingSyntax
@@ -298,8 +277,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => InputState.IsHeld(key);
         public bool wasPressedThisFrame => InputState.WentDown(key);
-        public bool wasReleasedThisFrame => InputState.WentUp(key);
-        public float ReadValue() => isPressed ? 1 : 0;
     }
 
     /// <summary>A keyboard key.</summary>

@@ -141,10 +141,6 @@ namespace UnityEngine
         /// <summary>The four bytes packed into one int.</summary>
         public override int GetHashCode() => r | (g << 8) | (b << 16) | (a << 24);
 
-        /// <summary>"RGBA(r, g, b, a)".</summary>
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "RGBA({0}, {1}, {2}, {3})", r, g, b, a);
-
         /// <summary>0..1 to the nearest byte, out-of-range values held to the ends.</summary>
         private static byte ToByte(float value) => (byte)MathF.Round(Mathf.Clamp01(value) * 255f);
     }

@@ -18,9 +18,6 @@ namespace UnityEngine
         /// <summary>The smallest positive float.</summary>
         public const float Epsilon = float.Epsilon;
 
-        /// <summary>Positive infinity.</summary>
-        public const float Infinity = float.PositiveInfinity;
-
         /// <summary>Sine of an angle in radians.</summary>
         public static float Sin(float f) => MathF.Sin(f);
 

@@ -1,11 +1,10 @@
 // Part of a stand-in for Unity's engine, written for IxraTia from what the game calls. This is not Unity.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
     /// <summary>A rotation as a unit quaternion (x, y, z, w).</summary>
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         /// <summary>The X component of the vector part.</summary>
         public float x;
@@ -206,26 +205,6 @@ namespace UnityEngine
                 v.y + q.w * ty + (q.z * tx - q.x * tz),
                 v.z + q.w * tz + (q.x * ty - q.y * tx));
         }
-
-        /// <summary>True when the rotations match to float precision.</summary>
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-
-        /// <summary>True when the rotations differ by more than float precision.</summary>
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
-        /// <summary>Exact equality, so that it agrees with GetHashCode.</summary>
-        public bool Equals(Quaternion other) =>
-            x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-
-        /// <summary>Exact equality, so that it agrees with GetHashCode.</summary>
-        public override bool Equals(object other) => other is Quaternion q && Equals(q);
-
-        /// <summary>A hash of the components.</summary>
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-
-        /// <summary>"(x, y, z, w)" with five decimals.</summary>
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 
         /// <summary>The rotation whose matrix has the orthonormal columns r, u, f.</summary>
         private static Quaternion FromBasis(Vector3 r, Vector3 u, Vector3 f)

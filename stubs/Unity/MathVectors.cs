@@ -5,7 +5,7 @@ using System.Globalization;
 namespace UnityEngine
 {
     /// <summary>A 2D vector or point of floats.</summary>
-    public struct Vector2 : IEquatable<Vector2>
+    public struct Vector2
     {
         /// <summary>The X component.</summary>
         public float x;
@@ -113,30 +113,11 @@ namespace UnityEngine
         /// <summary>Divides by a number.</summary>
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
 
-        /// <summary>True when the points are closer than 1e-5.</summary>
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-
-        /// <summary>True when the points are 1e-5 or more apart.</summary>
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-
         /// <summary>Drops the Z component.</summary>
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
 
         /// <summary>Adds a zero Z component.</summary>
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-
-        /// <summary>Exact equality, so that it agrees with GetHashCode.</summary>
-        public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
-
-        /// <summary>Exact equality, so that it agrees with GetHashCode.</summary>
-        public override bool Equals(object other) => other is Vector2 v && Equals(v);
-
-        /// <summary>A hash of the components.</summary>
-        public override int GetHashCode() => HashCode.Combine(x, y);
-
-        /// <summary>"(x, y)" with two decimals.</summary>
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
     /// <summary>A 3D vector or point of floats (left-handed, Y up).</summary>
@@ -424,10 +405,6 @@ namespace UnityEngine
 
         /// <summary>A hash of the components.</summary>
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-
-        /// <summary>"(x, y, z, w)" with two decimals.</summary>
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
     }
 
     /// <summary>A 3D vector of ints, such as a grid cell.</summary>
@@ -530,9 +507,5 @@ namespace UnityEngine
 
         /// <summary>A hash of the components.</summary>
         public override int GetHashCode() => HashCode.Combine(x, y, z);
-
-        /// <summary>"(x, y, z)".</summary>
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2})", x, y, z);
     }
 }

@@ -17,9 +17,6 @@ namespace UnityEngine
         /// <summary>The object's name.</summary>
         public virtual string name { get; set; } = "";
 
-        /// <summary>A number unique to this object in this run.</summary>
-        public int GetInstanceID() => id;
-
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
 
         public static bool operator ==(Object a, Object b)
@@ -51,9 +48,6 @@ namespace UnityEngine
             EngineLoop.DestroyNow(obj);
         }
 
-        /// <summary>Kept for Unity's API; the stand-in has no scenes to unload.</summary>
-        public static void DontDestroyOnLoad(Object target) { }
-
         /// <summary>The first live component of the type on an object of the scene, or null.</summary>
         public static T FindAnyObjectByType<T>() where T : Object
         {
@@ -75,9 +69,6 @@ namespace UnityEngine
             if (original is GameObject) return copy as T;
             return copy.GetComponent(original.GetType()) as T;
         }
-
-        /// <summary>Copies an object with no parent.</summary>
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, (Transform)null);
 
         private static GameObject Clone(GameObject source, Transform parent)
         {
@@ -119,9 +110,6 @@ namespace UnityEngine
 
         /// <summary>A plain label.</summary>
         public string tag { get; set; } = "Untagged";
-
-        /// <summary>Makes an empty, active object at the origin.</summary>
-        public GameObject() : this("New Game Object") { }
 
         /// <summary>Makes an empty, active object with these components.</summary>
         public GameObject(string name, params Type[] components) : this(name, false, components.Contains(typeof(RectTransform)))
@@ -193,22 +181,8 @@ namespace UnityEngine
             return null;
         }
 
-        /// <summary>True with the component when there is one.</summary>
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         /// <summary>Every component of the type.</summary>
         public T[] GetComponents<T>() => components.Where(c => c).OfType<T>().ToArray();
-
-        /// <summary>The first component of the type here or below.</summary>
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            var all = GetComponentsInChildren<T>(includeInactive);
-            return all.Length > 0 ? all[0] : default;
-        }
 
         /// <summary>Every component of the type here and below, depth first.</summary>
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -236,9 +210,6 @@ namespace UnityEngine
             return default;
         }
 
-        /// <summary>The first object with this name in the scene, or null.</summary>
-        public static GameObject Find(string name) => EngineLoop.Objects.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
-
         /// <summary>A unit cube, sphere, plane... with a mesh, renderer and collider (a box for the cube).</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -256,7 +227,7 @@ namespace UnityEngine
     }
 
     /// <summary>The primitive shapes CreatePrimitive makes.</summary>
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Cube }
 
     /// <summary>A part of a game object.</summary>
     public class Component : Object
@@ -272,14 +243,7 @@ namespace UnityEngine
         /// <summary>The object's name.</summary>
         public override string name { get => gameObjectField?.name ?? ""; set { if (gameObjectField != null) gameObjectField.name = value; } }
 
-        /// <summary>The object's tag.</summary>
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
@@ -300,9 +264,6 @@ namespace UnityEngine
                 if (gameObject != null && gameObject.activeInHierarchy) EngineLoop.EnabledChanged(this, value);
             }
         }
-
-        /// <summary>Enabled on an active object.</summary>
-        public bool isActiveAndEnabled => enabledField && gameObject != null && gameObject.activeInHierarchy;
     }
 
     /// <summary>A script: the frame loop calls its Awake, OnEnable, Start, Update, FixedUpdate, LateUpdate, OnGUI...</summary>
@@ -310,15 +271,6 @@ namespace UnityEngine
     {
         /// <summary>Runs the routine each frame from now on, as the frame loop does.</summary>
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-
-        /// <summary>Stops one routine.</summary>
-        public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutine(routine);
-
-        /// <summary>Stops every routine of this script.</summary>
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
-
-        /// <summary>Writes to the log.</summary>
-        public static void print(object message) => Debug.Log(message);
     }
 
     /// <summary>A running routine.</summary>
@@ -378,12 +330,11 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute() { }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { }
     }
 
     /// <summary>When a RuntimeInitializeOnLoadMethod runs; the stand-in runs them all before the scene.</summary>
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
+    public enum RuntimeInitializeLoadType { SubsystemRegistration }
 
     /// <summary>Serializes a private field with JsonUtility.</summary>
     [AttributeUsage(AttributeTargets.Field)]
@@ -401,12 +352,5 @@ namespace UnityEngine
     public sealed class HeaderAttribute : Attribute
     {
         public HeaderAttribute(string header) { }
-    }
-
-    /// <summary>An inspector range; no effect.</summary>
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class RangeAttribute : Attribute
-    {
-        public RangeAttribute(float min, float max) { }
     }
 }

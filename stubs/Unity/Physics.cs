@@ -6,10 +6,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1 }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     /// <summary>A shape the queries hit.</summary>
     public class Collider : Component, IDestroyNotified
@@ -194,7 +192,6 @@ namespace UnityEngine
         private Mesh mesh;
 
         public Mesh sharedMesh { get => mesh; set { mesh = value; Reshape(); } }
-        public bool convex { get; set; }
 
         internal override TriangleTree Shape()
             => mesh ? new TriangleTree(mesh.VerticesShared, mesh.triangles) : base.Shape();
@@ -226,8 +223,6 @@ namespace UnityEngine
         public Vector3 centerOfMass { get; set; }
         public Vector3 inertiaTensor { get; set; } = Vector3.one;
         public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public float maxAngularVelocity { get; set; } = 7;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -258,12 +253,6 @@ namespace UnityEngine
             if (mode == ForceMode.Force || mode == ForceMode.Acceleration) angularAcceleration += change;
             else angularVelocityChange += change;
         }
-
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.rotation * torque, mode);
-        public void ResetCenterOfMass() { }
-        public void ResetInertiaTensor() { }
-        public void WakeUp() { }
-        public void Sleep() { }
 
         void IDestroyNotified.OnDestroyed() => all.Remove(this);
 
@@ -312,13 +301,11 @@ namespace UnityEngine
         public int triangleIndex { get; set; }
         public Vector3 barycentricCoordinate { get; set; }
         public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     /// <summary>A contact: never made here, as there is no contact solver.</summary>
     public struct ContactPoint
     {
-        public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
     }
 
@@ -363,9 +350,6 @@ namespace UnityEngine
                 }
             return found;
         }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
 
         /// <summary>The nearest hit on each collider along the ray, in no set order.</summary>
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)

@@ -21,9 +21,7 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Vector2[] uv2 { get; set; } = new Vector2[0];
         public Color[] colors { get; set; } = new Color[0];
-        public Vector4[] tangents { get; set; } = new Vector4[0];
         public Bounds bounds { get; set; }
-        public int vertexCount => verticesField.Length;
 
         /// <summary>Always readable: the data is kept.</summary>
         public bool isReadable => true;
@@ -52,27 +50,10 @@ namespace UnityEngine
         /// <summary>The vertices as they are stored, not copied (the physics reads them often).</summary>
         internal Vector3[] VerticesShared => verticesField;
 
-        internal IReadOnlyList<int[]> Submeshes => submeshes;
-
-        public void Clear()
-        {
-            verticesField = new Vector3[0];
-            normals = new Vector3[0];
-            uv = new Vector2[0];
-            uv2 = new Vector2[0];
-            colors = new Color[0];
-            submeshes = new List<int[]> { new int[0] };
-            bounds = default;
-        }
-
         public void SetVertices(List<Vector3> v) { verticesField = v.ToArray(); }
-        public void SetVertices(Vector3[] v) { verticesField = (Vector3[])v.Clone(); }
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
-        public void SetNormals(Vector3[] n) => normals = (Vector3[])n.Clone();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); else uv2 = uvs.ToArray(); }
-        public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv = (Vector2[])uvs.Clone(); else uv2 = (Vector2[])uvs.Clone(); }
         public void SetColors(List<Color> c) => colors = c.ToArray();
-        public void SetColors(Color[] c) => colors = (Color[])c.Clone();
 
         public void SetTriangles(List<int> tris, int submesh, bool calculateBounds = true) => SetTriangles(tris.ToArray(), submesh, calculateBounds);
 
@@ -107,10 +88,6 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             normals = n;
         }
-
-        public void RecalculateTangents() { }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
 
         /// <summary>The unit shapes CreatePrimitive gives; a cube for shapes the game does not make.</summary>
         internal static Mesh Primitive(PrimitiveType type)
@@ -147,7 +124,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     /// <summary>Something that would be drawn: its materials and shadow settings, kept.</summary>
@@ -155,13 +131,10 @@ namespace UnityEngine
     {
         private Material[] materials = new Material[1];
 
-        public bool enabled { get; set; } = true;
         public Material sharedMaterial { get => materials.Length > 0 ? materials[0] : null; set { if (materials.Length == 0) materials = new Material[1]; materials[0] = value; } }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])materials.Clone(); set => materials = (Material[])value.Clone(); }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; } = true;
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
     /// <summary>Would draw its MeshFilter's mesh.</summary>
@@ -195,20 +168,14 @@ namespace UnityEngine
         public bool enableInstancing { get; set; }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public void SetColor(string name, Color value) => values[name] = value;
         public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
         public void SetFloat(string name, float value) => values[name] = value;
-        public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0;
-        public void SetInt(string name, int value) => values[name] = (float)value;
         public void SetVector(string name, Vector4 value) => values[name] = value;
         public void SetTextureScale(string name, Vector2 value) => values[name + "_ST"] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
-        public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
-        public bool HasProperty(string name) => true;
         public void EnableKeyword(string keyword) => values["kw:" + keyword] = true;
-        public void DisableKeyword(string keyword) => values.Remove("kw:" + keyword);
     }
 
     /// <summary>An image's size and sampling, kept.</summary>
@@ -238,10 +205,8 @@ namespace UnityEngine
         public static Texture2D whiteTexture { get; } = new Texture2D(4, 4) { name = "white" };
 
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
     }
 
     /// <summary>A render target: a size, kept.</summary>
@@ -254,22 +219,14 @@ namespace UnityEngine
         }
 
         public int antiAliasing { get; set; } = 1;
-        public bool Create() => true;
-        public void Release() { }
     }
 
-    public enum TextureFormat { RGBA32, RGB24, ARGB32, R8, Alpha8 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-
-    /// <summary>Draws nothing.</summary>
-    public static class Graphics
-    {
-        public static void Blit(Texture source, RenderTexture dest) { }
-    }
+    public enum TextureFormat { RGB24 }
+    public enum FilterMode { Point }
+    public enum TextureWrapMode { Repeat, Clamp }
 
     /// <summary>How a camera clears its view.</summary>
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     /// <summary>A view: its settings are kept; the screen maths are real.</summary>
     public sealed class Camera : Behaviour
@@ -281,8 +238,6 @@ namespace UnityEngine
         public Color backgroundColor { get; set; }
         public int cullingMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
-        public float depth { get; set; }
-        public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
 
         /// <summary>Width over height of what it draws to.</summary>
         public float aspect => (float)pixelWidth / pixelHeight;
@@ -332,42 +287,23 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Directional, Point }
 
     /// <summary>A light: its settings are kept.</summary>
     public sealed class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1;
-        public float range { get; set; } = 10;
-        public float spotAngle { get; set; } = 30;
-        public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1;
     }
 
-    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
+    public enum FogMode { ExponentialSquared = 3 }
 
-    /// <summary>The scene's fog and ambient light, kept.</summary>
+    /// <summary>The scene's fog, kept.</summary>
     public static class RenderSettings
     {
         public static bool fog { get; set; }
         public static Color fogColor { get; set; }
         public static float fogDensity { get; set; }
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-        public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; }
-        public static Color ambientLight { get; set; }
-        public static Material skybox { get; set; }
-    }
-
-    /// <summary>Rendering quality, kept.</summary>
-    public static class QualitySettings
-    {
-        public static int vSyncCount { get; set; }
-        public static float shadowDistance { get; set; }
-        public static int antiAliasing { get; set; }
     }
 
     /// <summary>A font: blank, with no glyphs.</summary>
@@ -389,8 +325,6 @@ namespace UnityEngine
     public struct CharacterInfo
     {
         public int advance;
-        public int glyphWidth;
-        public int glyphHeight;
     }
 
     public enum TextAlignment { Left, Center, Right }
@@ -407,51 +341,21 @@ namespace UnityEngine
         public TextAlignment alignment { get; set; }
         public Color color { get; set; } = Color.white;
         public FontStyle fontStyle { get; set; }
-        public float lineSpacing { get; set; } = 1;
-        public float offsetZ { get; set; }
     }
 
     public enum LineAlignment { View, TransformZ }
-    public enum LineTextureMode { Stretch, Tile }
-
-    /// <summary>A line through points: kept.</summary>
-    public sealed class LineRenderer : Renderer
-    {
-        private Vector3[] points = new Vector3[0];
-
-        public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
-        public bool useWorldSpace { get; set; } = true;
-        public float startWidth { get; set; } = 1;
-        public float endWidth { get; set; } = 1;
-        public float widthMultiplier { get; set; } = 1;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; }
-        public bool loop { get; set; }
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public bool generateLightingData { get; set; }
-        public void SetPosition(int index, Vector3 p) => points[index] = p;
-        public Vector3 GetPosition(int index) => points[index];
-        public void SetPositions(Vector3[] positions) { points = (Vector3[])positions.Clone(); }
-    }
 
     /// <summary>A trail behind a moving object: kept.</summary>
     public sealed class TrailRenderer : Renderer
     {
         public float time { get; set; } = 5;
         public float widthMultiplier { get; set; } = 1;
-        public float startWidth { get; set; } = 1;
-        public float endWidth { get; set; } = 1;
         public float minVertexDistance { get; set; } = 0.1f;
         public int numCapVertices { get; set; }
         public Gradient colorGradient { get; set; }
-        public bool emitting { get; set; } = true;
         public bool autodestruct { get; set; }
         public LineAlignment alignment { get; set; }
         public bool generateLightingData { get; set; }
-        public void Clear() { }
     }
 }
 
@@ -461,12 +365,12 @@ namespace UnityEngine.Rendering
     public enum IndexFormat { UInt16, UInt32 }
 
     /// <summary>Whether a renderer casts shadows.</summary>
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off }
 
-    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
-    public enum CullMode { Off, Front, Back }
-    public enum RenderQueue { Geometry = 2000, AlphaTest = 2450, Transparent = 3000, Overlay = 4000 }
+    public enum BlendMode { One = 1 }
+    public enum CullMode { Off }
+    public enum RenderQueue { Transparent = 3000 }
 
     /// <summary>The graphics API; Null when there is none.</summary>
-    public enum GraphicsDeviceType { Null = 4, Vulkan = 21, OpenGLCore = 17 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
 }

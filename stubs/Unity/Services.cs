@@ -22,15 +22,6 @@ namespace UnityEngine
         public static void LogError(object message) => Write(message?.ToString() ?? "Null");
         public static void LogException(Exception exception) => Write(exception.ToString());
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogError(object message, Object context) => LogError(message);
-
-        /// <summary>Draws nothing: there is no renderer.</summary>
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0) { }
-
-        /// <summary>Draws nothing: there is no renderer.</summary>
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0) { }
 
         private static void Write(string line)
         {
@@ -66,10 +57,6 @@ namespace UnityEngine
         public static void SetString(string key, string value) => Values[key] = value;
         public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out var v) && int.TryParse(v, out int i) ? i : defaultValue;
         public static void SetInt(string key, int value) => Values[key] = value.ToString(CultureInfo.InvariantCulture);
-        public static float GetFloat(string key, float defaultValue = 0) => Values.TryGetValue(key, out var v) && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : defaultValue;
-        public static void SetFloat(string key, float value) => Values[key] = value.ToString("R", CultureInfo.InvariantCulture);
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) => Values.Remove(key);
 
         /// <summary>Writes the settings to disk.</summary>
         public static void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(Values));
@@ -107,13 +94,6 @@ namespace UnityEngine
             {
                 throw new ArgumentException("JSON parse error: " + e.Message, e);
             }
-        }
-
-        /// <summary>Overwrites the object's fields with those in the JSON.</summary>
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            using var doc = JsonDocument.Parse(json);
-            ReadObject(doc.RootElement, objectToOverwrite);
         }
 
         private static object New(Type type) => type.IsValueType ? Activator.CreateInstance(type) : Activator.CreateInstance(type, true);
@@ -294,7 +274,7 @@ namespace UnityEngine
     }
 
     /// <summary>How a phone's screen turns.</summary>
-    public enum ScreenOrientation { Portrait, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation }
+    public enum ScreenOrientation { LandscapeLeft, AutoRotation }
 
     /// <summary>A fixed-size screen.</summary>
     public static class Screen
@@ -310,7 +290,7 @@ namespace UnityEngine
     }
 
     /// <summary>Whether the mouse pointer is locked.</summary>
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     /// <summary>The mouse pointer's lock and visibility, kept.</summary>
     public static class Cursor

@@ -21,9 +21,6 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-        /// <summary>The topmost parent.</summary>
-        public Transform root => parentField == null ? this : parentField.root;
-
         /// <summary>How many children.</summary>
         public int childCount => children.Count;
 
@@ -72,29 +69,9 @@ namespace UnityEngine
             return t;
         }
 
-        /// <summary>Unparents every child.</summary>
-        public void DetachChildren()
-        {
-            foreach (var c in children.ToArray()) c.SetParent(null, true);
-        }
-
-        /// <summary>Whether this is the given transform or below it.</summary>
-        public bool IsChildOf(Transform other)
-        {
-            for (Transform t = this; t != null; t = t.parentField)
-                if (t == other) return true;
-            return false;
-        }
-
         public Vector3 localPosition { get => localPositionField; set => localPositionField = value; }
         public Quaternion localRotation { get => localRotationField; set => localRotationField = value.normalized; }
         public Vector3 localScale { get => localScaleField; set => localScaleField = value; }
-
-        public Vector3 localEulerAngles
-        {
-            get => localRotationField.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
 
         /// <summary>The world position.</summary>
         public Vector3 position
@@ -142,53 +119,16 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 
-        /// <summary>Turns by Euler degrees, about the local axes unless told the world's.</summary>
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = localRotationField * q;
-            else rotation = q * rotation;
-        }
-
-        public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
-
-        /// <summary>Turns by degrees about an axis.</summary>
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) localRotation = localRotationField * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-
-        /// <summary>Moves, along the local axes unless told the world's.</summary>
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self)
-        {
-            position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
-        }
-
-        /// <summary>Points forward at the target.</summary>
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
+        /// <summary>Turns by degrees about an axis of its own.</summary>
+        public void Rotate(Vector3 axis, float angle, Space relativeTo)
+            => localRotation = localRotationField * Quaternion.AngleAxis(angle, axis);
     }
 
-    /// <summary>Local or world axes.</summary>
-    public enum Space { World, Self }
+    /// <summary>Which axes a turn is about: the object's own, the only ones the game turns about.</summary>
+    public enum Space { Self }
 }

@@ -7,19 +7,14 @@ namespace UnityEngine
     {
         public Vector2 anchoredPosition { get; set; }
         public Vector2 sizeDelta { get; set; }
-        public Vector2 anchorMin { get; set; }
-        public Vector2 anchorMax { get; set; }
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
     /// <summary>Holds UI elements; kept.</summary>
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
-        public Camera worldCamera { get; set; }
-        public int sortingOrder { get; set; }
     }
 }
 
@@ -30,7 +25,6 @@ namespace UnityEngine.UI
     {
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     /// <summary>A coloured rectangle.</summary>
@@ -43,24 +37,5 @@ namespace UnityEngine.UI
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
         public TextAnchor alignment { get; set; }
-        public FontStyle fontStyle { get; set; }
-        public bool supportRichText { get; set; } = true;
-        public HorizontalWrapMode horizontalOverflow { get; set; }
-        public VerticalWrapMode verticalOverflow { get; set; }
     }
-
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
-
-    /// <summary>Scales a canvas; kept.</summary>
-    public sealed class CanvasScaler : Behaviour
-    {
-        public float dynamicPixelsPerUnit { get; set; } = 1;
-    }
-}
-
-namespace UnityEngine.EventSystems
-{
-    /// <summary>Routes input to UI; nothing to route here.</summary>
-    public sealed class EventSystem : Behaviour { }
 }

@@ -12,7 +12,7 @@ namespace UnityEngine.XR
 
     /// <summary>Kinds of XR device.</summary>
     [System.Flags]
-    public enum InputDeviceCharacteristics : uint { None = 0, HeadMounted = 1, Camera = 2, HeldInHand = 4, Controller = 64, Left = 256, Right = 512 }
+    public enum InputDeviceCharacteristics : uint { HeadMounted = 1 }
 
     /// <summary>A named feature of an XR device.</summary>
     public readonly struct InputFeatureUsage<T>
@@ -50,8 +50,6 @@ namespace UnityEngine.XR.Management
     /// <summary>Starts and stops XR loaders; none here.</summary>
     public sealed class XRManagerSettings
     {
-        public bool isInitializationComplete => false;
-        public void DeinitializeLoader() { }
         public void StopSubsystems() { }
     }
 
@@ -72,8 +70,6 @@ namespace Unity.XR.CoreUtils
     public sealed class XROrigin : UnityEngine.MonoBehaviour
     {
         public UnityEngine.Camera Camera;
-        public UnityEngine.GameObject CameraFloorOffsetObject;
-        public UnityEngine.GameObject Origin => gameObject;
 
         /// <summary>Turns the rig so the camera faces forward with the given up.</summary>
         public bool MatchOriginUpCameraForward(UnityEngine.Vector3 destinationUp, UnityEngine.Vector3 destinationForward)
