@@ -385,14 +385,8 @@ namespace UnityEngine
     /// <summary>The running program.</summary>
     public static class Application
     {
-        private static bool? batchOverride;
-
         /// <summary>True when the command line has -batchmode.</summary>
-        public static bool isBatchMode
-        {
-            get => batchOverride ?? Environment.GetCommandLineArgs().Contains("-batchmode");
-            set => batchOverride = value;      // for tests that stand in for a headless run
-        }
+        public static bool isBatchMode => Environment.GetCommandLineArgs().Contains("-batchmode");
 
         /// <summary>Always true: the game is running.</summary>
         public static bool isPlaying => true;
