@@ -160,11 +160,12 @@ namespace IxraTia
             distance += speed * Time.deltaTime;
             float lead = (cars.Count - 1) * spacing;
             // A lap ends when the last car, not the front one, crosses a multiple of Length. The
-            // snap then puts the last car exactly at the start, matching the opening placement.
+            // snap then puts the last car exactly at the start, matching the opening placement;
+            // Sample folds any distance into the loop, so no lap count is kept.
             if (Mathf.Floor((before - lead) / Length) != Mathf.Floor((distance - lead) / Length))
             {
                 // The train completed a lap, so it stops at the station.
-                distance = lead + Mathf.Floor((distance - lead) / Length) * Length;
+                distance = lead;
                 wait = StationWait;
             }
             Place();

@@ -479,7 +479,7 @@ namespace IxraTia
 
             GUILayout.Space(6);
             if (GUILayout.Button("Create online room", button, GUILayout.Height(40))) Later(CreateOnlineRoom);
-            if (GUILayout.Button("Play offline (practice with bots)", GUILayout.Height(30))) Later(CreateRoom);
+            if (GUILayout.Button("Play offline (practice with bots)", GUILayout.Height(30))) Later(() => { RememberMenu(); CreateRoom(); });
 
             GUILayout.Label("The server sends a room code to share with friends. Rooms close when everyone has left.", notice);
 
@@ -1136,7 +1136,7 @@ namespace IxraTia
             bool busy = !VrBusy;
 
             // Left column: the ways in and the name and server fields.
-            Add(items, "Play offline", () => CreateRoom(), busy);
+            Add(items, "Play offline", () => { RememberMenu(); CreateRoom(); }, busy);
             Add(items, "Create online room", () => CreateOnlineRoom(), busy);
             Add(items, "Browse rooms", () =>
             {

@@ -125,9 +125,12 @@ namespace IxraTia
             var m = mesh.ToMesh(name, true);
             if (hueSpread)
             {
-                // About a fifth of the way at most, so a channel painted 0.65 or more stays above
-                // the 0.5 that Surface reads and only the look changes. The patches follow the
-                // position, not the shared random sequence, so later draws are not shifted.
+                // About a fifth of the way at most, so a corner painted 0.65 or more in a channel
+                // stays above the 0.5 that Surface reads. Surface blends a hit from the three
+                // corners of its triangle, though, so where two paints meet in one triangle (a
+                // cliff of mostly sand and a little rock) the surface read there can change too.
+                // The patches follow the position, not the shared random sequence, so later
+                // draws are not shifted.
                 var colors = m.colors;
                 var vertices = m.vertices;
                 for (int i = 0; i < colors.Length; i++)

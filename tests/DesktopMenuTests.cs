@@ -26,11 +26,18 @@ namespace IxraTia.Tests
         }
 
         [Fact]
-        public void PlayOfflineFillsTheGaragesWithBotsAndEntersTheLobby()
+        public void PlayOfflineFillsTheGaragesWithBotsAndEntersTheLobbyUnderTheTypedName()
         {
+            // Last time's name, and a saved car with a plate to show the name on.
+            PlayerPrefs.SetString("IxraTia.PlayerName", "Old name");
+            VehicleDesign car = VehicleDesign.Starter();
+            car.Add(BlockData.Create(BlockType.LicensePlate, new Vector3Int(-1, 3, -8), BlockCatalog.DefaultSize(BlockType.LicensePlate), 0));
+            PlayerPrefs.SetString("IxraTia.Car", car.ToJson());
             GarageGame game = MakeGame();
             Assert.Equal(GarageGame.Phase.Menu, game.State);
 
+            // The name box is the control after its label; `type` numbers controls from 1.
+            GUI.PendingText[GUI.Drawn.FindIndex(i => i.Kind == "label" && i.Text == "Your name") + 2] = "Ada";
             PlayOffline(game);
 
             Assert.Equal(GarageGame.Mode.Offline, game.Net);
@@ -38,6 +45,11 @@ namespace IxraTia.Tests
             Assert.Equal(game.Settings.Bots, game.Slots.Count(s => s.Bot != null));
             Assert.Equal(1 + game.Settings.Bots, game.Slots.Count);
             Assert.Contains(GUI.Drawn, i => i.Kind == "button" && i.Text == "Leave room");
+            Assert.Equal("Ada", PlayerPrefs.GetString("IxraTia.PlayerName"));
+
+            InputState.Tap("tab");
+            StepUntil(() => game.Driving, 5, "the car driving out after Tab");
+            Assert.Contains(game.Vehicle.GetComponentsInChildren<TextMesh>(), t => t.text == "Ada");
         }
 
         [Fact]

@@ -47,7 +47,10 @@ namespace IxraTia.Tests
             room.WaitFor("; Results, ", 600);
         }
 
-        /// <summary>The coaster resource loads as a closed loop with its credit, and its ride carries the train along the track.</summary>
+        /// <summary>
+        /// The coaster resource loads as a closed loop with its credit, and its ride carries the train
+        /// along the track, round the far side and back to the station, lap after lap.
+        /// </summary>
         [Fact]
         public void CoasterLayoutLoadsAndItsTrainRides()
         {
@@ -59,10 +62,23 @@ namespace IxraTia.Tests
             CoasterRide ride = CoasterRide.Attach(new GameObject("Coaster"), layout);
             Transform front = ride.transform.GetChild(0);
             Vector3 start = front.localPosition;
-            EngineLoop.StepUntil(() => false, 400);
+            float farSide = layout.Points.Max(p => Vector3.Distance(p, start)) * 0.5f;
+            int laps = 0;
+            bool away = false;
+            EngineLoop.StepUntil(() =>
+            {
+                Assert.True(layout.Points.Min(p => Vector3.Distance(p, front.localPosition)) < 1f, "the train is on the track");
+                float fromStation = Vector3.Distance(start, front.localPosition);
+                if (fromStation > farSide) away = true;
+                else if (away && fromStation < 0.01f)
+                {
+                    away = false;
+                    laps++;
+                }
+                return laps == 2;
+            }, 3000);
 
-            Assert.True(Vector3.Distance(start, front.localPosition) > 5f, "the train left the station");
-            Assert.True(layout.Points.Min(p => Vector3.Distance(p, front.localPosition)) < 1f, "the train is on the track");
+            Assert.Equal(2, laps);
         }
 
         /// <summary>Sends one question to the master on loopback and returns its answer.</summary>
