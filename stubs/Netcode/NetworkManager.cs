@@ -35,7 +35,7 @@ namespace Unity.Netcode
         /// <summary>Whether a server or a client is running.</summary>
         public bool IsListening { get; private set; }
 
-        /// <summary>On the server, every connected id, with the server's own id 0.</summary>
+        /// <summary>On the server, every connected client's id; a server is not one of its own clients.</summary>
         public IReadOnlyList<ulong> ConnectedClientsIds => connected;
 
         /// <summary>The server's clock in seconds since it started: its own on the server, an estimate of it on a client. It is
@@ -69,7 +69,6 @@ namespace Unity.Netcode
             isServer = true;
             IsListening = true;
             clockOffset = -Clock.Elapsed.TotalSeconds;
-            connected.Add(0);
             return true;
         }
 
@@ -238,7 +237,7 @@ namespace Unity.Netcode
         /// <summary>Kept for the callers; the stand-in sends as messages are written.</summary>
         public uint TickRate = 30;
 
-        /// <summary>Seconds a new connection has to ask to join before it is dropped.</summary>
+        /// <summary>Kept for the callers; the stand-in drops no connection for being slow to ask to join.</summary>
         public int ClientConnectionBufferTimeout = 10;
 
         /// <summary>What a client sends with its join request.</summary>
@@ -289,7 +288,7 @@ namespace Unity.Netcode
             byte[] body = Message(name, message);
             if (body == null) return;
             foreach (ulong id in manager.ConnectedClientsIds)
-                if (id != 0) manager.Send(id, NetworkManager.NamedMessage, body);
+                manager.Send(id, NetworkManager.NamedMessage, body);
         }
 
         /// <summary>The name and the bytes, or null (logged) when the message is over the transport's largest.</summary>

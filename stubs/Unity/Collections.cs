@@ -1,5 +1,5 @@
-// Part of a stand-in for Unity's engine (Unity.Collections), written for IxraTia from what its code calls.
-// It is not Unity.
+// Part of a stand-in for Unity's engine, written for IxraTia from what its code calls. It is not Unity.
+// Unity.Collections: the allocator kinds that buffers are made with.
 namespace Unity.Collections
 {
     /// <summary>How long a native buffer lives; the stand-in's buffers are managed memory whatever is asked.</summary>

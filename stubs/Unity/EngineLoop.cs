@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
@@ -27,7 +28,7 @@ namespace UnityEngine
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         private static double fixedAccumulator;
         private static bool booted;
-        internal static bool quitRequested;
+        internal static volatile bool quitRequested;       // set from the signal thread too
         internal static int exitCode;
 
         /// <summary>Called once a frame before the scripts run (the terminal device reads its input here).</summary>
@@ -51,10 +52,13 @@ namespace UnityEngine
                             m.Invoke(null, null);
         }
 
-        /// <summary>Runs frames in real time, paced to Application.targetFrameRate, until Application.Quit.</summary>
+        /// <summary>Runs frames in real time, paced to Application.targetFrameRate, until Application.Quit, SIGTERM or SIGINT.</summary>
         public static int Run()
         {
             if (!Application.isBatchMode) Terminal.Start();     // the desktop game's screen, keyboard and mouse
+            // As the engine's player does, these signals quit cleanly after the frame, so OnApplicationQuit and OnDestroy run.
+            using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, QuitOnSignal);
+            using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, QuitOnSignal);
             var clock = Stopwatch.StartNew();
             double last = 0;
             while (!quitRequested)
@@ -67,20 +71,26 @@ namespace UnityEngine
                     System.Threading.Thread.Sleep(TimeSpan.FromSeconds(wait));
                     now = clock.Elapsed.TotalSeconds;
                 }
-                Step((float)Math.Min(now - last, Time.maximumDeltaTime));
+                Step((float)(now - last));
                 last = now;
             }
             Shutdown();
             return exitCode;
         }
 
-        /// <summary>Runs one frame of the given length in seconds.</summary>
+        private static void QuitOnSignal(PosixSignalContext context)
+        {
+            context.Cancel = true;
+            Application.Quit();
+        }
+
+        /// <summary>Runs one frame that took the given seconds; scaled time counts no more than Time.maximumDeltaTime of it.</summary>
         public static void Step(float deltaTime)
         {
             BeforeFrame?.Invoke();
             Time.unscaledDeltaTime = deltaTime;
             Time.unscaledTimeAsDouble += deltaTime;
-            Time.deltaTime = deltaTime * Time.timeScale;
+            Time.deltaTime = Math.Min(deltaTime, Time.maximumDeltaTime) * Time.timeScale;
             Time.timeAsDouble += Time.deltaTime;
 
             RunStarts();
@@ -367,7 +377,7 @@ namespace UnityEngine
         /// <summary>How fast scaled time runs.</summary>
         public static float timeScale { get; set; } = 1;
 
-        /// <summary>The longest frame the clock counts (a stall is not replayed in full).</summary>
+        /// <summary>The longest frame scaled time counts (a stall is not replayed in full); unscaled time counts it all.</summary>
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
 
         internal static void ResetClock()

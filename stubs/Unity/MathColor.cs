@@ -1,4 +1,5 @@
 // Part of a stand-in for Unity's engine, written for IxraTia from what the game calls. This is not Unity.
+// Colours: Color, Color32, ColorUtility and gradients.
 using System;
 using System.Globalization;
 

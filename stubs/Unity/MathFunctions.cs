@@ -1,4 +1,5 @@
 // Part of a stand-in for Unity's engine, written for IxraTia from what the game calls. This is not Unity.
+// Mathf: the engine's float maths.
 using System;
 
 namespace UnityEngine

@@ -1,4 +1,5 @@
 // Part of a stand-in for Unity's engine, written for IxraTia from what the game calls. This is not Unity.
+// Matrix4x4: the engine's 4x4 transform matrix.
 using System;
 
 namespace UnityEngine

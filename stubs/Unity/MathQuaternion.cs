@@ -1,4 +1,5 @@
 // Part of a stand-in for Unity's engine, written for IxraTia from what the game calls. This is not Unity.
+// Quaternion: the engine's rotations.
 using System;
 
 namespace UnityEngine

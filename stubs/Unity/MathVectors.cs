@@ -1,4 +1,5 @@
 // Part of a stand-in for Unity's engine, written for IxraTia from what the game calls. This is not Unity.
+// Vectors: Vector2, Vector3, Vector4 and Vector3Int.
 using System;
 using System.Globalization;
 

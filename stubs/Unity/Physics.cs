@@ -325,17 +325,14 @@ namespace UnityEngine
     /// </summary>
     public static class Physics
     {
-        // Which layer pairs were told not to collide; kept only, as nothing collides here.
-        private static readonly bool[,] ignoredLayers = new bool[32, 32];
-
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public const int DefaultRaycastLayers = -5;
 
         /// <summary>Nothing to do: each query finds where the colliders are now.</summary>
         public static void SyncTransforms() { }
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-            => ignoredLayers[layer1, layer2] = ignoredLayers[layer2, layer1] = ignore;
+        /// <summary>Nothing to do: nothing collides here, so no layer pair needs ignoring.</summary>
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {

@@ -56,8 +56,6 @@ namespace UnityEngine.XR.Management
     /// <summary>The XR settings: none are configured here.</summary>
     public sealed class XRGeneralSettings : UnityEngine.Object
     {
-        private bool m_InitManagerOnStart = true;
-
         public static XRGeneralSettings Instance => null;
 
         public XRManagerSettings Manager { get; } = new XRManagerSettings();
