@@ -1,5 +1,7 @@
 // The start: what IxraTia's Unity scene holds and what Unity's player does with it. It makes the game's
 // objects, wires them as the scene would and runs the engine stand-in's frame loop until the game quits.
+using System.Collections;
+using System.Linq;
 using UnityEngine;
 
 namespace IxraTia
@@ -7,7 +9,7 @@ namespace IxraTia
     /// <summary>
     /// The program, built as the executable IxraTia (the master server starts its rooms as this same
     /// executable). The command line is read by the game itself: -masterserver, -server, -connect and
-    /// the rest.
+    /// the rest. Only -testground is read here: it starts the developer tools' scene instead.
     /// </summary>
     public static class Program
     {
@@ -18,7 +20,8 @@ namespace IxraTia
         public static int Main()
         {
             EngineLoop.Boot(typeof(GarageGame).Assembly);
-            MakeScene();
+            if (System.Environment.GetCommandLineArgs().Contains("-testground")) MakeTestGround();
+            else MakeScene();
             return EngineLoop.Run();
         }
 
@@ -52,6 +55,26 @@ namespace IxraTia
             foreach (Component c in new Component[] { lobby, builder, course, desktop, game })
                 c.gameObject.SetActive(true);
             return game;
+        }
+
+        /// <summary>
+        /// Makes what the developer tools' scene holds: the test ground, the car last saved in the garage (else the
+        /// starter) on DriveTest's script at the ground's middle, and an ImpactProbe on that car. When the drive is
+        /// done the probe's report is logged and the program quits. The tests start the test ground this way too.
+        /// </summary>
+        public static DriveTest MakeTestGround()
+        {
+            new GameObject("Test ground").AddComponent<TestGround>();
+            DriveTest test = DriveTest.Run(BlockBuilder.LoadSaved() ?? VehicleDesign.Starter(), new Vector3(0f, 0.05f, 0f), 0f);
+            test.StartCoroutine(QuitWhenDone(test, test.gameObject.AddComponent<ImpactProbe>()));
+            return test;
+        }
+
+        private static IEnumerator QuitWhenDone(DriveTest test, ImpactProbe probe)
+        {
+            while (!test.Done) yield return null;
+            Debug.Log("[ImpactProbe] " + probe.Report());
+            Application.Quit();
         }
 
         private static T Make<T>(string name, Vector3 position) where T : Component

@@ -1,5 +1,5 @@
 // Tests of the car: the starter design built as a VehicleBody, standing and driving on its
-// raycast wheels, the scripted DriveTest on a TestGround, and an ImpactProbe riding on a car.
+// raycast wheels, and the test ground's start: the saved car on DriveTest's script with an ImpactProbe riding on it.
 using UnityEngine;
 using Xunit;
 
@@ -93,29 +93,25 @@ namespace IxraTia.Tests
         }
 
         [Fact]
-        public void DriveTestCompletesItsScriptOnTheTestGround()
+        public void DriveTestCompletesItsScriptOnTheTestGroundWithTheSavedCar()
         {
-            new GameObject("Test ground").AddComponent<TestGround>();
-            var test = DriveTest.Run(VehicleDesign.Starter(), new Vector3(0f, 0.05f, 0f), 0f);
+            // The starter less its left front wheel, saved as the garage saves it: the test ground drives this one.
+            VehicleDesign car = VehicleDesign.Starter();
+            car.RemoveAt(car.blocks.FindIndex(b => b.type == BlockType.RoadWheel));
+            PlayerPrefs.SetString("IxraTia.Car", car.ToJson());
+            var test = Program.MakeTestGround();
 
             StepUntil(() => test.Done, 1300, "the drive test finishing its 24 s");
             // A line a second through every phase, then the summary. The script soon drives off the flat floor
             // (and off the ground's edge), so only the first second says where the car stands.
             string[] lines = test.Report.Trim().Split('\n');
             Assert.StartsWith("1.0s accelerate:", lines[0]);
-            Assert.Contains("wheels 4/4", lines[0]);
+            Assert.Contains("wheels 3/3", lines[0]);
             Assert.Contains("handbrake turn", test.Report);
             Assert.StartsWith("top ", lines[^1]);
-        }
 
-        [Fact]
-        public void ImpactProbeOnACarReportsWhatItMeasured()
-        {
-            var car = SettledStarter();
-            var probe = car.gameObject.AddComponent<ImpactProbe>();
-            car.Pedal = 1f;
-            Run(2f);
-
+            // The probe riding on the same car measured the drive.
+            var probe = test.GetComponent<ImpactProbe>();
             Assert.True(probe.MaxSpeed > 5f, "peak speed " + probe.MaxSpeed);
             Assert.StartsWith("maxSpeed=" + probe.MaxSpeed.ToString("0.0"), probe.Report());
         }
