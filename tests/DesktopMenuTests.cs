@@ -95,5 +95,58 @@ namespace IxraTia.Tests
             Assert.Equal(before + 1, game.Builder.Design.Count);
             Assert.Equal(BlockCatalog.All[0], game.Builder.Design.blocks.Last().type);
         }
+
+        /// <summary>The middle of a printed label, as a finger sees it (from the bottom left).</summary>
+        private static Vector2 Touched(string label)
+        {
+            Rect r = GUI.Drawn.First(i => i.Kind == "label" && i.Text == label).Rect;
+            return new Vector2(r.center.x, Screen.height - r.center.y);
+        }
+
+        [Fact]
+        public void OnAPhoneFingersDriveOutSpeedUpSteerAndBuild()
+        {
+            InputState.UseTouchscreen();
+            GarageGame game = MakeGame();
+            PlayOffline(game);
+
+            InputState.Touch(1, Touched("Drive"));
+            EngineLoop.Step(0.02f);
+            InputState.Lift(1);
+            StepUntil(() => game.Driving, 5, "driving after a tap on Drive");
+
+            InputState.Touch(2, Touched("GAS"));
+            StepUntil(() => game.Vehicle.SpeedKmh > 10f, 300, "the car speeding up under a finger on GAS");
+
+            // A finger that lands on the steering strip and drags right turns the car right.
+            Vector3 heading = game.Vehicle.transform.forward;
+            Vector2 steer = Touched("STEERING");
+            InputState.Touch(3, steer);
+            EngineLoop.Step(0.02f);
+            InputState.Touch(3, steer + new Vector2(150f, 0f));
+            StepUntil(() => Vector3.Cross(heading, game.Vehicle.transform.forward).y > 0.1f, 40, "the car turning right");
+            InputState.Lift(3);
+            InputState.Lift(2);
+
+            InputState.Touch(1, Touched("Back to the garage"));
+            EngineLoop.Step(0.02f);
+            InputState.Lift(1);
+            StepUntil(() => !game.Driving, 5, "back in the garage");
+            EngineLoop.StepUntil(() => false, 30);      // the camera settles on the pad
+            int before = game.Builder.Design.Count;
+
+            InputState.Touch(4, Touched(BlockCatalog.DisplayName(BlockCatalog.All[0])));
+            EngineLoop.Step(0.02f);
+            InputState.Touch(4, game.DesktopCamera.GetComponent<Camera>().WorldToScreenPoint(game.Builder.transform.position));
+            EngineLoop.Step(0.02f);
+            InputState.Lift(4);
+            EngineLoop.StepUntil(() => false, 2);       // the builder reads the finger one frame on
+            Assert.Equal(before + 1, game.Builder.Design.Count);
+
+            // The tool bar's Undo, drawn after the builder's own.
+            GUI.PendingClicks.Add((GUI.Drawn.FindLastIndex(i => i.Kind == "button" && i.Text == "Undo") + 1).ToString());
+            EngineLoop.Step(0.02f);
+            Assert.Equal(before, game.Builder.Design.Count);
+        }
     }
 }

@@ -401,8 +401,8 @@ namespace UnityEngine
         /// <summary>Always true: the game is running.</summary>
         public static bool isPlaying => true;
 
-        /// <summary>Desktops only here.</summary>
-        public static bool isMobilePlatform => false;
+        /// <summary>True on a phone: when the touch screen stand-in is switched on.</summary>
+        public static bool isMobilePlatform => InputSystem.Touchscreen.current != null;
 
         /// <summary>The operating system's player.</summary>
         public static RuntimePlatform platform =>

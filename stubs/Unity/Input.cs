@@ -1,6 +1,6 @@
 // Part of a stand-in for Unity's engine (its Input System package), written for IxraTia from what its code
 // calls. It is not Unity. Keyboard and mouse read the state the terminal device sets (only when not in
-// batch mode); there is no touch screen, gamepad or XR controller.
+// batch mode), and so does a phone's touch screen (with -touchscreen); there is no gamepad or XR controller.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,7 +9,7 @@ using UnityEngine.InputSystem.Controls;
 namespace UnityEngine.InputSystem
 {
     /// <summary>
-    /// What the keys and mouse buttons are doing this frame. The terminal device (or a test) presses and
+    /// What the keys, mouse buttons and fingers are doing this frame. The terminal device (or a test) presses and
     /// holds them; the frame loop moves "pressed this frame" on at each frame.
     /// </summary>
     public static class InputState
@@ -19,6 +19,8 @@ namespace UnityEngine.InputSystem
         private static readonly HashSet<string> queuedTaps = new HashSet<string>();
         private static readonly HashSet<string> queuedDown = new HashSet<string>();
         private static readonly HashSet<string> queuedUp = new HashSet<string>();
+        private static readonly SortedDictionary<int, Vector2> fingers = new SortedDictionary<int, Vector2>();
+        private static readonly Dictionary<int, Vector2> queuedFingers = new Dictionary<int, Vector2>();
         private static int frame = -1;
 
         /// <summary>The pointer, in screen pixels from the bottom left.</summary>
@@ -48,13 +50,34 @@ namespace UnityEngine.InputSystem
         /// <summary>Scrolls at the next frame.</summary>
         public static void AddScroll(float amount) => queuedScroll += new Vector2(0, amount);
 
-        /// <summary>Lets every key go and forgets queued moves (for tests, whose clock starts again).</summary>
+        /// <summary>Puts a finger down at a screen point (from the bottom left), or moves it there, at the next frame.</summary>
+        public static void Touch(int finger, Vector2 at)
+        {
+            queuedFingers[finger] = at;
+            Hold(FingerKey(finger));
+        }
+
+        /// <summary>Lifts a finger at the next frame.</summary>
+        public static void Lift(int finger) => Release(FingerKey(finger));
+
+        /// <summary>Makes this a phone with a touch screen, as -touchscreen does, until Clear.</summary>
+        public static void UseTouchscreen() => HasTouchscreen = true;
+
+        /// <summary>Whether this is a phone with a touch screen.</summary>
+        internal static bool HasTouchscreen { get; private set; } = Environment.GetCommandLineArgs().Contains("-touchscreen");
+
+        /// <summary>A finger is held as a key of its own.</summary>
+        internal static string FingerKey(int finger) => "finger" + finger;
+
+        /// <summary>Lets every key and finger go, forgets queued moves and ends a test's phone (for tests, whose clock starts again).</summary>
         public static void Clear()
         {
             held.Clear(); down.Clear(); tapped.Clear();
             queuedTaps.Clear(); queuedDown.Clear(); queuedUp.Clear();
             queuedMove = null;
             queuedScroll = default;
+            fingers.Clear(); queuedFingers.Clear();
+            HasTouchscreen = Environment.GetCommandLineArgs().Contains("-touchscreen");
             frame = -1;
         }
 
@@ -93,6 +116,8 @@ namespace UnityEngine.InputSystem
             queuedMove = null;
             Scroll = queuedScroll;
             queuedScroll = default;
+            foreach (var f in queuedFingers) fingers[f.Key] = f.Value;
+            queuedFingers.Clear();
         }
 
         private static readonly HashSet<string> tapped = new HashSet<string>();
@@ -102,6 +127,8 @@ namespace UnityEngine.InputSystem
         internal static Vector2 Delta { get { Sync(); return PointerDelta; } }
         internal static Vector2 ScrollNow { get { Sync(); return Scroll; } }
         internal static Vector2 PointerNow { get { Sync(); return Pointer; } }
+        internal static IEnumerable<int> Fingers { get { Sync(); return fingers.Keys.ToList(); } }
+        internal static Vector2 FingerAt(int finger) { Sync(); return fingers[finger]; }
     }
 
     /// <summary>An input device.</summary>
@@ -159,13 +186,16 @@ namespace UnityEngine.InputSystem
         public ButtonControl middleButton { get; } = new ButtonControl("middlebutton");
     }
 
-    /// <summary>A touch screen: none here.</summary>
+    /// <summary>A phone's touch screen, fed by the terminal's touch and lift (or a test).</summary>
     public sealed class Touchscreen : InputDevice
     {
-        /// <summary>Always null: there is no touch screen.</summary>
-        public static Touchscreen current => null;
+        private static readonly Touchscreen instance = new Touchscreen();
 
-        public TouchControl[] touches { get; } = new TouchControl[0];
+        /// <summary>The touch screen, or null when this is no phone.</summary>
+        public static Touchscreen current => InputState.HasTouchscreen ? instance : null;
+
+        /// <summary>Every finger that has touched; a lifted one reads as not pressed.</summary>
+        public TouchControl[] touches => InputState.Fingers.Select(f => new TouchControl(f)).ToArray();
     }
 
     public enum InputActionType { Value, Button }
@@ -298,15 +328,26 @@ namespace UnityEngine.InputSystem.Controls
     /// <summary>An integer value.</summary>
     public sealed class IntegerControl
     {
-        public int ReadValue() => 0;
+        private readonly int value;
+
+        internal IntegerControl(int value) => this.value = value;
+
+        public int ReadValue() => value;
     }
 
-    /// <summary>One finger on a touch screen (there are none here).</summary>
+    /// <summary>One finger on the touch screen, where it is in screen pixels from the bottom left.</summary>
     public sealed class TouchControl
     {
-        public ButtonControl press { get; } = new ButtonControl("touch");
-        public Vector2Control position { get; } = new Vector2Control(() => Vector2.zero);
-        public IntegerControl touchId { get; } = new IntegerControl();
+        internal TouchControl(int finger)
+        {
+            press = new ButtonControl(InputState.FingerKey(finger));
+            position = new Vector2Control(() => InputState.FingerAt(finger));
+            touchId = new IntegerControl(finger);
+        }
+
+        public ButtonControl press { get; }
+        public Vector2Control position { get; }
+        public IntegerControl touchId { get; }
     }
 }
 

@@ -1,7 +1,7 @@
 // Part of a stand-in for Unity's engine, written for IxraTia. It is not Unity.
 // The terminal device: the desktop game's screen, keyboard and mouse while not in batch mode. What each
-// OnGUI pass draws is printed when it changes; lines typed on standard input click, type, press keys and
-// move the mouse.
+// OnGUI pass draws is printed when it changes; lines typed on standard input click, type, press keys,
+// move the mouse and, on a phone, put fingers down and lift them.
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -20,7 +20,7 @@ namespace UnityEngine
     public static class Terminal
     {
         private const string Help = "commands: click N|LABEL, type N TEXT, key NAME, hold NAME, release NAME, "
-            + "mouse X Y, press [right|middle], release [right|middle], scroll N, quit";
+            + "mouse X Y, press [right|middle], release [right|middle], scroll N, touch N X Y, lift N, quit";
 
         private static readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
         private static string printed;
@@ -80,6 +80,15 @@ namespace UnityEngine
                                   && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y):
                     // Given as the printed rectangles are, from the top left; the pointer counts from the bottom left.
                     InputState.MovePointer(new Vector2(x, Screen.height - y));
+                    return;
+                case "touch" when parts.Length == 3 && int.TryParse(parts[0], out int finger)
+                                  && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float tx)
+                                  && float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float ty):
+                    // From the top left, as for the mouse; touches count from the bottom left.
+                    InputState.Touch(finger, new Vector2(tx, Screen.height - ty));
+                    return;
+                case "lift" when int.TryParse(rest, out int lifted):
+                    InputState.Lift(lifted);
                     return;
                 case "scroll" when float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out float amount):
                     InputState.AddScroll(amount);
