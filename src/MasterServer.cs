@@ -104,6 +104,9 @@ namespace IxraTia
                     // A process that exits between the check and Kill throws; that is ignored so
                     // the entry is still removed.
                     try { if (r.Proc != null && !r.Proc.HasExited) r.Proc.Kill(); } catch { }
+                    // A room that never registered is still in Create's wait, which reads its
+                    // process and releases it there.
+                    if (r.Registered) r.Proc?.Dispose();
                     rooms.Remove(code);
                 }
             }
@@ -336,6 +339,7 @@ namespace IxraTia
             if (!ready)
             {
                 try { if (!room.Proc.HasExited) room.Proc.Kill(); } catch { }
+                room.Proc.Dispose();
                 // Removing a key that Update already dropped is harmless.
                 lock (gate) rooms.Remove(room.Code);
                 Reply(from, "ERR|The room didn't start in time. Try again.");

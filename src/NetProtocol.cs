@@ -129,7 +129,14 @@ namespace IxraTia
             {
                 using (var gz = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))
                 using (var sr = new StreamReader(gz, Encoding.UTF8))
-                    return VehicleDesign.FromJson(sr.ReadToEnd());
+                {
+                    // Read up to MaxMessage characters, far more than a design's text, so data that
+                    // inflates past that is refused instead of filling memory.
+                    var text = new char[MaxMessage + 1];
+                    int length = sr.ReadBlock(text, 0, text.Length);
+                    if (length > MaxMessage) throw new InvalidDataException("it unpacks to over " + MaxMessage + " characters");
+                    return VehicleDesign.FromJson(new string(text, 0, length));
+                }
             }
             catch (Exception e)
             {
