@@ -35,9 +35,9 @@ namespace IxraTia
             Destroy(panel.GetComponent<Collider>());
             panel.name = "Panel";
             panel.transform.SetParent(holder.transform, false);
-            // Pushed slightly along +Z so the panel sits behind the text instead of covering it.
+            // Pushed slightly along +Z, and thin, so the panel sits behind the text instead of enclosing it.
             panel.transform.localPosition = new Vector3(0, 0, 0.004f);
-            panel.transform.localScale = new Vector3(0.34f, 0.1f, 1);
+            panel.transform.localScale = new Vector3(0.34f, 0.1f, 0.002f);
             var panelMr = panel.GetComponent<MeshRenderer>();
             panelMr.sharedMaterial = PanelMaterial;
             panelMr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;

@@ -1,5 +1,5 @@
 // Tests of the car: the starter design built as a VehicleBody, standing and driving on its
-// raycast wheels, and the test ground's start: the saved car on DriveTest's script with an ImpactProbe riding on it.
+// raycast wheels, its dash, and the test ground's start: the saved car on DriveTest's script with an ImpactProbe riding on it.
 using UnityEngine;
 using Xunit;
 
@@ -90,6 +90,18 @@ namespace IxraTia.Tests
             UnityEngine.InputSystem.InputState.Tap("r");
             Run(0.1f);
             Assert.Same(car, reset);
+        }
+
+        [Fact]
+        public void DashPanelSitsBehindTheReadoutsNotAroundThem()
+        {
+            // Not headless, so the seat gets its dash cluster; the text stands at the cluster's depth zero.
+            var car = VehicleBody.Spawn(VehicleDesign.Starter(), Vector3.zero, Quaternion.identity);
+            Transform dash = car.Dash.transform, panel = dash.Find("Panel");
+
+            // The panel's face toward the driver, who reads the text from -z.
+            float front = dash.InverseTransformPoint(panel.TransformPoint(new Vector3(0f, 0f, -0.5f))).z;
+            Assert.True(front > 0f, "the panel's front face is at z = " + front + ", in front of the readouts");
         }
 
         [Fact]
