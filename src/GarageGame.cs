@@ -1473,6 +1473,7 @@ namespace IxraTia
                 touchBuilder = gameObject.AddComponent<TouchBuilder>();
                 touchBuilder.Game = this;
                 touchBuilder.Builder = Builder;
+                touchBuilder.Controls = touchControls;
             }
 
             toggle = new InputAction("Build or drive", InputActionType.Button);

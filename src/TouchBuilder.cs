@@ -4,12 +4,14 @@ using UnityEngine.InputSystem.Controls;
 namespace IxraTia
 {
     // Touch building: a tool bar along the bottom holds buttons for what BlockBuilder does from a keyboard, and a
-    // finger anywhere else works BlockBuilder's pointer. A finger that lands on the bar is never taken as a pointer.
+    // finger anywhere else works BlockBuilder's pointer. A finger that lands on the bar, or on TouchControls' build/drive
+    // button, is never taken as a pointer.
     // Only shown in the lobby while not driving.
     public class TouchBuilder : MonoBehaviour
     {
         public GarageGame Game;
         public BlockBuilder Builder;
+        public TouchControls Controls;   // owns the build/drive button drawn over the view
 
         float scale = 1f;
         Rect bar;
@@ -37,14 +39,14 @@ namespace IxraTia
 
             if (finger < 0)
             {
-                // A new touch: take it up unless it's a tap on the tool bar.
+                // A new touch: take it up unless it's a tap on the tool bar or the build/drive button.
                 foreach (var control in touchscreen.touches)
                 {
                     if (!control.press.wasPressedThisFrame) continue;
                     Vector2 at = control.position.ReadValue();
-                    // bar uses bottom-left screen pixels like touch positions, so no conversion is
-                    // needed here.
-                    if (bar.Contains(at)) continue;
+                    // bar and the seat button use bottom-left screen pixels like touch positions, so no
+                    // conversion is needed here.
+                    if (bar.Contains(at) || Controls.SeatButton.Contains(at)) continue;
                     finger = control.touchId.ReadValue();
                     last = at;
                     Builder.TouchPointer(at, true, true, false);

@@ -22,6 +22,7 @@ namespace IxraTia
         // them. The driving controls only ever appear while driving.
         Rect steerPad, gas, brake, handbrake, reset;
         Rect seatButton, hint;
+        public Rect SeatButton => seatButton;   // TouchBuilder leaves a finger landing here alone
 
         float steerStart;          // where the steering finger first went down
         float steer;               // -1 (full left) .. +1 (full right), held while the finger stays where it put it

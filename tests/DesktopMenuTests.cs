@@ -148,5 +148,26 @@ namespace IxraTia.Tests
             EngineLoop.Step(0.02f);
             Assert.Equal(before, game.Builder.Design.Count);
         }
+
+        [Fact]
+        public void OnAPhoneATapOnDriveIsNoBuilderStroke()
+        {
+            // A car with no engine: Drive leaves it in the garage, with the builder live under the finger.
+            VehicleDesign car = VehicleDesign.Starter();
+            car.blocks.RemoveAll(b => BlockCatalog.IsEngine(b.type));
+            PlayerPrefs.SetString("IxraTia.Car", car.ToJson());
+            InputState.UseTouchscreen();
+            GarageGame game = MakeGame();
+            PlayOffline(game);
+            game.Builder.Select(0);
+
+            InputState.Touch(1, Touched("Drive"));
+            EngineLoop.Step(0.02f);
+            InputState.Lift(1);
+            EngineLoop.StepUntil(() => false, 3);
+
+            Assert.False(game.Driving);
+            Assert.Equal(0, game.Builder.Selected);     // a click there would have cleared the selection
+        }
     }
 }
