@@ -1543,8 +1543,9 @@ namespace IxraTia
             if (k.pageUpKey.wasPressedThisFrame) Resize(1, 1);
             if (k.mKey.wasPressedThisFrame) SetMirror(!Mirror);
 
-            if (Dragging) return;   // Esc is that drag's cancel; undo and delete shouldn't
-                                    // be able to change what's being dragged mid-drag
+            // Esc is that drag's cancel; undo and delete shouldn't be able to change what's being
+            // dragged mid-drag, nor shift the block index a held press may still lift.
+            if (Dragging || drag == DragKind.Pending) return;
 
             if (ctrl && k.zKey.wasPressedThisFrame) { if (shift) Redo(); else Undo(); }
             if (ctrl && k.yKey.wasPressedThisFrame) Redo();
