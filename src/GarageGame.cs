@@ -1191,7 +1191,8 @@ namespace IxraTia
             if (listed && listings.Count == 0)
                 Add(items, "No rooms open. Create one.", null, false);
 
-            Add(items, "Refresh", () => nextRefresh = 0, !VrBusy);
+            // Asked straight away: once listed, the timer alone no longer asks again.
+            Add(items, "Refresh", () => RefreshRooms(), !VrBusy);
             Add(items, "Back", () => { vrPage = VrPage.Main; menuNotice = ""; });
         }
 
