@@ -15,6 +15,8 @@ namespace IxraTia
         public float TrackRadius = 60f;      // the track ring runs along this radius
         public float TrackWidth = 9f;
 
+        Mesh generated;                      // the last Generate's mesh, released when the next replaces it
+
         void Awake()
         {
             Generate();
@@ -95,6 +97,8 @@ namespace IxraTia
             mesh.colors = colors;
             mesh.RecalculateBounds();
 
+            if (generated) Destroy(generated);
+            generated = mesh;
             GetComponent<MeshFilter>().sharedMesh = mesh;
             // Render mesh and collider share one mesh; calling Generate again replaces both
             // together.
