@@ -601,7 +601,9 @@ namespace IxraTia
                     float hi = Mathf.Min(lo + 0.5f, topY - 0.4f);
                     float y = (lo + hi) * 0.5f;
                     float runStart = float.NaN;
-                    for (float x = -reach; x <= reach + 0.01f; x += 0.5f)
+                    // The last x is the first step at or past reach, which need not be reach
+                    // itself: 2 x reach is seldom a multiple of 0.5.
+                    for (float x = -reach; x < reach + 0.5f; x += 0.5f)
                     {
                         // A grout cell counts when its centre lies just under 1 outside the arch.
                         // The x < reach test forces the last run to close at the wall's end.
@@ -612,9 +614,10 @@ namespace IxraTia
                         }
                         else if (!inside && !float.IsNaN(runStart))
                         {
-                            // Grout sits 0.15 behind the bricks' face.
-                            props.Box(Point((runStart + x) * 0.5f, y, -0.15f), rot,
-                                new Vector3(x - runStart, hi - lo, 0.7f), Grout, row % 4 == 0);
+                            // Grout sits 0.15 behind the bricks' face, and ends at reach as they do.
+                            float end = Mathf.Min(x, reach);
+                            props.Box(Point((runStart + end) * 0.5f, y, -0.15f), rot,
+                                new Vector3(end - runStart, hi - lo, 0.7f), Grout, row % 4 == 0);
                             runStart = float.NaN;
                         }
                     }

@@ -73,6 +73,8 @@ namespace IxraTia
             WrongWay = false;
             offTrackFor = wrongFor = 0;
             Eliminated = false;
+            // The track may have been rebuilt, so its lava pools are looked up afresh.
+            lava = null;
         }
 
         /// <summary>Start the clock (race GO / solo green).</summary>
@@ -194,7 +196,7 @@ namespace IxraTia
             // combat race.
             if (AutoReset && !Eliminated && Started && !Finished)
             {
-                // Pools are looked up once per run and then reused.
+                // Pools are looked up once per course and then reused; ToGrid drops them.
                 if (lava == null) lava = Track.GetComponentsInChildren<LavaPool>();
                 foreach (LavaPool pool in lava)
                 {

@@ -88,11 +88,12 @@ namespace IxraTia
             var bays = new MeshBuild();
             for (int i = 0; i < Slots; i++)
             {
-                Vector3 p = ReadySpot(i);
+                // ReadySpot is in world space, on the pad's top; the bays are built in root's space.
+                Vector3 p = transform.InverseTransformPoint(ReadySpot(i));
                 // Lines sit 1.75 m either side of the spot, making 3.5 m bays, each 5.2 m long and
                 // centred on the spot in z.
                 for (int side = -1; side <= 1; side += 2)
-                    bays.Block(p + new Vector3(side * 1.75f - 0.06f, PadTop, -2.6f),
+                    bays.Block(p + new Vector3(side * 1.75f - 0.06f, 0f, -2.6f),
                                new Vector3(0.12f, 0.01f, 5.2f));
             }
             bays.Spawn("Ready bays", root, Surfaces.For(Color.white), false);
