@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using UnityEngine;
 
 namespace IxraTia
@@ -187,7 +188,7 @@ namespace IxraTia
                     points = Resample(Spline(control, 48), Spacing, out length);
                     if (length < MinLength || length > MaxLength)
                     {
-                        Rejected[0]++;
+                        Interlocked.Increment(ref Rejected[0]);
                         return null;
                     }
                 }
@@ -201,7 +202,7 @@ namespace IxraTia
                     minR = MinRadius(points);
                     if (length < MinLength)
                     {
-                        Rejected[0]++;
+                        Interlocked.Increment(ref Rejected[0]);
                         return null;
                     }
                 }
@@ -234,11 +235,11 @@ namespace IxraTia
                     // Every point gets the widest width the later sine can give, 27 m, so
                     // self-clearance is judged at the worst case.
                     for (int i = 0; i < points.Count; i++) output.Widths[i] = BaseWidth + WidthSwing;
-                    if (!Clear(output)) { Rejected[1]++; return null; }
+                    if (!Clear(output)) { Interlocked.Increment(ref Rejected[1]); return null; }
                     return output;
                 }
             }
-            Rejected[2]++;
+            Interlocked.Increment(ref Rejected[2]);
             return null;
         }
 

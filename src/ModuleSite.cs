@@ -99,7 +99,10 @@ namespace IxraTia
         public void Fog(IEnumerable<Vector3> points, float radius, Color color, float density,
                         float top = float.PositiveInfinity)
         {
-            var zones = Root.GetComponent<FogZones>() ?? Root.gameObject.AddComponent<FogZones>();
+            var zones = Root.GetComponent<FogZones>();
+            // Unity's == null, not ??, which takes the editor's stand-in for a missing component
+            // as an object.
+            if (zones == null) zones = Root.gameObject.AddComponent<FogZones>();
             // The points are copied into a list here, so a lazy sequence is read once, at this
             // call.
             zones.Add(new List<Vector3>(points), radius, color, density, top);
