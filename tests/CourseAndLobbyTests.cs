@@ -7,7 +7,7 @@ using Xunit;
 
 namespace IxraTia.Tests
 {
-    public class CourseFindsTests : EngineTest
+    public class CourseAndLobbyTests : EngineTest
     {
         /// <summary>
         /// The grout behind a tunnel mouth's bricks runs to both ends of the wall, the right end as
