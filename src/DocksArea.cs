@@ -106,7 +106,9 @@ namespace IxraTia
                 float ww = site.Half(k) - 6;
                 for (float a = -ww; a < ww; a += 7.5f)
                 {
-                    float across = -b * Mathf.Abs(a);
+                    // a runs across the whole width and the pier's side is skipped, so each yard
+                    // column is laid once, on the side away from the pier.
+                    float across = a;
                     if (b * across > 0) continue;
                     // Keep the yard at least 12 clear of the racing line.
                     if (Mathf.Abs(across - c.Line[localK]) < 12) continue;

@@ -73,7 +73,8 @@ namespace IxraTia
                 float side = turn > 0 ? 1 : -1;
                 var bale = site.Beside(i, side * (site.Half(i) + 2.2f));
                 props.Box(bale + Vector3.up * 0.55f, site.Facing(i), new Vector3(1.2f, 1.1f, 2.4f), hay, true);
-                if (i % 15 == 0)
+                // i steps by 5 from 6, so every third bale slot is 6 plus a multiple of 15.
+                if ((i - 6) % 15 == 0)
                 {
                     var post = site.Beside(i, side * (site.Half(i) + 4));
                     Scenery.Beam(props, post, post + Vector3.up * 2.4f, 0.12f, new Color(0.3f, 0.3f, 0.3f), false);

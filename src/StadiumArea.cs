@@ -166,10 +166,10 @@ namespace IxraTia
             var gf = Quaternion.LookRotation(-dir2, Vector3.up);
             props.Box(gate + Vector3.up * 20, gf, new Vector3(26, 9, 1.2f),
                 new Color(0.08f, 0.09f, 0.12f));
-            // Five panels 4.6 apart; the 0.7 offset is just past the board's 0.6 half-thickness,
-            // so the faces don't overlap.
+            // Five panels 4.6 apart on the board's front (+z, up the course); the 0.7 offset is
+            // just past the board's 0.6 half-thickness, so the faces don't overlap.
             for (int k = -2; k <= 2; k++)
-                props.Box(gate + Vector3.up * 20 + gf * new Vector3(k * 4.6f, 0, -0.7f),
+                props.Box(gate + Vector3.up * 20 + gf * new Vector3(k * 4.6f, 0, 0.7f),
                     gf, new Vector3(3.4f, 5.4f, 0.1f), new Color(1f, 0.8f, 0.2f), false);
             foreach (float side in new[] { -9f, 9f })
                 props.Box(gate + Vector3.up * 8 + gf * new Vector3(side, 0, 0),
