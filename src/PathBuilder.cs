@@ -129,8 +129,9 @@ namespace IxraTia
                 // Sometimes a straight bit between turns.
                 if (rng.NextDouble() < 0.35)
                 {
-                    Straight(Mathf.Lerp(8f, 25f, (float)rng.NextDouble()), width);
-                    done += 15f;
+                    float straight = Mathf.Lerp(8f, 25f, (float)rng.NextDouble());
+                    Straight(straight, width);
+                    done += straight;
                 }
             }
 
@@ -164,11 +165,12 @@ namespace IxraTia
             foreach (var seg in withEnds)
             {
                 // A segment always gets at least one sample, so lengths round to whole 2 m steps.
-                // A 3 m straight becomes 4 m.
+                // A 3 m straight becomes 4 m. An arc's curvature is scaled to its rounded length,
+                // so it still turns by its full angle.
                 int steps = Mathf.Max(1, Mathf.RoundToInt(seg.Length / 2f)); // 2 m per sample
                 for (int k = 0; k < steps; k++)
                 {
-                    curveAt.Add(seg.Curvature);
+                    curveAt.Add(seg.Curvature * seg.Length / (steps * 2f));
                     widthAt.Add(seg.Width);
                     bankAt.Add(seg.Bank);
                     // t runs from 1/steps up to 1, so the last sample of each segment lands

@@ -86,5 +86,15 @@ namespace IxraTia.Tests
         {
             Assert.Null(NetProtocol.Unpack(new byte[] { 1, 2, 3, 4 }));
         }
+
+        /// <summary>An arc whose length is no whole number of 2 m samples still turns by the degrees asked.</summary>
+        [Fact]
+        public void ArcTurnsByTheDegreesAsked()
+        {
+            var points = new PathBuilder().Arc(30f, 90f).Build().Points;
+            var last = points[points.Count - 1] - points[points.Count - 2];
+
+            Assert.InRange(Mathf.Atan2(last.x, last.y) * Mathf.Rad2Deg, 89.9f, 90.1f);
+        }
     }
 }
