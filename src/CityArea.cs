@@ -97,7 +97,11 @@ namespace IxraTia
             // The two middle columns leave the ends free and gap at every cross street.
             bool Cut(int col, int p)
             {
-                // Outer columns are never cut, so they run unbroken from first to last.
+                // Rows between first and last that are closed or under 80 wide are cut in every
+                // column.
+                if (!IsOpen(site, p) || site.Half(p) < 40f)
+                    return true;
+                // Outer columns are not cut by cross streets, so they run on from first to last.
                 if (col == 0 || col == 3)
                     return false;
                 if (p < first + 8 || p > last - 8)
@@ -166,8 +170,10 @@ namespace IxraTia
         {
             var course = site.Course;
 
-            // If towerRow falls in a cross-street gap, no house covers it and no tower is built.
-            bool tower = col == 2 && k0 <= towerRow && k1 >= towerRow;
+            // A house closed by its span shares its last row with the next house, so that row
+            // counts as the first house's and only one tower is built. If towerRow falls in a
+            // cross-street gap, or is the first row after one, no tower is built.
+            bool tower = col == 2 && k0 < towerRow && k1 >= towerRow;
             // Column 3 gets 2 or 3 floors; the others get 2 to 4.
             int floors = col == 3 ? rng.Next(2, 4) : rng.Next(2, 5);
 
@@ -241,7 +247,8 @@ namespace IxraTia
                         Opening(center, dir, f, outer, door: false);
                 }
                 // The slope height is 0.36 of the end width, clamped: an 8-wide end gives 2.88,
-                // and a 20-wide end hits 5.5. The roof below uses the value left by the far end.
+                // and a 20-wide end hits 5.5. The roof below takes each row's own Cap, so the
+                // ridge meets both gable tips.
                 capHeight = Mathf.Clamp(len * 0.36f, 2.2f, 5.5f);
                 // The tower's flat top needs no gable.
                 if (tower == false)
@@ -264,8 +271,8 @@ namespace IxraTia
                     var offRight = lineB[j] + right[j] * 0.5f;
                     var offRight2 = lineB[j + 1] + right[j + 1] * 0.5f;
                     // Ridge runs along the centre line at gable height so it meets the gable tip.
-                    props.Panel(Flat(offLeft, eave - 0.25f), Flat(ridgeA, eave + capHeight), Flat(ridgeB, eave + capHeight), Flat(offLeft2, eave - 0.25f), -right[j] + Vector3.up * 1.2f, roof);
-                    props.Panel(Flat(ridgeA, eave + capHeight), Flat(offRight, eave - 0.25f), Flat(offRight2, eave - 0.25f), Flat(ridgeB, eave + capHeight), right[j] + Vector3.up * 1.2f, roof);
+                    props.Panel(Flat(offLeft, eave - 0.25f), Flat(ridgeA, eave + Cap(j)), Flat(ridgeB, eave + Cap(j + 1)), Flat(offLeft2, eave - 0.25f), -right[j] + Vector3.up * 1.2f, roof);
+                    props.Panel(Flat(ridgeA, eave + Cap(j)), Flat(offRight, eave - 0.25f), Flat(offRight2, eave - 0.25f), Flat(ridgeB, eave + Cap(j + 1)), right[j] + Vector3.up * 1.2f, roof);
                 }
             }
 
@@ -294,7 +301,7 @@ namespace IxraTia
                 {
                     int row = rng.Next(0, rows);
                     var center = (lineA[row] + lineB[row]) * 0.5f + right[row] * ((float)rng.NextDouble() * 2f - 1f);
-                    props.Box(Flat(center, eave + capHeight + 0.4f), Quaternion.LookRotation(course.Tangents[site.At(k0 + row)], Vector3.up), new Vector3(0.8f, 1.8f, 0.8f), StoneBase);
+                    props.Box(Flat(center, eave + Cap(row) + 0.4f), Quaternion.LookRotation(course.Tangents[site.At(k0 + row)], Vector3.up), new Vector3(0.8f, 1.8f, 0.8f), StoneBase);
                 }
             }
 
@@ -343,6 +350,9 @@ namespace IxraTia
                         props.Box(Flat(center + outer * 0.22f - dir * 1.9f, ground + 3.1f), Quaternion.LookRotation(outer, Vector3.up), new Vector3(0.28f, 0.50f, 0.28f), Lantern);
                 }
             }
+
+            // The gable height for row j's width, as the end walls reckon it.
+            float Cap(int j) => Mathf.Clamp(Vector3.Distance(lineA[j], lineB[j]) * 0.36f, 2.2f, 5.5f);
 
             void Plinth(Vector3 p0, Vector3 p1, float y0, float y1, Vector3 outward, Color color, float proud = 0.05f)
             {
