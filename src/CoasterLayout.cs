@@ -548,7 +548,9 @@ namespace IxraTia
                 var propagated = swing - nextSwing * (2f / nextSwingSqr) * Vector3.Dot(nextSwing, swing);
 
                 var nextEdge = forward - nextSwing * (2f / nextSwingSqr) * Vector3.Dot(nextSwing, forward);
-                var correctedEdge = nextForward - nextEdge;
+                // Unit tangents, as Tangent's length varies along the piece: only between equal
+                // lengths does this second reflection map the reflected tangent onto the new one.
+                var correctedEdge = nextForward.normalized - nextEdge.normalized;
                 float correctedSqr = Vector3.Dot(correctedEdge, correctedEdge);
                 // When the reflected and actual tangents agree, the second reflection is skipped.
                 swing = correctedSqr > 1e-12f

@@ -81,6 +81,16 @@ namespace IxraTia.Tests
             Assert.Equal(2, laps);
         }
 
+        /// <summary>A flat out-and-back circuit, turning tightly at its far end, keeps its track upright all the way round.</summary>
+        [Fact]
+        public void FlatCoasterStaysUpright()
+        {
+            const string save = "{\"name\":\"Hairpin\",\"track\":{\"closed\":true,\"anchors\":["
+                + "{\"position\":{\"x\":0.2,\"y\":0,\"z\":2},\"rotation\":{\"x\":0,\"y\":1,\"z\":0,\"w\":0}}]}}";
+            CoasterLayout layout = CoasterLayout.Load(new TextAsset(save) { name = "Hairpin" });
+            Assert.True(layout.Ups.Min(up => up.y) > 0.99f, "the track rolls over");
+        }
+
         /// <summary>Sends one question to the master on loopback and returns its answer.</summary>
         private static string Ask(int port, string question)
         {
