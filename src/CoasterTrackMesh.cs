@@ -919,6 +919,7 @@ namespace IxraTia
             }
             if (m_CapStart) AddHalfPipeCap(frames[0].position, directions, 0, arcPoints, innerRadius, -frames[0].forward);
             if (m_CapEnd) AddHalfPipeCap(frames[rings - 1].position, directions, (rings - 1) * arcPoints, arcPoints, innerRadius, frames[rings - 1].forward);
+            BuildSegmentDetails();
         }
 
         private int AddSurface(CoasterLayout.Frame[] frames, Vector3[] directions, int arcPoints, float surfaceRadius, float normalSign)
