@@ -46,7 +46,8 @@ namespace IxraTia
             // Four cars 3 apart put the front car at 9.
             ride.distance = (Mathf.Max(1, layout.Cars) - 1) * ride.spacing;
             ride.wait = StationWait;
-            ride.Place();
+            // Sampling needs two points, as in Update; with fewer the cars stay where they were made.
+            if (ride.points.Count >= 2) ride.Place();
             return ride;
         }
 

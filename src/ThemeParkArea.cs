@@ -99,10 +99,12 @@ namespace IxraTia
             List<TextAsset> layouts = CoasterLayout.Available();
             if (layouts.Count == 0) return false;
 
-            // The first layout that loads, starting from a random one.
+            // The first layout that loads, starting from a random one drawn once, so that each
+            // layout is tried once.
             CoasterLayout layout = null;
+            int first = site.Random.Next(layouts.Count);
             for (int i = 0; i < layouts.Count && layout == null; i++)
-                layout = CoasterLayout.Load(layouts[(site.Random.Next(layouts.Count) + i) % layouts.Count], 1f);
+                layout = CoasterLayout.Load(layouts[(first + i) % layouts.Count], 1f);
             // At least two points are needed to form a track.
             if (layout == null || layout.Points.Count < 2) return false;
 
