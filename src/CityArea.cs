@@ -246,10 +246,8 @@ namespace IxraTia
                     for (int f = 0; f < floors; f++)
                         Opening(center, dir, f, outer, door: false);
                 }
-                // The slope height is 0.36 of the end width, clamped: an 8-wide end gives 2.88,
-                // and a 20-wide end hits 5.5. The roof below takes each row's own Cap, so the
-                // ridge meets both gable tips.
-                capHeight = Mathf.Clamp(len * 0.36f, 2.2f, 5.5f);
+                // The roof below takes each row's own Cap too, so the ridge meets both gable tips.
+                capHeight = Cap(j);
                 // The tower's flat top needs no gable.
                 if (tower == false)
                     props.For(wall).Triangle(Flat(a, eave), Flat(b, eave), Flat((a + b) * 0.5f, eave + capHeight), outer);
@@ -351,7 +349,8 @@ namespace IxraTia
                 }
             }
 
-            // The gable height for row j's width, as the end walls reckon it.
+            // The gable height for row j's width: 0.36 of it, clamped, so an 8-wide end gives 2.88
+            // and a 20-wide end hits 5.5.
             float Cap(int j) => Mathf.Clamp(Vector3.Distance(lineA[j], lineB[j]) * 0.36f, 2.2f, 5.5f);
 
             void Plinth(Vector3 p0, Vector3 p1, float y0, float y1, Vector3 outward, Color color, float proud = 0.05f)

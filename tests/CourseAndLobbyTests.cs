@@ -16,8 +16,7 @@ namespace IxraTia.Tests
         [Fact]
         public void TunnelMouthGroutRunsToBothEndsOfTheWall()
         {
-            var builder = new GameObject("Course").AddComponent<CourseBuilder>();
-            builder.Build(1, 1, -1, new[] { Array.FindIndex(CourseModules.All, m => m is CavesArea) });
+            var builder = Built<CavesArea>(1);
             var c = builder.Course;
             int mouth = Enumerable.Range(0, c.Count).First(i => c.Tunnel[i] && !c.Tunnel[c.Wrap(i - 1)]);
             // The front mouth's wall faces back along the road, so its right is the road's left.
@@ -59,8 +58,7 @@ namespace IxraTia.Tests
         [Fact]
         public void RunBackOnTheGridOfARebuiltTrackSeesItsLava()
         {
-            var track = new GameObject("Course").AddComponent<CourseBuilder>();
-            track.Build(1, 1, -1, new[] { Array.FindIndex(CourseModules.All, m => m is JungleTrailModule) });
+            var track = Built<JungleTrailModule>(1);
             var car = VehicleBody.Spawn(VehicleDesign.Starter(), Vector3.zero, Quaternion.identity);
             var run = new CourseRun(track, car, 0) { Combat = true };
             run.Begin();

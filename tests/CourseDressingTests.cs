@@ -1,5 +1,4 @@
 // Tests of the scenery the course modules dress a built course with.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -54,14 +53,6 @@ namespace IxraTia.Tests
             Assert.Equal(5, panels.Count);
             var offset = panels.Aggregate(Vector3.zero, (sum, p) => sum + p.Center) / panels.Count - board;
             Assert.True(Vector3.Dot(offset, c.Tangents[near]) < -0.5f, "panels sit behind the board");
-        }
-
-        /// <summary>A course of one planned module, built at the origin.</summary>
-        static CourseBuilder Built<T>(int seed) where T : CourseModule
-        {
-            var builder = new GameObject("Course").AddComponent<CourseBuilder>();
-            builder.Build(seed, 1, -1, new[] { Array.FindIndex(CourseModules.All, m => m is T) });
-            return builder;
         }
 
         /// <summary>

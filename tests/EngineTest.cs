@@ -27,6 +27,14 @@ namespace IxraTia.Tests
             Assert.True(EngineLoop.StepUntil(condition, maxFrames), "Never happened: " + what);
         }
 
+        /// <summary>A course of one planned module, built at the origin.</summary>
+        protected static CourseBuilder Built<T>(int seed) where T : CourseModule
+        {
+            var builder = new GameObject("Course").AddComponent<CourseBuilder>();
+            builder.Build(seed, 1, -1, new[] { Array.FindIndex(CourseModules.All, m => m is T) });
+            return builder;
+        }
+
         public virtual void Dispose() => EngineLoop.Reset();
     }
 }
