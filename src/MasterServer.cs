@@ -302,7 +302,7 @@ namespace IxraTia
             // REG packets to.
             string args = "-batchmode -nographics -server -port " + room.Port + " -code " + room.Code + " -master " + port
                         + " -bots " + bots + " -dirt " + dirt + " -cores " + cores + " -build " + build + " -laps " + laps
-                        + (isPrivate ? " -private" : "") + " -modules " + modules + " -sections " + Number(10, 2, 12, 4);
+                        + (isPrivate ? " -private" : "") + " -modules " + modules + " -sections " + Number(10, RoomSettings.MinModuleCount, RoomSettings.MaxModuleCount, 4);
             // On Linux the room logs to standard output. Elsewhere each room gets its own file in
             // the temp folder.
             args += onLinux ? " -logFile -"

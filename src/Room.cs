@@ -250,7 +250,7 @@ namespace IxraTia
         /// <summary>
         /// Prefix sent with every request.
         /// </summary>
-        public static string Tag => "BR" + 12;
+        public static string Tag => "BR" + NetProtocol.Version;
 
         /// <summary>Splits "host:port", falling back to the default port for a
         /// bare host.</summary>
@@ -258,7 +258,7 @@ namespace IxraTia
         {
             // Null input becomes an empty host, with port 7777.
             host = (input ?? "").Trim();
-            port = 7777;
+            port = NetProtocol.DefaultPort;
             // Only a number after the last colon counts as a port.
             int colon = host.LastIndexOf(':');
             // "box:9000" gives host "box" and port 9000; "box" or "box:abc" keeps the whole text
