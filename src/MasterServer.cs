@@ -256,16 +256,16 @@ namespace IxraTia
                 // MaxRooms.
                 if (rooms.Count >= MaxRooms) { Reply(from, "ERR|The server is full: try again in a few minutes."); return; }
 
-                int port = -1;
+                int freePort = -1;
                 // Takes the lowest port that no room holds.
-                for (int candidate = FirstRoomPort; candidate <= LastRoomPort && port < 0; candidate++)
+                for (int candidate = FirstRoomPort; candidate <= LastRoomPort && freePort < 0; candidate++)
                 {
                     bool used = false;
                     foreach (Room r in rooms.Values)
                         if (r.Port == candidate) { used = true; break; }
-                    if (!used) port = candidate;
+                    if (!used) freePort = candidate;
                 }
-                if (port < 0) { Reply(from, "ERR|The server is full: try again in a few minutes."); return; }
+                if (freePort < 0) { Reply(from, "ERR|The server is full: try again in a few minutes."); return; }
 
                 string code;
                 using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
@@ -286,7 +286,7 @@ namespace IxraTia
                     } while (rooms.ContainsKey(code));
                 }
 
-                room = new Room { Code = code, Port = port, Started = DateTime.UtcNow };
+                room = new Room { Code = code, Port = freePort, Started = DateTime.UtcNow };
                 // Added under the lock before the process starts. This reserves the code and port
                 // against other Create calls.
                 rooms[code] = room;
