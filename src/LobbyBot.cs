@@ -93,12 +93,12 @@ namespace IxraTia
                     var ready = game.Lobby.ReadySpot(Slot.Index);
                     // The final leg is recognised by the target having been set to the ready spot.
                     // Height is ignored, and the tolerance is 0.1 units.
-                    bool staging = (Flat(target) - Flat(ready)).sqrMagnitude < 0.01f;
-                    float d = Drive(target, staging ? 4f : 12f, dt);
-                    if (!staging && d < 4f) { target = ready; break; }
+                    bool finalLeg = (Flat(target) - Flat(ready)).sqrMagnitude < 0.01f;
+                    float d = Drive(target, finalLeg ? 4f : 12f, dt);
+                    if (!finalLeg && d < 4f) { target = ready; break; }
                     // The final leg is driven at 4 and ends within 1.8 units. Parked has no case,
                     // so nothing moves until Restart.
-                    if (staging && d < 1.8f)
+                    if (finalLeg && d < 1.8f)
                     {
                         Slot.Car.Locked = true;
                         State = Phase.Parked;
