@@ -117,7 +117,7 @@ namespace IxraTia
             var local = car.transform.InverseTransformPoint(point);
             float dist = new Vector2(local.x, local.z).magnitude;
             // Speed regardless of direction, so reversing also counts.
-            float ahead = car.Body.linearVelocity.magnitude;
+            float currentSpeed = car.Body.linearVelocity.magnitude;
             // Radians: 0 is straight ahead and ±π is directly behind.
             float bearing = Mathf.Atan2(local.x, local.z);
 
@@ -137,12 +137,12 @@ namespace IxraTia
             float cruise = Mathf.Min(speed, 1.5f + dist * 0.6f) * Mathf.Lerp(1f, 0.4f, Mathf.Abs(bearing) / Mathf.PI);
             // With speed 16, dist 10 and bearing π/2, cruise is min(16, 7.5) × 0.7 = 5.25. The
             // pedal is full below that, -0.5 above 6.75, and zero between.
-            car.Pedal = ahead < cruise ? 1f : ahead > cruise + 1.5f ? -0.5f : 0f;
+            car.Pedal = currentSpeed < cruise ? 1f : currentSpeed > cruise + 1.5f ? -0.5f : 0f;
             car.Handbrake = false;
 
             // Only time spent pushing forward below 0.6 counts. After 2.5 s the bot backs off for
             // 1.6 s. Both counters carry over between waypoints.
-            stuckFor = ahead < 0.6f && car.Pedal > 0f ? stuckFor + dt : 0f;
+            stuckFor = currentSpeed < 0.6f && car.Pedal > 0f ? stuckFor + dt : 0f;
             if (stuckFor > 2.5f) { reverseFor = 1.6f; stuckFor = 0f; }
             return dist;
         }
