@@ -150,10 +150,10 @@ namespace IxraTia
                     if (l.Length >= 3) s += ", load " + l[0] + " " + l[1] + " " + l[2] + " (" + SystemInfo.processorCount + " threads)";
                 }
                 var mem = ReadMemInfo();
-                if (mem.TryGetValue("MemTotal", out long total2) && mem.TryGetValue("MemAvailable", out long avail))
+                if (mem.TryGetValue("MemTotal", out long memTotal) && mem.TryGetValue("MemAvailable", out long avail))
                 {
                     // meminfo values are in kB.
-                    s += "; machine RAM " + Mb(avail * 1024) + " free of " + Mb(total2 * 1024);
+                    s += "; machine RAM " + Mb(avail * 1024) + " free of " + Mb(memTotal * 1024);
                     if (mem.TryGetValue("SwapTotal", out long swapT) && mem.TryGetValue("SwapFree", out long swapF) && swapT > 0)
                         s += ", swap used " + Mb((swapT - swapF) * 1024);
                 }
