@@ -151,7 +151,7 @@ namespace IxraTia
             var builder = new CoasterSupports(layout, groundAt, forbidden);
             // Girt levels across the whole coaster are counted from this one height. That keeps
             // bents and walls on uneven ground on matching girt lines.
-            builder.m_GroundY = groundAt(layout.StationExit / 16f);
+            builder.m_GroundY = groundAt(layout.StationExit / CoasterLayout.Scale);
             builder.BuildSamples();
             // Each pass rebuilds every curve from scratch, for up to six passes. Only wooden bents
             // are thinned, so steel columns stop after one pass.

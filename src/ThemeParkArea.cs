@@ -194,7 +194,7 @@ namespace IxraTia
             // The track, in the layout's own metres scaled up to the park.
             GameObject track = new GameObject("Track");
             track.transform.SetParent(root.transform, false);
-            track.transform.localScale = Vector3.one * 16f;
+            track.transform.localScale = Vector3.one * CoasterLayout.Scale;
             track.AddComponent<MeshFilter>().sharedMesh = CoasterTrackMesh.Build(layout);
             Color[] colors = CoasterTrackMesh.SlotColors(layout);
             Material[] mats = new Material[colors.Length];
@@ -202,7 +202,7 @@ namespace IxraTia
             track.AddComponent<MeshRenderer>().sharedMaterials = mats;
 
             // Must match the track's scale of 16 so the supports line up with the rails.
-            float scale = 16f;
+            float scale = CoasterLayout.Scale;
 
             // Its supports, reaching down to the ground and checked against the road.
             Func<Vector3, float> groundAt = p =>
