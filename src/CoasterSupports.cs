@@ -231,7 +231,7 @@ namespace IxraTia
             get
             {
                 if (style == CoasterTrackMesh.Style.Wooden) return 0.038f;
-                if (style == CoasterTrackMesh.Style.IBox) return 0.026f;
+                if (style == CoasterTrackMesh.Style.IBox) return CoasterTrackMesh.IBoxTieBottom;
                 // This is the depth of the spine's underside below the track.
                 return CoasterTrackMesh.SpineCenterDrop(style)
                     + CoasterTrackMesh.SpineHalfHeight(style);
@@ -860,7 +860,7 @@ namespace IxraTia
             var bent = new Bent();
             // This uses the same 0.5 threshold as k_UprightBents, so bents and walls agree on
             // which track is overturned.
-            bool upright = frame.up.y >= 0.5f;
+            bool upright = frame.up.y >= k_UprightBents;
             if (SteelTrack)
             {
                 // Steel-styled track that takes bents gets steel frames. Back arms are used only
