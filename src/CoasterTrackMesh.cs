@@ -135,12 +135,12 @@ namespace IxraTia
         public static float SpineHalfHeight(Style style)
         {
             // 0.015 is half of both spineHeight and spineWidth.
-            return style == Style.MackTruss ? k_TrussChordRadius : thickness;
+            return style == Style.MackTruss ? k_TrussChordRadius : spineHeight / 2f;
         }
 
         public static float SpineHalfWidth(Style style)
         {
-            return style == Style.MackTruss ? k_TrussChordRadius : thickness;
+            return style == Style.MackTruss ? k_TrussChordRadius : spineWidth / 2f;
         }
 
         /// <summary>Depth below the track line of each style's lowest surface.</summary>
@@ -297,7 +297,7 @@ namespace IxraTia
             for (int i = 0; i < railSides; i++)
             {
                 float angle = 2f * Mathf.PI * i / railSides;
-                tube[i] = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * railRadius;
+                tube[i] = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * cradleTubeRadius;
             }
             // The guide strip lies along the bracket's slanted side (profile points 2 to 3). It is
             // moved toward the track centre by the bracket's half thickness and is 0.0015 thick.
@@ -424,9 +424,9 @@ namespace IxraTia
                 // The web's inner face is flush with the head's inner edge. With halfGauge 0.035
                 // and railRadius 0.0055, the head edge is at 0.0295 and the web spans 0.0295 to
                 // 0.0325.
-                float innerX = side * (halfGauge - railRadius + k_CradleGuideStrip);
+                float innerX = side * (halfGauge - railRadius + iboxWeb / 2f);
                 SweepConvex(frames, Box(x - railRadius, x + railRadius, headBottom, railRadius), false);
-                SweepConvex(frames, Box(innerX - k_CradleGuideStrip, innerX + k_CradleGuideStrip, webBottom, headBottom), false);
+                SweepConvex(frames, Box(innerX - iboxWeb / 2f, innerX + iboxWeb / 2f, webBottom, headBottom), false);
                 SweepConvex(frames, Box(innerX - k_CradleRailHalfWidth, innerX + k_CradleRailHalfWidth, -iboxDepth, webBottom), false);
             }
             float tieHalf = halfGauge + strapThickness;
