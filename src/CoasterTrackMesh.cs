@@ -121,7 +121,7 @@ namespace IxraTia
             // StrapSlot. On wooden track the wood slot takes the track colour and straps and
             // handrails are grey; other styles give StrapSlot the track colour.
             return new[] { layout.TrackColor,
-                           new Color(0.18f, 0.18f, 0.20f), new Color(0.72f, 0.45f, 0.25f), new Color(radius, radius, radius),
+                           new Color(0.18f, 0.18f, 0.20f), new Color(0.72f, 0.45f, 0.25f), new Color(0.08f, 0.08f, 0.08f),
                            new Color(0.30f, 0.32f, 0.36f), wood ? layout.TrackColor : new Color(0.55f, 0.38f, 0.22f),
                            wood ? new Color(0.60f, 0.62f, 0.66f) : layout.TrackColor };
         }
