@@ -40,13 +40,11 @@ namespace IxraTia
         private const float cradleTubeRadius = 0.0055f;
         private const float cradleBracketSpacing = 0.045f;
         private const float woodRailWidth = 0.016f;
-        private const float woodRailDepth = 0.03f;
         private const float strapWidth = 0.012f;
         private const float strapThickness = 0.002f;
         private const float woodTieSpacing = 0.035f;
         /// <summary>Length of a wooden tie across the track.</summary>
         public const float WoodTieLength = 0.12f;
-        private const float woodTieLength = WoodTieLength;
         public const float WoodRailDepth = 0.03f;
         public const float IBoxTieBottom = 0.026f;
         private const float catwalkWalkWidth = 0.045f;
@@ -442,7 +440,7 @@ namespace IxraTia
         private void BuildWooden(CoasterLayout.Frame[] frames)
         {
             // The 0.002 strap sits on top, with its top at railRadius, and the wood rail runs from
-            // under it down to -woodRailDepth.
+            // under it down to -WoodRailDepth.
             float halfGauge = railGauge / 2f, top = railRadius, strapBottom = top - strapThickness;
             float strapHalf = strapWidth / 2f, railHalf = woodRailWidth / 2f;
             for (int side = -1; side <= 1; side += 2)
@@ -451,14 +449,14 @@ namespace IxraTia
                 m_Builder.Submesh = StrapSlot;
                 SweepConvex(frames, Box(x - strapHalf, x + strapHalf, strapBottom, top), false);
                 m_Builder.Submesh = WoodSlot;
-                SweepConvex(frames, Box(x - railHalf, x + railHalf, -woodRailDepth, strapBottom), false);
+                SweepConvex(frames, Box(x - railHalf, x + railHalf, -WoodRailDepth, strapBottom), false);
             }
             m_Builder.Submesh = WoodSlot;
             // Ties span -0.038 to -0.030, with the top touching the rail underside; 0.038 is what
             // Bottom returns for Wooden.
             PlaceAlong(woodTieSpacing, frame => AddBox(frame,
                 new Vector3(0f, -0.034f, 0f),
-                new Vector3(woodTieLength / 2f, 0.004f, tieThickness)));
+                new Vector3(WoodTieLength / 2f, 0.004f, tieThickness)));
             BuildCatwalk(frames);
             BuildSegmentDetails();
             m_Builder.Submesh = TrackSlot;
@@ -472,7 +470,7 @@ namespace IxraTia
             int n = frames.Length;
             var level = new CoasterLayout.Frame[n];
             float[] leftLimit = new float[n], rightLimit = new float[n], leftVisible = new float[n], rightVisible = new float[n], sideInner = new float[n];
-            float halfTie = woodTieLength / 2f;
+            float halfTie = WoodTieLength / 2f;
             float deckDrop = 0.038f;
             for (int i = 0; i < n; i++)
             {
@@ -617,7 +615,7 @@ namespace IxraTia
         {
             get
             {
-                if (style == Style.Wooden) return -woodRailDepth;
+                if (style == Style.Wooden) return -WoodRailDepth;
                 if (style == Style.IBox) return -iboxDepth;
                 if (style == Style.MackTruss) return k_CradleFloorTop;
                 if (style == Style.InvertedBM) return spineDrop - spineHeight / 2f;
