@@ -96,15 +96,15 @@ namespace IxraTia
         public static Mesh Build(CoasterLayout layout)
         {
             var builder = new CoasterTrackMesh(layout);
-            for (int curve = layout.CurveCount, i = 0; i < curve; i++)
+            for (int count = layout.CurveCount, i = 0; i < count; i++)
             {
                 if (!layout.IsGap(i))
                 {
                     // Open splines cap their first and last curve, and any curve next to a gap is
                     // capped. The index wraps, so on a closed spline curve 0 checks the last
                     // curve.
-                    builder.m_CapStart = (!layout.SplineClosed && i == 0) || layout.IsGap((i - 1 + curve) % curve);
-                    builder.m_CapEnd = (!layout.SplineClosed && i == curve - 1) || layout.IsGap((i + 1) % curve);
+                    builder.m_CapStart = (!layout.SplineClosed && i == 0) || layout.IsGap((i - 1 + count) % count);
+                    builder.m_CapEnd = (!layout.SplineClosed && i == count - 1) || layout.IsGap((i + 1) % count);
                     builder.BuildChunk(i);
                 }
             }
@@ -345,9 +345,9 @@ namespace IxraTia
                 }
                 // The last bracket has no bay after it, so it gets no diagonals.
                 if (i == count) continue;
-                var next = FrameOnCurve((i + 0.5f) * step);
+                var mid = FrameOnCurve((i + 0.5f) * step);
                 var after = FrameOnCurve((i + 1) * step);
-                var node = next.Offset(0f, k_TrussChordY);
+                var node = mid.Offset(0f, k_TrussChordY);
                 // Each bay gets a V of diagonals from both rails' bottom nodes, 0.023 below the
                 // track, down to the chord at mid-bay and back up to the next bracket.
                 float bottomNode = -0.023f;
@@ -502,14 +502,14 @@ namespace IxraTia
 
                 // With right replaced by the horizontal tangent, this is the frame's up without
                 // roll, so the walk stays level across while still following pitch.
-                Vector3 set = Vector3.Cross(frame.forward, tangent);
+                Vector3 levelUp = Vector3.Cross(frame.forward, tangent);
                 Vector3 deck = frame.position - frame.up * deckDrop;
                 // Height along that level up of the lower tie end at the tie underside, 0.038
                 // below the track, the same depth as the wooden ties' bottom.
-                float lowest = Mathf.Min(Vector3.Dot(set, deck + frame.right * halfTie - frame.position),
-                                         Vector3.Dot(set, deck - frame.right * halfTie - frame.position));
+                float lowest = Mathf.Min(Vector3.Dot(levelUp, deck + frame.right * halfTie - frame.position),
+                                         Vector3.Dot(levelUp, deck - frame.right * halfTie - frame.position));
                 // The walk surface sits 0.008 below that lower tie end.
-                level[i] = new CoasterLayout.Frame { position = frame.position + set * (lowest - k_CatwalkTuck), forward = frame.forward, right = tangent, up = set };
+                level[i] = new CoasterLayout.Frame { position = frame.position + levelUp * (lowest - k_CatwalkTuck), forward = frame.forward, right = tangent, up = levelUp };
             }
             m_Builder.Submesh = WoodSlot;
             // Min stops the inner edge passing the outer one once the rising side has narrowed to
@@ -633,26 +633,26 @@ namespace IxraTia
         private void BuildChain()
         {
             m_Builder.Submesh = ChainSlot;
-            float one = SpineTop;
+            float spineTop = SpineTop;
             float up = DetailUp;
             // Plates are 0.0202 long on a pitch near 0.02, so they meet. Pin blocks start 0.0026
             // above SpineTop, sinking 0.0004 into the 0.003 plates.
-            PlaceAlong(0.02f, frame => AddBox(frame, new Vector3(0f, one + up * 0.0015f, 0f), new Vector3(0.006f, 0.0015f, 0.0101f)));
-            PlaceAlong(0.007f, frame => AddBox(frame, new Vector3(0f, one + up * 0.0038f, 0f), new Vector3(0.0018f, 0.0012f, 0.0025f)));
+            PlaceAlong(0.02f, frame => AddBox(frame, new Vector3(0f, spineTop + up * 0.0015f, 0f), new Vector3(0.006f, 0.0015f, 0.0101f)));
+            PlaceAlong(0.007f, frame => AddBox(frame, new Vector3(0f, spineTop + up * 0.0038f, 0f), new Vector3(0.0018f, 0.0012f, 0.0025f)));
         }
 
         /// <summary>Brake units along the spine: a base plate with a pair of fins standing on it.</summary>
         private void BuildBrakes()
         {
             m_Builder.Submesh = BrakeSlot;
-            float one = SpineTop;
+            float spineTop = SpineTop;
             float up = DetailUp;
             PlaceAlong(0.09f, frame =>
             {
-                AddBox(frame, new Vector3(0f, one + up * 0.0015f, 0f), new Vector3(0.006f, 0.0015f, 0.035f));
+                AddBox(frame, new Vector3(0f, spineTop + up * 0.0015f, 0f), new Vector3(0.006f, 0.0015f, 0.035f));
                 // Fins start at 0.003, the base plate's top, stand 0.009 tall and sit 0.003 either
                 // side of centre.
-                for (int side = -1; side <= 1; side += 2) AddBox(frame, new Vector3(side * iboxWeb, one + up * 0.0075f, 0f),
+                for (int side = -1; side <= 1; side += 2) AddBox(frame, new Vector3(side * iboxWeb, spineTop + up * 0.0075f, 0f),
                     new Vector3(0.001f, 0.0045f, 0.033f));
             });
         }
@@ -661,13 +661,13 @@ namespace IxraTia
         private void BuildTires()
         {
             m_Builder.Submesh = TireSlot;
-            float one = SpineTop;
+            float spineTop = SpineTop;
             float up = DetailUp;
             PlaceAlong(0.022f, frame =>
             {
                 // The centre is 0.0075 up with radius 0.0075, so the tread touches SpineTop.
-                AddWheel(frame, new Vector2(0f, one + up * 0.0075f), 0.0075f, iboxWeb);
-                AddBox(frame, new Vector3(0f, one + up * 0.001f, 0f), new Vector3(0.006f, 0.001f, 0.006f));
+                AddWheel(frame, new Vector2(0f, spineTop + up * 0.0075f), 0.0075f, iboxWeb);
+                AddBox(frame, new Vector3(0f, spineTop + up * 0.001f, 0f), new Vector3(0.006f, 0.001f, 0.006f));
             });
         }
 
@@ -675,12 +675,12 @@ namespace IxraTia
         private void BuildMotors()
         {
             m_Builder.Submesh = MotorSlot;
-            float one = SpineTop;
+            float spineTop = SpineTop;
             float up = DetailUp;
             PlaceAlong(0.03f, frame =>
             {
                 for (int side = -1; side <= 1; side += 2) AddBox(frame, new Vector3(side * 0.0035f,
-                    one + up * 0.0065f, 0f), new Vector3(0.0012f, 0.0065f, 0.014f));
+                    spineTop + up * 0.0065f, 0f), new Vector3(0.0012f, 0.0065f, 0.014f));
             });
         }
 
@@ -892,8 +892,8 @@ namespace IxraTia
             for (int r = 0; r < rings; r++)
                 for (int i = 0; i < arcPoints; i++)
                 {
-                    float fraction = Mathf.PI * i / arcSegments;
-                    directions[r * arcPoints + i] = frames[r].right * Mathf.Cos(fraction) + frames[r].up * (below * Mathf.Sin(fraction));
+                    float angle = Mathf.PI * i / arcSegments;
+                    directions[r * arcPoints + i] = frames[r].right * Mathf.Cos(angle) + frames[r].up * (below * Mathf.Sin(angle));
                 }
             int outer = AddSurface(frames, directions, arcPoints, radius, 1f);
             // Inner surface normals are flipped to face the hollow.
