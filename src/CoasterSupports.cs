@@ -627,10 +627,10 @@ namespace IxraTia
             if (curve > 1 && m_Src.CurveLength(curve - 1) >= k_WallStep
                 && !SteelCurve(curve - 1) && !m_Src.IsGap(curve - 1))
             {
-                float ds = m_Src.CurveStart(curve - 1), dl = m_Src.CurveLength(curve - 1);
-                int dc = Mathf.Max(1, Mathf.RoundToInt(dl / Spacing));
-                float dd = ds + (dc - 0.5f) * (dl / dc);
-                previous = MakeBent(m_Src.FrameAt(dd), dd, null);
+                float previousStart = m_Src.CurveStart(curve - 1), previousLength = m_Src.CurveLength(curve - 1);
+                int previousCount = Mathf.Max(1, Mathf.RoundToInt(previousLength / Spacing));
+                float lastBent = previousStart + (previousCount - 0.5f) * (previousLength / previousCount);
+                previous = MakeBent(m_Src.FrameAt(lastBent), lastBent, null);
             }
             for (int i = 0; i < count; i++)
             {
@@ -674,15 +674,15 @@ namespace IxraTia
         {
             wall = null;
             int end = Mathf.FloorToInt(m_Src.Length / k_WallStep);
-            int gap = Mathf.Clamp(Mathf.FloorToInt(distance / k_WallStep + 1e-4f), 0, end);
+            int index = Mathf.Clamp(Mathf.FloorToInt(distance / k_WallStep + 1e-4f), 0, end);
             // A distance that lands on an upright point moves on to the next point, and fails if
             // that point is upright too.
-            if (UprightAt(gap))
+            if (UprightAt(index))
             {
-                if (gap >= end || UprightAt(gap + 1)) return false;
-                gap++;
+                if (index >= end || UprightAt(index + 1)) return false;
+                index++;
             }
-            int first = gap, last = gap;
+            int first = index, last = index;
             while (first > 0 && !UprightAt(first - 1)) first--;
             while (last < end && !UprightAt(last + 1)) last++;
             wall = new Wall();
@@ -898,8 +898,8 @@ namespace IxraTia
             {
                 // This is the horizontal direction the track's underside faces. It is zero when up
                 // is near vertical, and TryReach then skips the behind direction.
-                var settle = new Vector3(-frame.up.x, 0, -frame.up.z);
-                settle = settle.sqrMagnitude > 1e-4f ? settle.normalized : Vector3.zero;
+                var behind = new Vector3(-frame.up.x, 0, -frame.up.z);
+                behind = behind.sqrMagnitude > 1e-4f ? behind.normalized : Vector3.zero;
                 var tops = new[] { bent.tops[0], bent.tops[1], bent.tops[2] };
                 if (FindWall(distance, out var wall))
                 {
@@ -930,9 +930,9 @@ namespace IxraTia
                         return bent;
                     }
                 }
-                bent.has[0] = TryReach(tops[0], frame.position, -across, settle,
+                bent.has[0] = TryReach(tops[0], frame.position, -across, behind,
                     out bent.tops[0], out bent.bottoms[0], out bent.full[0]);
-                bent.has[2] = TryReach(tops[2], frame.position, across, settle,
+                bent.has[2] = TryReach(tops[2], frame.position, across, behind,
                     out bent.tops[2], out bent.bottoms[2], out bent.full[2]);
                 bent.has[1] = TryPost(bent.tops[1], Vector3.zero, out bent.bottoms[1], out bent.full[1])
                     && IsClear(bent.tops[1], bent.bottoms[1], 0.006f);
@@ -1050,7 +1050,7 @@ namespace IxraTia
                 var hi = -lo;
                 var flat = Vector3.Cross(flatRight, Vector3.up);
                 var corners = new Vector3[4];
-                var chord = new List<Vector2>();
+                var crossings = new List<Vector2>();
                 // 31 nearby frames 10 mm apart, covering ±0.15 m, each give the envelope box
                 // thickened along the track by 15 mm plus half the beam. Where a box crosses the
                 // plane, its 12 edges are cut by the plane and the crossing points collected.
@@ -1087,14 +1087,14 @@ namespace IxraTia
                         var point = To2(p);
                         lo = Vector2.Min(lo, point);
                         hi = Vector2.Max(hi, point);
-                        chord.Add(point);
+                        crossings.Add(point);
                     }
                 }
                 // pitch is square to the track's cross axis and points toward its underside.
                 var pitch = new Vector2(axis.y, -axis.x);
                 if (Vector2.Dot(pitch, To2(-frame.up)) < 0) pitch = -pitch;
                 float height = 0;
-                foreach (var point in chord) height = Mathf.Max(height, Vector2.Dot(point - settle, pitch));
+                foreach (var point in crossings) height = Mathf.Max(height, Vector2.Dot(point - settle, pitch));
                 // The crossbeam line is pushed along pitch until every collected point lies on the
                 // track side of it.
                 settle += pitch * height;
@@ -1233,20 +1233,20 @@ namespace IxraTia
             float thickness = invertedEnvelopeAbove;
             float cut = Mathf.Max(LedgerTop + k_BracketGap,
                 EnvelopeBelow + k_BracketGap) + thickness / 2;
-            var settle = new Vector3(-frame.up.x, 0, -frame.up.z);
+            var behind = new Vector3(-frame.up.x, 0, -frame.up.z);
             var flatRight = new Vector3(frame.right.x, 0, frame.right.z);
             // At least half of both up and right must be horizontal. Otherwise there is no clear
             // sideways or behind direction for the arms.
-            if (settle.sqrMagnitude < 0.25f || flatRight.sqrMagnitude < 0.25f) return null;
-            settle.Normalize();
+            if (behind.sqrMagnitude < 0.25f || flatRight.sqrMagnitude < 0.25f) return null;
+            behind.Normalize();
             flatRight.Normalize();
             var seat = frame.position - frame.up * cut;
             if (seat.y - GroundAt(seat) < ledgerOverhang) return null;
             const float arm = 0.037f;
             // The beam reaches 0.037 + 0.018 = 0.055 m to each side of the seat.
-            float drop = arm + thickness;
-            var baseLeft = seat - flatRight * drop;
-            var baseRight = seat + flatRight * drop;
+            float reach = arm + thickness;
+            var baseLeft = seat - flatRight * reach;
+            var baseRight = seat + flatRight * reach;
             if (!IsClear(baseLeft, baseRight, thickness / 2)) return null;
             var bent = new Bent();
             bent.tops[1] = seat;
@@ -1254,7 +1254,7 @@ namespace IxraTia
             for (int side = 0; side < 3; side += 2)
             {
                 var sideAcross = side == 0 ? -flatRight : flatRight;
-                bent.has[side] = TryReach(bases[side], frame.position, sideAcross, settle,
+                bent.has[side] = TryReach(bases[side], frame.position, sideAcross, behind,
                     out bent.tops[side], out bent.bottoms[side], out bent.full[side]);
             }
             if (!bent.has[0] && !bent.has[2]) return null;
