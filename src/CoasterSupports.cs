@@ -853,7 +853,6 @@ namespace IxraTia
         // wall beside the track.
         Bent MakeBent(CoasterLayout.Frame frame, float distance, CoasterMeshBuilder builder)
         {
-            float spread = 0.06f;
             float top = LedgerTop;
             var across = Vector3.Cross(Vector3.up, frame.forward);
             across = across.sqrMagnitude > 1e-6f ? across.normalized : frame.right;
@@ -871,7 +870,7 @@ namespace IxraTia
             }
             var up = frame.up;
             var center = frame.position - frame.up * (top + ledgerSize / 2);
-            float width = spread;
+            float width = 0.06f;
             var half = frame.right * (width + ledgerOverhang);
             // A ledger within 12 mm of the ground gets no bent.
             if (center.y - GroundAt(center) < ledgerOverhang) return null;
