@@ -328,7 +328,7 @@ namespace IxraTia
             // The gap piece joins the last forward anchor (or the entry end) to the last-listed
             // backwards anchor.
             int gapPiece = !save.track.closed && openBackwards ? 1 + save.track.anchors.Count : -1;
-            var (smoothedTangents, originalTangents) = TangentLengths(knots, closed, save.smoothing);
+            var (armsToPrevious, armsToNext) = TangentLengths(knots, closed, save.smoothing);
             int n = knots.Count;
             // There are always at least the two station knots. A closed spline adds a piece from
             // the last knot back to knot 0.
@@ -344,8 +344,8 @@ namespace IxraTia
                 { 
                     P0 = a.Position, 
                     P3 = b.Position,
-                    P1 = a.Position + a.Forward * originalTangents[i],
-                    P2 = b.Position - b.Forward * smoothedTangents[(i + 1) % n] 
+                    P1 = a.Position + a.Forward * armsToNext[i],
+                    P2 = b.Position - b.Forward * armsToPrevious[(i + 1) % n] 
                 };
                 // Must run before Untwisted, which starts its frames from P1 - P0 once Measure has
                 // replaced a degenerate handle.
@@ -416,7 +416,7 @@ namespace IxraTia
 
         // Control-arm lengths per knot: a share of the chord, and with smoothing on, the two arms of an
         // interior knot balanced against where its neighbours' arms reach.
-        private static (float[] smoothed, float[] original) TangentLengths(List<Knot> knots, bool closed, bool smooth)
+        private static (float[] toPrevious, float[] toNext) TangentLengths(List<Knot> knots, bool closed, bool smooth)
         {
             int n = knots.Count;
             var tOut = new float[n];
@@ -542,15 +542,15 @@ namespace IxraTia
 
                 // reflect the previous frame across the planes between each pair of samples,
                 // then rotate the lateral axis to follow the new forward direction
-                var nextSwing = nextPosition - position;
-                float nextSwingSqr = Vector3.Dot(nextSwing, nextSwing);
+                var chord = nextPosition - position;
+                float chordSqr = Vector3.Dot(chord, chord);
                 // Reflects the lateral axis across the plane bisecting consecutive sample points.
-                var propagated = swing - nextSwing * (2f / nextSwingSqr) * Vector3.Dot(nextSwing, swing);
+                var propagated = swing - chord * (2f / chordSqr) * Vector3.Dot(chord, swing);
 
-                var nextEdge = forward - nextSwing * (2f / nextSwingSqr) * Vector3.Dot(nextSwing, forward);
+                var reflectedForward = forward - chord * (2f / chordSqr) * Vector3.Dot(chord, forward);
                 // Unit tangents, as Tangent's length varies along the piece: only between equal
                 // lengths does this second reflection map the reflected tangent onto the new one.
-                var correctedEdge = nextForward.normalized - nextEdge.normalized;
+                var correctedEdge = nextForward.normalized - reflectedForward.normalized;
                 float correctedSqr = Vector3.Dot(correctedEdge, correctedEdge);
                 // When the reflected and actual tangents agree, the second reflection is skipped.
                 swing = correctedSqr > 1e-12f
