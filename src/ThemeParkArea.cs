@@ -315,8 +315,8 @@ namespace IxraTia
                 g.Box(new Vector3(0f, -0.3f, 0f), new Vector3(2.1f, 0.2f, 1.8f), Color.white, false);
                 g.Spawn(gondola.transform, "Gondola");
                 // Stay level as the wheel turns, like real gondolas.
-                KeepUpright k0 = gondola.AddComponent<KeepUpright>();
-                k0.Reference = site.Root;
+                KeepUpright upright = gondola.AddComponent<KeepUpright>();
+                upright.Reference = site.Root;
             }
             Spin spin = wheel.AddComponent<Spin>();
             // The axle direction.
