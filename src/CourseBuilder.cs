@@ -924,7 +924,7 @@ namespace IxraTia
             // Grid marks: a painted strip in front of each starting slot
             var gridMat = Surfaces.For(Color.white);
             var grid = new MeshBuild();
-            for (int s = 0; s < 8; s++)
+            for (int s = 0; s < CourseGenerator.GridSlots; s++)
             {
                 var (i, lateral) = CourseGenerator.GridSlot(c, s);
                 // Each mark sits 2.6 ahead of its slot and 0.015 above the road.

@@ -208,7 +208,7 @@ namespace IxraTia
                 }
                 // Relaxation could not do it: if the length budget allows, scale the
                 // whole loop up so its tightest corner widens to the minimum.
-                if (minR < MinTurnRadius && length * 24f * 1.03f / minR <= MaxLength)
+                if (minR < MinTurnRadius && length * MinTurnRadius * 1.03f / minR <= MaxLength)
                 {
                     // 24.72 is 1.03 × 24, so the tightest corner lands 3% above the minimum
                     // radius. The guard above checks that the scaled length still fits. With minR

@@ -25,7 +25,7 @@ public class OverpassModule : CourseModule {
 		return new PathBuilder(0)
 			.Straight(40f, 0f, 0f)
 			.Straight(90f, 0f, 0f).With(ModuleFlags.Bridge)
-			.ArcRise(42f, 270f * turn, 8f, 0f, 5f)
+			.ArcRise(42f, 270f * turn, Height, 0f, 5f)
 			.Straight(27f, 0f, 0f).With(ModuleFlags.Bridge | ModuleFlags.NoBarrier)
 			.Straight(30f, 0f, 0f).With(ModuleFlags.Bridge)
 			.Straight(18f, 0f, 0f).ArcRise(60f, 90f * turn, 0f, 0f, 0f).With(ModuleFlags.None)

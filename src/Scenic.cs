@@ -108,7 +108,7 @@ namespace IxraTia
         /// <summary>
         /// 48 bearing bins around the crater centre, 7.5 degrees each.
         /// </summary>
-        const int Bins = 48;
+        const int Bins = LavaPool.Bins;
         /// <summary>
         /// How far the ground sinks inside the rim.
         /// </summary>
