@@ -1228,7 +1228,7 @@ namespace IxraTia
                 high = Mathf.Max(high, height[i]);
                 steepest = Mathf.Max(steepest, Mathf.Abs(height[(i + 1) % n] - height[i]) / Spacing);
             }
-            float grade = Range(rng, BaseHeight, 1f);
+            float grade = Range(rng, 0.4f, 1f);
             // The smaller of a grade-limited and a height-limited scale. With raw steepest 0.02,
             // grade 0.5 and range 3: min(2.5, 4) = 2.5.
             float scale = Mathf.Min(MaxGradeLimit * grade / Mathf.Max(steepest, 0.0001f), MaxHillHeight / Mathf.Max(high - low, 0.0001f));
