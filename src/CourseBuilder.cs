@@ -142,7 +142,7 @@ namespace IxraTia
             var props = new PropBuilder();
             float skirt = 0.5f;
             // A pier pair every seventh sample, only where the deck is lifted 2.5 or more.
-            int pierEvery = Mathf.RoundToInt(7f);
+            int pierEvery = 7;
             for (int k = 0; k < n; k++)
             {
                 if (!c.Has(k, ModuleFlags.Bridge)) continue;
@@ -180,7 +180,7 @@ namespace IxraTia
         private bool OverRoad(Vector3 p, int near)
         {
             var c = Course;
-            int gap = Mathf.CeilToInt(20f);
+            int gap = 20;
             for (int k = 0; k < c.Count; k++)
             {
                 int d = Mathf.Abs(k - near);
@@ -380,8 +380,8 @@ namespace IxraTia
         private void FillToTunnel(bool[] covered, int start, int dir)
         {
             var c = Course;
-            int reach = Mathf.CeilToInt(300f);
-            int show = Mathf.CeilToInt(50f);
+            int reach = 300;
+            int show = 50;
             int found = -1;
             // The search gives up, filling nothing, at a module or a bridge. If a covered sample
             // is found within 300, the samples up to it are filled; otherwise 50 are. A covered
