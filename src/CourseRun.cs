@@ -3,7 +3,7 @@ using UnityEngine;
 namespace IxraTia
 {
     /// <summary>
-    /// Per-car course tracking against the TrackRenderer's "Course" data: where the car
+    /// Per-car course tracking against the CourseBuilder's Course data: where the car
     /// is on the centreline, lap counting, wrong-way and off-track detection, respawning.
     /// </summary>
     public class CourseRun
@@ -21,10 +21,10 @@ namespace IxraTia
         public int Sample => sample;
         public float Best => best;
 
-        CourseData C => Track.Course;
+        CourseData Course => Track.Course;
 
         /// <summary>Distance along the course, counting completed wraps.</summary>
-        public float Progress => wraps * C.Length + C.Distance[sample];
+        public float Progress => wraps * Course.Length + Course.Distance[sample];
 
         /// <summary>
         /// Finished is set once Lap reaches this.
@@ -186,9 +186,9 @@ namespace IxraTia
             Vector3 g = Track.Course.Points[sample];
             // Measured in the track's local space. On a 12m road the limit is 10m sideways, or 6m
             // below the centreline.
-            bool out_ = new Vector2(r.x - g.x, r.z - g.z).magnitude > Track.Course.Widths[sample] * 0.5f + 4f ||
+            bool offTrack = new Vector2(r.x - g.x, r.z - g.z).magnitude > Track.Course.Widths[sample] * 0.5f + 4f ||
                         r.y < g.y - 6f;
-            offTrackFor = out_ ? offTrackFor + dt : 0f;
+            offTrackFor = offTrack ? offTrackFor + dt : 0f;
             // ResetToTrack zeroes offTrackFor, so this fires once per 1.5s spell off track.
             if (offTrackFor > 1.5f && AutoReset) ResetToTrack();
 
