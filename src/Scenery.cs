@@ -21,8 +21,8 @@ namespace IxraTia
         /// Each call takes one draw from the shared rng, so adding, removing or reordering any call
         /// changes every later shape built from the same seed.
         /// </summary>
-        static float R(System.Random rng, float a, float b) => a + (float)rng.NextDouble() * (b - a);
-        static Quaternion Yaw(System.Random rng) => Quaternion.Euler(0f, R(rng, 0f, 360f), 0f);
+        static float Range(System.Random rng, float a, float b) => a + (float)rng.NextDouble() * (b - a);
+        static Quaternion Yaw(System.Random rng) => Quaternion.Euler(0f, Range(rng, 0f, 360f), 0f);
 
         // Conifer: trunk plus stacked tapering boughs.
         public static void Pine(PropBuilder p, Vector3 ground, float height, System.Random rng,
@@ -55,8 +55,8 @@ namespace IxraTia
             int blobs = 3 + rng.Next(0, 3);
             for (int b = 0; b < blobs; b++)
             {
-                float size = height * R(rng, 0.32f, 0.5f);
-                var offset = new Vector3(R(rng, -1, 1) * height * 0.18f, height * R(rng, 0.55f, 0.85f), R(rng, -1, 1) * height * 0.18f);
+                float size = height * Range(rng, 0.32f, 0.5f);
+                var offset = new Vector3(Range(rng, -1, 1) * height * 0.18f, height * Range(rng, 0.55f, 0.85f), Range(rng, -1, 1) * height * 0.18f);
                 // Only the first blob collides. When a second colour is given, odd blobs use it.
                 p.Box(ground + offset, Yaw(rng), new Vector3(size, size * 0.75f, size), (b % 2 == 0 || second == null) ? leaves : second.Value, b == 0);
             }
@@ -65,29 +65,29 @@ namespace IxraTia
         // Jungle tangle: splayed buttress trunk with drooping flat sheets.
         public static void Jungle(PropBuilder p, Vector3 ground, float height, System.Random rng)
         {
-            p.Prism(ground + Vector3.down * 2f, height + 2f, R(rng, 0.45f, 0.75f), DarkBark, 7, 0.35f);
+            p.Prism(ground + Vector3.down * 2f, height + 2f, Range(rng, 0.45f, 0.75f), DarkBark, 7, 0.35f);
             for (int b = 0; b < 3; b++)
             {
-                var rot = Quaternion.Euler(0f, b * 120f + R(rng, -20f, 20f), 0f);
+                var rot = Quaternion.Euler(0f, b * 120f + Range(rng, -20f, 20f), 0f);
                 p.Box(ground + rot * new Vector3(0f, 0.6f, 0.9f), rot * Quaternion.Euler(-35f, 0f, 0f),
                       new Vector3(0.3f, 1.6f, 1.6f), DarkBark);
             }
-            float spread = R(rng, 7f, 11f);
+            float spread = Range(rng, 7f, 11f);
             var top = ground + Vector3.up * height;
             for (int f = 0; f < 4; f++)
             {
-                var offset = new Vector3(R(rng, -0.4f, 0.4f) * spread, R(rng, -1.2f, 1.2f), R(rng, -0.4f, 0.4f) * spread);
-                p.Box(top + offset, Yaw(rng), new Vector3(spread * R(rng, 0.5f, 0.8f), R(rng, 1.4f, 2.4f), spread * R(rng, 0.5f, 0.8f)),
+                var offset = new Vector3(Range(rng, -0.4f, 0.4f) * spread, Range(rng, -1.2f, 1.2f), Range(rng, -0.4f, 0.4f) * spread);
+                p.Box(top + offset, Yaw(rng), new Vector3(spread * Range(rng, 0.5f, 0.8f), Range(rng, 1.4f, 2.4f), spread * Range(rng, 0.5f, 0.8f)),
                       f % 2 == 0 ? JungleGreen : JungleLight);
             }
             // Two to five drapes.
             int drapes = rng.Next(2, 6);
             for (int d = 0; d < drapes; d++)
             {
-                float len = R(rng, 2f, Mathf.Min(6f, height - 4f));
+                float len = Range(rng, 2f, Mathf.Min(6f, height - 4f));
                 // The centre is half a length lower, so each drape's top end hangs one unit under
                 // the canopy point.
-                var hang = top + new Vector3(R(rng, -0.4f, 0.4f) * spread, -1f - len * 0.5f, R(rng, -0.4f, 0.4f) * spread);
+                var hang = top + new Vector3(Range(rng, -0.4f, 0.4f) * spread, -1f - len * 0.5f, Range(rng, -0.4f, 0.4f) * spread);
                 p.Box(hang, Quaternion.identity, new Vector3(0.12f, len, 0.12f), JungleLight);
             }
         }
@@ -101,12 +101,12 @@ namespace IxraTia
             int lumps = 2 + rng.Next(0, 3);
             for (int l = 0; l < lumps; l++)
             {
-                float s = size * R(rng, 0.55f, 1f);
+                float s = size * Range(rng, 0.55f, 1f);
                 // The lift is 0.3 of the lump size, so each lump stays partly sunk into the
                 // ground.
-                var off = new Vector3(R(rng, -0.35f, 0.35f) * size, s * 0.3f, R(rng, -0.35f, 0.35f) * size);
-                var rot = Quaternion.Euler(R(rng, -18, 18), R(rng, 0, 360), R(rng, -18, 18));
-                p.Box(ground + off, rot, new Vector3(s, s * R(rng, 0.55f, 0.9f), s * R(rng, 0.8f, 1.2f)),
+                var off = new Vector3(Range(rng, -0.35f, 0.35f) * size, s * 0.3f, Range(rng, -0.35f, 0.35f) * size);
+                var rot = Quaternion.Euler(Range(rng, -18, 18), Range(rng, 0, 360), Range(rng, -18, 18));
+                p.Box(ground + off, rot, new Vector3(s, s * Range(rng, 0.55f, 0.9f), s * Range(rng, 0.8f, 1.2f)),
                       l == 0 ? tone : Color.Lerp(tone, DarkStone, 0.35f), l == 0);
                 if (snowCap && l == 0)
                     p.Box(ground + off + Vector3.up * s * 0.32f, rot, new Vector3(s * 0.9f, s * 0.15f, s * 1.05f), Snow);
@@ -130,10 +130,10 @@ namespace IxraTia
             for (int a = 0; a < arms; a++)
             {
                 float side = a == 0 ? 1f : -1f;
-                var rot = Quaternion.Euler(0f, R(rng, 0f, 360f), 0f);
-                float armHeight = height * R(rng, 0.35f, 0.6f);
+                var rot = Quaternion.Euler(0f, Range(rng, 0f, 360f), 0f);
+                float armHeight = height * Range(rng, 0.35f, 0.6f);
                 float reach = height * 0.22f;
-                float upLen = height * R(rng, 0.2f, 0.32f);
+                float upLen = height * Range(rng, 0.2f, 0.32f);
                 var baseAt = ground + Vector3.up * armHeight;
                 p.Box(baseAt + rot * new Vector3(side * reach * 0.5f, 0f, 0f), rot,
                       new Vector3(reach, girth * 1.6f, girth * 1.6f), green);
