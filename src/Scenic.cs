@@ -247,7 +247,7 @@ namespace IxraTia
         public override void Decorate(ModuleSite site)
         {
             var course = site.Course; var props = new PropBuilder();
-            Crater(course, site.Placement, out var center, out var edge, out var cr);
+            Crater(course, site.Placement, out var center, out var edge, out var roadY);
             var lavaMesh = props.For(Scenic.Lava);
             var glowMesh = props.For(new Color(1f, 0.8f, 0.2f));
 
@@ -258,14 +258,14 @@ namespace IxraTia
                 float r = 0;
                 // The double modulo wraps negative bins, since C#'s % keeps the dividend's sign;
                 // bin 0 averages bins 45..3.
-                for (int j = -3; j <= 3; j++) r += cr[((b + j) % Bins + Bins) % Bins];
+                for (int j = -3; j <= 3; j++) r += roadY[((b + j) % Bins + Bins) % Bins];
                 level[b] = r / 7 - LavaBelow;
                 // Mean of all levels, the height used at the vent.
                 mean += level[b] / Bins;
             }
 
             // 10 rings from the vent to 3% past the rim, a fan at the centre
-            Vector3 me(int i, float f, float lift = 0)
+            Vector3 RingPoint(int i, float f, float lift = 0)
             {
                 // Same wrap, so i + 1 at the last bin meets bin 0 and the ring closes.
                 int j = (i % Bins + Bins) % Bins;
@@ -280,7 +280,7 @@ namespace IxraTia
                 for (int k = 0; k < 10; k++)
                 {
                     float f0 = k / 10f, f1 = k == 9 ? 1.03f : (k + 1) / 10f;
-                    Vector3 a = me(i, f0), b = me(i, f1), c = me(i + 1, f0), d = me(i + 1, f1);
+                    Vector3 a = RingPoint(i, f0), b = RingPoint(i, f1), c = RingPoint(i + 1, f0), d = RingPoint(i + 1, f1);
                     // At f = 0 both inner corners are the centre, so the first ring is a fan of
                     // triangles.
                     if (k == 0) lavaMesh.Triangle(a, b, d, Vector3.up);
@@ -291,7 +291,7 @@ namespace IxraTia
             for (int i = 0; i < Bins; i++)
             {
                 // Lifted 0.08 so the seams sit above the lava surface rather than in it.
-                var a0 = me(i, 0, 0.08f); var b0 = me(i, 0.35f, 0.08f); var a1 = me(i + 1, 0.35f, 0.08f);
+                var a0 = RingPoint(i, 0, 0.08f); var b0 = RingPoint(i, 0.35f, 0.08f); var a1 = RingPoint(i + 1, 0.35f, 0.08f);
                 glowMesh.Triangle(a0, b0, a1, Vector3.up);
             }
 
@@ -307,7 +307,7 @@ namespace IxraTia
             });
 
             // Height taken from bin 0's road height only.
-            site.Fog(new List<Vector3> { new Vector3(center.x, cr[0] + 3, center.y) }, 140f, new Color(0.3f, 0.25f, 0.24f), 0.015f);
+            site.Fog(new List<Vector3> { new Vector3(center.x, roadY[0] + 3, center.y) }, 140f, new Color(0.3f, 0.25f, 0.24f), 0.015f);
             site.Spawn(props);
 
             var go = new GameObject("Lava");
@@ -315,7 +315,7 @@ namespace IxraTia
             var pool = go.AddComponent<LavaPool>();
             // The pool shares the cached arrays; changing them here also changes what later Ground
             // calls use.
-            pool.Center = center; pool.Edge = edge; pool.RoadY = cr;
+            pool.Center = center; pool.Edge = edge; pool.RoadY = roadY;
         }
     }
 }
