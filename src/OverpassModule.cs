@@ -78,7 +78,7 @@ public class OverpassModule : CourseModule {
 		CourseData course = site.Course;
 		int n = site.SampleCount;
 		// The high bridge sample and the ground road sample closest beneath it.
-		int nj = -1, roadK = -1;
+		int bridgeK = -1, roadK = -1;
 		// A point on the ground road the given distance before the crossing.
 		Vector3 RoadBefore(float meters) {
 			// This counts back meters / 2 samples and clamps at the first sample, so a crossing
@@ -104,27 +104,27 @@ public class OverpassModule : CourseModule {
 				gap.y = 0f;
 				if (gap.sqrMagnitude < closest) {
 					closest = gap.sqrMagnitude;
-					nj = k;
+					bridgeK = k;
 					roadK = m;
 				}
 			}
 		}
-		if (nj < 0) {
+		if (bridgeK < 0) {
 			return;
 		}
 		// The ground road is reached after the bridge, so no ramp is built and only walls go on
 		// the bridge.
-		if (roadK > nj) {
-			Vector3 at = course.Points[site.At(nj)];
-			Vector3 tan = course.Tangents[site.At(nj)];
+		if (roadK > bridgeK) {
+			Vector3 at = course.Points[site.At(bridgeK)];
+			Vector3 tan = course.Tangents[site.At(bridgeK)];
 			tan.y = 0f;
 			tan.Normalize();
 			// The tangent is turned 90° in the xz plane, to its right.
 			Vector3 sideways = new Vector3(tan.z, 0f, -tan.x);
 			// Walls down both sides of the bridge at the crossing.
 			foreach (float side in new float[] { -1f, 1f }) {
-				Vector3 o = at + sideways * (side * (site.Half(nj) + 0.25f));
-				props.Box(new Vector3(o.x, course.Points[site.At(nj)].y + 0.55f, o.z),
+				Vector3 o = at + sideways * (side * (site.Half(bridgeK) + 0.25f));
+				props.Box(new Vector3(o.x, course.Points[site.At(bridgeK)].y + 0.55f, o.z),
 					Quaternion.LookRotation(tan, Vector3.up), new Vector3(0.6f, 1.1f, 30f), Scenery.Steel,
 					collide: true);
 			}
@@ -135,14 +135,14 @@ public class OverpassModule : CourseModule {
 		along.y = 0f;
 		along.Normalize();
 		Vector3 across = new Vector3(along.z, 0f, -along.x);
-		Vector3 bridgeDir = course.Tangents[site.At(nj)];
+		Vector3 bridgeDir = course.Tangents[site.At(bridgeK)];
 		bridgeDir.y = 0f;
 		bridgeDir.Normalize();
-		Vector3 alsoBridgeAcross = new Vector3(bridgeDir.z, 0f, -bridgeDir.x);
-		float overpassHeight = course.Points[site.At(nj)].y;
-		float roadHalf = site.Half(nj);
+		Vector3 bridgeAcross = new Vector3(bridgeDir.z, 0f, -bridgeDir.x);
+		float overpassHeight = course.Points[site.At(bridgeK)].y;
+		float roadHalf = site.Half(bridgeK);
 		// The sign of this dot product picks which side of the bridge gets the closing wall.
-		float span = Mathf.Sign(Vector3.Dot(-along, alsoBridgeAcross));   // which side of the bridge
+		float wallSide = Mathf.Sign(Vector3.Dot(-along, bridgeAcross));   // which side of the bridge
 		float roadPast = 0.5f;
 
 		// A 25 degree ramp, 7.1m long, beside the ground road 72m before the crossing.
@@ -190,7 +190,7 @@ public class OverpassModule : CourseModule {
 			}
 		}
 		// A closing wall along the bridge's edge at the crossing.
-		Vector3 wend = course.Points[site.At(nj)] - alsoBridgeAcross * (span * (roadHalf + roadPast * 0.5f));
+		Vector3 wend = course.Points[site.At(bridgeK)] - bridgeAcross * (wallSide * (roadHalf + roadPast * 0.5f));
 		props.Box(new Vector3(wend.x, overpassHeight + 0.55f, wend.z),
 			Quaternion.LookRotation(bridgeDir, Vector3.up),
 			new Vector3(0.6f, 1.1f, 30f), stands, collide: true);
