@@ -51,16 +51,16 @@ namespace IxraTia
             // With no open sample there is nowhere to put the harbour, so it gets no props at all.
             if (pierStart < 0) return;
             // Midpoint sample where the ship is placed, e.g. open samples 10..90 give 50.
-            int fk = (pierStart + pierEnd) / 2;
+            int mid = (pierStart + pierEnd) / 2;
             // b multiplies every across offset, so the pier and water go opposite the side
             // Scenic.Bias reports and the yard goes the other way.
-            float b = Scenic.Bias(c, site.Placement, site.At(fk)) * -1f;
+            float b = Scenic.Bias(c, site.Placement, site.At(mid)) * -1f;
             var rng = site.Random;
             // The pier edge sits 22 inside the half-width, and the water runs from there to 60
             // beyond it.
-            float pierIn = site.Half(fk) - 22;
+            float pierIn = site.Half(mid) - 22;
 
-            Scenic.WaterStrip(props, site, pierStart, pierEnd, b * pierIn, b * (site.Half(fk) + 60),
+            Scenic.WaterStrip(props, site, pierStart, pierEnd, b * pierIn, b * (site.Half(mid) + 60),
                 k => site.BaseHeight(k) + 0.12f, Scenic.Water);
 
             // A pier post every 4 samples; since (k - pierStart) steps by 4, only every third post
@@ -83,18 +83,18 @@ namespace IxraTia
                     c.Right(site.At(k)) * b, 24, 24);
             }
 
-            var pat = site.Point(fk, b * (pierIn + 14), 0);
-            var facing = Quaternion.LookRotation(c.Tangents[site.At(fk)], Vector3.up);
-            float bh = site.BaseHeight(fk) + 0.12f;
-            props.Box(new Vector3(pat.x, bh + 3, pat.z), facing,
+            var ship = site.Point(mid, b * (pierIn + 14), 0);
+            var facing = Quaternion.LookRotation(c.Tangents[site.At(mid)], Vector3.up);
+            float bh = site.BaseHeight(mid) + 0.12f;
+            props.Box(new Vector3(ship.x, bh + 3, ship.z), facing,
                 new Vector3(18, 8, 110), new Color(0.16f, 0.20f, 0.30f));
-            props.Box(new Vector3(pat.x, bh + 7.5f, pat.z)
-                    - c.Tangents[site.At(fk)] * 38, facing,
+            props.Box(new Vector3(ship.x, bh + 7.5f, ship.z)
+                    - c.Tangents[site.At(mid)] * 38, facing,
                 new Vector3(14, 9, 18), new Color(0.9f, 0.9f, 0.9f));
             // Containers on the deck sit at -16, -4, 8, 20 and 32 along the hull.
             for (int k = -2; k <= 2; k++)
-                Scenic.Container(props, new Vector3(pat.x, bh + 8.4f, pat.z)
-                                        + c.Tangents[site.At(fk)] * (k * 12 + 8), facing, rng);
+                Scenic.Container(props, new Vector3(ship.x, bh + 8.4f, ship.z)
+                                        + c.Tangents[site.At(mid)] * (k * 12 + 8), facing, rng);
 
             for (int k = pierStart + 14; k < pierEnd - 14; k += 6)
             {
@@ -124,7 +124,7 @@ namespace IxraTia
                     for (int j = 0; j < stack; j++)
                         props.Box(s + Vector3.up * (1.3f + j * 2.6f),
                             site.Facing(k) * Quaternion.Euler(0, 90, 0),
-                            new Vector3(2.6f, 2.6f, 6), Scenic_ContainerColor(rng));
+                            new Vector3(2.6f, 2.6f, 6), ContainerColor(rng));
                 }
             }
 
@@ -149,6 +149,6 @@ namespace IxraTia
             }
         }
 
-        static Color Scenic_ContainerColor(System.Random rng) => Palette[rng.Next(Palette.Length)];
+        static Color ContainerColor(System.Random rng) => Palette[rng.Next(Palette.Length)];
     }
 }
