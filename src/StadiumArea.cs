@@ -103,7 +103,7 @@ namespace IxraTia
             {
                 float u = site.Range(2.5f, 6), v = site.Range(3, 9);
                 var yaw = Quaternion.Euler(0, site.Range(0, 360), 0);
-                Vector3 V(float or, float qm) => p + yaw * new Vector3(or, 0.08f, qm);
+                Vector3 V(float x, float z) => p + yaw * new Vector3(x, 0.08f, z);
                 props.MudPanel(V(-u, -v), V(u, -v), V(u, v), V(-u, v), muddy);
             }
 
@@ -111,9 +111,9 @@ namespace IxraTia
             // aisle.
             for (int k = s0; k < s1; k += 4)
             {
-                var at = site.Facing(k);
+                var facing = site.Facing(k);
                 foreach (float side in new[] { -1f, 1f })
-                    Stand(site, props, k, side * (site.Half(k) + 1.5f), side, at,
+                    Stand(site, props, k, side * (site.Half(k) + 1.5f), side, facing,
                         8, (k / 4) % 6 == 5);
             }
 
@@ -162,17 +162,17 @@ namespace IxraTia
             // Scoreboard 35 right of centre at the far end, facing back up the course.
             int far = s1;
             var dir2 = c.Tangents[site.At(far)];
-            var gate = site.OnGround(site.Point(far, 35, 0) + dir2 * 2);
+            var board = site.OnGround(site.Point(far, 35, 0) + dir2 * 2);
             var gf = Quaternion.LookRotation(-dir2, Vector3.up);
-            props.Box(gate + Vector3.up * 20, gf, new Vector3(26, 9, 1.2f),
+            props.Box(board + Vector3.up * 20, gf, new Vector3(26, 9, 1.2f),
                 new Color(0.08f, 0.09f, 0.12f));
             // Five panels 4.6 apart on the board's front (+z, up the course); the 0.7 offset is
             // just past the board's 0.6 half-thickness, so the faces don't overlap.
             for (int k = -2; k <= 2; k++)
-                props.Box(gate + Vector3.up * 20 + gf * new Vector3(k * 4.6f, 0, 0.7f),
+                props.Box(board + Vector3.up * 20 + gf * new Vector3(k * 4.6f, 0, 0.7f),
                     gf, new Vector3(3.4f, 5.4f, 0.1f), new Color(1f, 0.8f, 0.2f), false);
             foreach (float side in new[] { -9f, 9f })
-                props.Box(gate + Vector3.up * 8 + gf * new Vector3(side, 0, 0),
+                props.Box(board + Vector3.up * 8 + gf * new Vector3(side, 0, 0),
                     gf, new Vector3(1.4f, 16, 1.4f), ConcreteDark, true);
 
             // Floodlights 40 high, 24 beyond the edge at both ends and both sides.
