@@ -294,8 +294,8 @@ namespace IxraTia
             else
             {
                 // Chimneys on the roof
-                int lamps = rng.Next(0, 3);
-                for (int k = 0; k < lamps; k++)
+                int chimneys = rng.Next(0, 3);
+                for (int k = 0; k < chimneys; k++)
                 {
                     int row = rng.Next(0, rows);
                     var center = (lineA[row] + lineB[row]) * 0.5f + right[row] * ((float)rng.NextDouble() * 2f - 1f);

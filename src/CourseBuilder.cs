@@ -706,10 +706,10 @@ namespace IxraTia
                     // Normal of the ellipse at bt. Subtracting 90 degrees turns each brick's
                     // length along the curve.
                     var oc = new Vector2(Mathf.Cos(bt) / a, Mathf.Sin(bt) / h).normalized;
-                    float tol = Mathf.Atan2(oc.y, oc.x) * Mathf.Rad2Deg - 90f;
+                    float tilt = Mathf.Atan2(oc.y, oc.x) * Mathf.Rad2Deg - 90f;
                     var bc = Brick[(kk % 2 == 0) ? 1 : 3];
                     // Each ring brick is 3% longer than its chord so neighbours close up.
-                    props.Box(Point(ra.x, roadY + ra.y, 0.1f), rot * Quaternion.Euler(0, 0, tol),
+                    props.Box(Point(ra.x, roadY + ra.y, 0.1f), rot * Quaternion.Euler(0, 0, tilt),
                         new Vector3(bd.magnitude * 1.03f, 1.3f, 1.2f), bc, true);
                 }
 

@@ -214,11 +214,11 @@ namespace IxraTia
         public override ModulePath Path(System.Random rng)
         {
             float c = Side(rng);
-            float a = Range(rng, 62f, 85f), r = Range(rng, 34f, 48f);
-            // Angles of r, -2r, 2r and -r, times c, cancel, so the esses leave on the entry
+            float rr = Range(rng, 62f, 85f), a = Range(rng, 34f, 48f);
+            // Angles of a, -2a, 2a and -a, times c, cancel, so the esses leave on the entry
             // heading.
-            return new PathBuilder(0).Straight(15f).Arc(a, c * r, 0f, 8f).Arc(a, -2 * c * r, 0f, 8f)
-                .Arc(a, 2 * c * r, 0f, 8f).Arc(a, -c * r, 0f, 8f).Straight(15f)
+            return new PathBuilder(0).Straight(15f).Arc(rr, c * a, 0f, 8f).Arc(rr, -2 * c * a, 0f, 8f)
+                .Arc(rr, 2 * c * a, 0f, 8f).Arc(rr, -c * a, 0f, 8f).Straight(15f)
                 .Build(18f, ModuleFlags.None);
         }
     }

@@ -283,16 +283,16 @@ namespace IxraTia
             {
                 props.Prism(shed, 9f, 2.2f, Trim, 8, 1.3f, true);
                 props.Prism(shed + Vector3.up * 9f, 1.4f, 1.5f, BarnRoof, 8, 0.2f, true);
-                Vector3 sixteenth = shed + Vector3.up * 8f + rot * Vector3.forward * 1.5f;
+                Vector3 hub = shed + Vector3.up * 8f + rot * Vector3.forward * 1.5f;
                 // Four vanes 90 degrees apart, turned about the shed's forward axis and starting
                 // at 10 degrees.
                 foreach (float angle in new[] { 10f, 100f, 190f, 280f })
                 {
                     Vector3 d = rot * (Quaternion.AngleAxis(angle, Vector3.forward) * Vector3.up);
-                    Scenery.Beam(props, sixteenth, sixteenth + d * 5.2f, 0.12f, WoodDark, false);
-                    props.Panel(sixteenth + d * 1.2f, sixteenth + d * 5f,
-                        sixteenth + d * 5f + rot * Quaternion.AngleAxis(angle, Vector3.forward) * Vector3.right * 0.9f,
-                        sixteenth + d * 1.2f + rot * Quaternion.AngleAxis(angle, Vector3.forward) * Vector3.right * 0.9f,
+                    Scenery.Beam(props, hub, hub + d * 5.2f, 0.12f, WoodDark, false);
+                    props.Panel(hub + d * 1.2f, hub + d * 5f,
+                        hub + d * 5f + rot * Quaternion.AngleAxis(angle, Vector3.forward) * Vector3.right * 0.9f,
+                        hub + d * 1.2f + rot * Quaternion.AngleAxis(angle, Vector3.forward) * Vector3.right * 0.9f,
                         rot * Vector3.forward, Trim, false, false, true);
                 }
             }
