@@ -601,7 +601,7 @@ namespace IxraTia
             for (int i = 0; i < cc; i++) allPaths[i] = CourseModules.All[i].Path(rng);
             var startPath = CourseModules.Start.Path(rng);
 
-            int nDeck = Array.FindIndex(CourseModules.All, m => m.Name == "Pine forest");
+            int nForest = Array.FindIndex(CourseModules.All, m => m.Name == "Pine forest");
             int nEsses = Array.FindIndex(CourseModules.All, m => m.Name == "Esses");
 
             // Longest-first packing: each module goes onto whichever of the two
@@ -610,7 +610,7 @@ namespace IxraTia
             // Straight A already carries the start module and its following link.
             float[] chTips = { startPath.Points[startPath.Count - 1].y + 140f, 0f };
             var chOrder = new List<int>();
-            for (int i = 0; i < cc; i++) if (i != nDeck && i != nEsses) chOrder.Add(i);
+            for (int i = 0; i < cc; i++) if (i != nForest && i != nEsses) chOrder.Add(i);
             float TipOf(int i)
             {
                 ModulePath p = allPaths[i];
@@ -749,17 +749,17 @@ namespace IxraTia
             // the longer straight.
             Vector2 originB = new Vector2(far, 640f);
 
-            if (nDeck >= 0)
+            if (nForest >= 0)
             {
                 // Pine forest on the far turn, heading +y.
-                Vector2 deckUp = Vector2.up;
-                Vector2 deckRight = new Vector2(deckUp.y, -deckUp.x);
-                Vector2 deckStart = new Vector2(far + 160f, 160f);
-                Link(points, tags, endA, dirA, deckStart, deckUp);
-                AddModule(points, tags, CourseModules.All[nDeck], allPaths[nDeck], deckStart, deckUp, deckRight);
-                Vector2 deckEnd = points[points.Count - 1];
-                Vector2 deckDir = (deckEnd - points[points.Count - 2]).normalized;
-                Link(points, tags, deckEnd, deckDir, originB, fwdB);
+                Vector2 forestUp = Vector2.up;
+                Vector2 forestRight = new Vector2(forestUp.y, -forestUp.x);
+                Vector2 forestStart = new Vector2(far + 160f, 160f);
+                Link(points, tags, endA, dirA, forestStart, forestUp);
+                AddModule(points, tags, CourseModules.All[nForest], allPaths[nForest], forestStart, forestUp, forestRight);
+                Vector2 forestEnd = points[points.Count - 1];
+                Vector2 forestDir = (forestEnd - points[points.Count - 2]).normalized;
+                Link(points, tags, forestEnd, forestDir, originB, fwdB);
             }
             else Link(points, tags, endA, dirA, originB, fwdB);
 
