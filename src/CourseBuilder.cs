@@ -1107,7 +1107,7 @@ namespace IxraTia
             var verts = new Vector3[cols * rows];
             var colors = new Color[cols * rows];
             var uvs = new Vector2[cols * rows];
-            var quality = new float[cols * rows];
+            var roadEdge = new float[cols * rows];
             var paints = new Color[cols * rows];
             var paintMask = new float[cols * rows];
             var dirtMask = new float[cols * rows];
@@ -1290,27 +1290,27 @@ namespace IxraTia
                 // Mountains fade in from 1 to 13 past the nearest road edge.
                 height += hills * rise;
 
-                int roofModuleIndex = -1;
+                int ownerIndex = -1;
                 for (int m = 0; m < moduleCount; m++)
                 {
                     if (edgeByModule[m] < moduleEdge)
                     {
                         moduleEdge = edgeByModule[m];
-                        roofModuleIndex = m;
+                        ownerIndex = m;
                     }
                 }
                 // The module with the nearest edge owns this vertex's ground and paint. placements
                 // can hold nulls where module indices are unused.
-                CourseModule roofModule = roofModuleIndex >= 0 ? placements[roofModuleIndex]?.Module : null;
+                CourseModule ownerModule = ownerIndex >= 0 ? placements[ownerIndex]?.Module : null;
                 Color? paint = null;
                 bool buried = false;
-                if (roofModule != null)
+                if (ownerModule != null)
                 {
-                    var placement = placements[roofModuleIndex];
-                    int station = nearAt[roofModuleIndex];
+                    var placement = placements[ownerIndex];
+                    int station = nearAt[ownerIndex];
                     float otherEdge = plainEdge;
                     for (int m = 0; m < moduleCount; m++)
-                        if (m != roofModuleIndex) otherEdge = Mathf.Min(otherEdge, edgeByModule[m]);
+                        if (m != ownerIndex) otherEdge = Mathf.Min(otherEdge, edgeByModule[m]);
                     var query = new GroundQuery
                     {
                         Sample = station,
@@ -1324,9 +1324,9 @@ namespace IxraTia
                     };
                     // The module's ground shape is added only within its GroundReach, while its
                     // paint is taken at any distance.
-                    if (moduleEdge < roofModule.GroundReach)
-                        height += roofModule.Ground(c, placement, query);
-                    paint = roofModule.PaintAt(c, placement, query);
+                    if (moduleEdge < ownerModule.GroundReach)
+                        height += ownerModule.Ground(c, placement, query);
+                    paint = ownerModule.PaintAt(c, placement, query);
                     // Buried vertices lie under a NoRoad stretch of the owning module. They take
                     // full module paint and no near-road paint.
                     buried = moduleEdge < 0f && c.Has(station, ModuleFlags.NoRoad);
@@ -1355,8 +1355,8 @@ namespace IxraTia
                 int vi = row * cols + col;
                 verts[vi] = new Vector3(x, height, z);
                 uvs[vi] = new Vector2(x, z);
-                // A quality of 99 takes buried vertices out of the near-road paint.
-                quality[vi] = buried ? 99f : nearestEdge;
+                // A road edge of 99 takes buried vertices out of the near-road paint.
+                roadEdge[vi] = buried ? 99f : nearestEdge;
                 // Full dirt within 0.5 of a module-laid road edge, none past 3.5.
                 dirtMask[vi] = groundRoadEdge == float.MaxValue ? 0f
                     : Mathf.Clamp01(1f - (groundRoadEdge - 0.5f) / 3f);
@@ -1398,13 +1398,13 @@ namespace IxraTia
             {
                 var v = verts[i];
                 // Near-road red is full within 1 of the edge and gone by 5. At 3 it is 0.5.
-                float roof = Mathf.Clamp01(1f - (quality[i] - 1f) / 4f);
+                float nearRoad = Mathf.Clamp01(1f - (roadEdge[i] - 1f) / 4f);
                 float dirt = Mathf.Clamp01((Mathf.PerlinNoise(
-                    v.x * 0.03f + nRoadZ, v.z * 0.03f + 40f) - 0.64f) * 6f) * (1f - roof);
+                    v.x * 0.03f + nRoadZ, v.z * 0.03f + 40f) - 0.64f) * 6f) * (1f - nearRoad);
                 // Blue starts where the normal's y drops below 0.9 and is full at 0.775.
                 float steep = Mathf.Clamp01((0.9f - normals[i].y) * 8f);
                 // Near the road, module paint is cut by up to 60%.
-                colors[i] = Color.Lerp(new Color(roof, dirt, steep, 0f), paints[i], paintMask[i] * (1f - roof * 0.6f));
+                colors[i] = Color.Lerp(new Color(nearRoad, dirt, steep, 0f), paints[i], paintMask[i] * (1f - nearRoad * 0.6f));
                 if (dirtMask[i] > 0) colors[i] = Color.Lerp(colors[i], DirtPaint, dirtMask[i]);
             }
             mesh.colors = colors;
