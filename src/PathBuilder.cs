@@ -143,14 +143,13 @@ namespace IxraTia
         {
             // A plain lead-in and lead-out of `smoothing` metres, so the road
             // eases into and out of its shape at both ends.
-            float smooth = smoothing;
             var withEnds = new List<Segment>();
             // The lead-in and lead-out have zero curvature, width, bank, lift, bumps and flags.
             // Smooth counts samples past the ends as zero, and the lead-in and lead-out are never
             // shorter than the curvature window's half. So smoothing keeps the total turn exactly.
-            withEnds.Add(new Segment { Length = smooth });
+            withEnds.Add(new Segment { Length = smoothing });
             withEnds.AddRange(segments);
-            withEnds.Add(new Segment { Length = smooth, LiftTo = 0f });
+            withEnds.Add(new Segment { Length = smoothing, LiftTo = 0f });
 
             // Expand to per-sample parameters first...
             var curveAt = new List<float>();
