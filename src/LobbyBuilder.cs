@@ -128,7 +128,7 @@ namespace IxraTia
             var panel = new MeshBuild();
             // 3.8 is the post top (2.2) plus half the 3.2 m panel, so the panel rests on the
             // posts.
-            float high = 3.8000002f;
+            float high = 2.2f + 3.2f * 0.5f;
             panel.Box(at + Vector3.up * high, face,
                       new Vector3(width, 3.2f, 0.30f));
             panel.Spawn("Ready sign", root, Surfaces.For(ReadyGreen), true);
