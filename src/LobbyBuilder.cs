@@ -212,28 +212,27 @@ namespace IxraTia
             float w = 0.5f;
 
             var shed = new MeshBuild();
-            // The interior is 14 by 16 m, twice halfW and halfD; the literals 14 and 16 here and
-            // below must track those halves.
-            shed.Block(new Vector3(-halfW - w, 0f, -halfD - w), new Vector3(w, h, 16f + 2 * w)); // side
-            shed.Block(new Vector3(halfW, 0f, -halfD - w), new Vector3(w, h, 16f + 2 * w)); // side
-            shed.Block(new Vector3(-halfW, 0f, -halfD - w), new Vector3(14f, h, w)); // back
+            // The interior is 14 by 16 m, twice halfW and halfD.
+            shed.Block(new Vector3(-halfW - w, 0f, -halfD - w), new Vector3(w, h, 2 * halfD + 2 * w)); // side
+            shed.Block(new Vector3(halfW, 0f, -halfD - w), new Vector3(w, h, 2 * halfD + 2 * w)); // side
+            shed.Block(new Vector3(-halfW, 0f, -halfD - w), new Vector3(2 * halfW, h, w)); // back
             // Jambs either side of the door, and the strip above it.
             float jamb = 1.5f;
             shed.Block(new Vector3(-halfW, 0f, halfD), new Vector3(jamb, h, w)); // jamb
             shed.Block(new Vector3(halfW - jamb, 0f, halfD), new Vector3(jamb, h, w)); // jamb
             // Leaves an opening 11 m wide and 5.5 m tall; the strip fills from 5.5 m up to the
             // roofline.
-            shed.Block(new Vector3(-halfW + jamb, 5.5f, halfD), new Vector3(14f - 2 * jamb, h - 5.5f, w)); // over the door
+            shed.Block(new Vector3(-halfW + jamb, 5.5f, halfD), new Vector3(2 * halfW - 2 * jamb, h - 5.5f, w)); // over the door
             shed.Spawn("Walls", t, Surfaces.For(SurfaceKind.Corrugated, ShedGrey), true);
 
             var floor = new MeshBuild { UvPerMeter = 1f / 4f };
             floor.Block(new Vector3(-halfW - w, -0.3f, -halfD - w),
-                        new Vector3(14f + 2 * w, 0.33f, 16f + 2 * w));
+                        new Vector3(2 * halfW + 2 * w, 0.33f, 2 * halfD + 2 * w));
             floor.Spawn("Floor", t, ConcreteMaterial, true);
 
             var roof = new MeshBuild();
             roof.Block(new Vector3(-halfW - w - 0.3f, h, -halfD - w - 0.3f),
-                       new Vector3(14f + 2 * w + 0.6f, 0.4f, 16f + 2 * w + 0.6f));
+                       new Vector3(2 * halfW + 2 * w + 0.6f, 0.4f, 2 * halfD + 2 * w + 0.6f));
             // The roof casts no shadow.
             roof.Spawn("Roof", t, Surfaces.For(SurfaceKind.Corrugated, RoofGrey), true)
                 .GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -243,7 +242,7 @@ namespace IxraTia
             // 0.05 m proud of the walls so the band doesn't z-fight with them; it runs from 6.2 to
             // 6.7 m.
             bar.Block(new Vector3(-halfW - w - 0.05f, h - 0.8f, -halfD - w - 0.05f),
-                      new Vector3(14f + 2 * w + 0.1f, 0.5f, 16f + 2 * w + 0.1f));
+                      new Vector3(2 * halfW + 2 * w + 0.1f, 0.5f, 2 * halfD + 2 * w + 0.1f));
             garage.Stripe = bar.Spawn("Stripe", t, Surfaces.For(color), false).GetComponent<MeshRenderer>();
 
             var door = new GameObject("Door").transform;
