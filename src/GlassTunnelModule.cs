@@ -23,7 +23,7 @@ namespace IxraTia
         {
             return new PathBuilder()
                 .Straight(20f)
-                .Rise(150f, -18f)
+                .Rise(150f, -Depth)
                 .Arc(Range(rng, 90f, 120f), Range(rng, 35f, 50f) * Side(rng), 0f)
                 .Straight(30f)
                 .Arc(Range(rng, 90f, 120f), Range(rng, 35f, 50f) * Side(rng), 0f)
@@ -44,7 +44,7 @@ namespace IxraTia
         /// <summary>
         /// This is 0.85 of LakeRadius (175 × 0.85), so the sand stops short of the water's edge.
         /// </summary>
-        private const float LakeOuter = 148.75f;
+        private const float LakeOuter = LakeRadius * 0.85f;
 
         private const float WaterFog = 0.022f;
 
