@@ -90,7 +90,7 @@ namespace IxraTia
             if (q.Edge < 0f) return 0f;
             // Zero while OtherEdge is 4 or less and one from 24 up, so fields never rise against
             // another stretch of road. For example, OtherEdge 14 gives 0.5.
-            float side = Mathf.Clamp01((q.OtherEdge - 4f) / 20f);
+            float yield = Mathf.Clamp01((q.OtherEdge - 4f) / 20f);
             // Flat up to 5 m from the edge, full height from 27 m, eased in between.
             float fade = Mathf.SmoothStep(0f, 1f, (q.Edge - 5f) / 22f);
             // Rolling fields rising away from the track.
@@ -104,7 +104,7 @@ namespace IxraTia
             // Zero within 26 m of the yard and one beyond 46 m. Props placed further out than 26 m
             // may stand on rising ground.
             float hollow = Mathf.SmoothStep(0f, 1f, (Vector2.Distance(q.Point, yard) - 26f) / 20f);
-            return field * fade * side * hollow;
+            return field * fade * yield * hollow;
         }
 
         public override Color? PaintAt(CourseData c, CourseData.Placement p, GroundQuery q)

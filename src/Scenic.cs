@@ -87,8 +87,8 @@ namespace IxraTia
                 i => site.Point(i, 0).y + 0.05f, Scenic.Water);
 
             // mist over the pool
-            var top2 = site.Point(mid, inner * (site.Half(mid) + 6), 5);
-            site.Fog(new[] { top2 }, 45f, new Color(0.85f, 0.9f, 0.95f), 0.02f);
+            var mist = site.Point(mid, inner * (site.Half(mid) + 6), 5);
+            site.Fog(new[] { mist }, 45f, new Color(0.85f, 0.9f, 0.95f), 0.02f);
 
             // a forest, thinner on the inner side
             ModuleScatter.Beside(site, 5f, 4f, 70f, (p, s) =>

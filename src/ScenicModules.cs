@@ -164,7 +164,7 @@ namespace IxraTia
         {
             var course = site.Course;
             var props = new PropBuilder();
-            var props2 = new MeshBuild();
+            var rocks = new MeshBuild();
             int mid = site.SampleCount / 2;
             float sea = SeaSide(course, site.Placement);
 
@@ -179,7 +179,7 @@ namespace IxraTia
                 int j = site.Random.Next(site.SampleCount);
                 var at = site.Beside(j, sea * (site.Half(j) + site.Range(20f, 110f)));
                 // Each rock base sits one unit below the water surface.
-                Nature.Outcrop(props2, new Vector3(at.x, site.BaseHeight(j) - WaterLevel - 1f, at.z), site.Range(4f, 14f), site.Random, Nature.RockPaint);
+                Nature.Outcrop(rocks, new Vector3(at.x, site.BaseHeight(j) - WaterLevel - 1f, at.z), site.Range(4f, 14f), site.Random, Nature.RockPaint);
             }
 
             // Lighthouse on the landward side, near the middle.
@@ -204,13 +204,13 @@ namespace IxraTia
                 if (s == sea)
                 {
                     // Roughly 15% of seaward spots get a boulder.
-                    if (site.Random.NextDouble() < 0.15) Nature.Outcrop(props2, p, site.Range(1.5f, 4f), site.Random, Nature.RockPaint);
+                    if (site.Random.NextDouble() < 0.15) Nature.Outcrop(rocks, p, site.Range(1.5f, 4f), site.Random, Nature.RockPaint);
                 }
                 else
                     Scenery.Bush(props, p, site.Range(0.5f, 1.2f), site.Random, new Color(0.3f, 0.45f, 0.2f));
             }, 2f);
 
-            site.SpawnNature(props2, "sea stacks", true);
+            site.SpawnNature(rocks, "sea stacks", true);
             site.Spawn(props, "props");
         }
     }
