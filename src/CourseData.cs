@@ -28,13 +28,13 @@ namespace IxraTia
         // Banking angle at each point, degrees.
         public float[] Bank;
 
-        // Height at the point minus its neighbour behind it.
+        // Height the owning module lifts the point by, above the course's own hills.
         public float[] Lift;
 
-        // Road width at the point minus its neighbour behind it.
+        // Width the owning module adds to the road at the point (negative narrows it).
         public float[] WidthDelta;
 
-        // Which line the sample is: 0 left, 1 centre, 2 right.
+        // Sideways offset of the driving line from the centre-line at the point.
         public float[] Line;
         public ModuleFlags[] Flags;
 
