@@ -14,7 +14,7 @@ namespace IxraTia
         /// <summary>
         /// Grid cell edge in metres. Block positions and sizes all count whole cells.
         /// </summary>
-        private const float Cell = 0.25f;
+        private const float Cell = BlockCatalog.Cell;
         private const int UndoLimit = 200;
         private const int ThumbnailLayer = 31;
         /// <summary>

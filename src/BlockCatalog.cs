@@ -18,7 +18,7 @@ namespace IxraTia
         /// One cell is 0.25 m, so a size in cells times Cell gives metres: the 2×2×2 Seat is 0.5 m
         /// per side and a 12-cell axis is 3 m.
         /// </summary>
-        public const float Cell = 25f / 100f;
+        public const float Cell = 0.25f;
         public const int MaxSize = 12;
         public const int PartCap = 300;
 

@@ -5,7 +5,7 @@ namespace IxraTia
 {
     public static class BlockMeshes
     {
-        private const float Cell = 0.25f;
+        private const float Cell = BlockCatalog.Cell;
 
         // A plate's backing is 12mm thick and its face sits 8mm on top of it.
         private const float PlateBack = 0.012f;

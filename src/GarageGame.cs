@@ -1641,8 +1641,8 @@ namespace IxraTia
             {
                 // Block cells are 0.25 units. A block at (4,0,0) sized (4,2,8) spans (1,0,0) to
                 // (2,0.5,2).
-                Vector3 low = (Vector3)block.min * 0.25f;
-                Vector3 high = low + (Vector3)block.RotatedSize * 0.25f;
+                Vector3 low = (Vector3)block.min * BlockCatalog.Cell;
+                Vector3 high = low + (Vector3)block.RotatedSize * BlockCatalog.Cell;
                 min = Vector3.Min(min, low);
                 max = Vector3.Max(max, high);
             }

@@ -19,7 +19,7 @@ namespace IxraTia
         /// One cell is 0.25 world units. For example, min (0,0,0) and rotated size (2,1,4) give a
         /// centre of (0.25, 0.125, 0.5).
         /// </summary>
-        public Vector3 Center => ((Vector3)min + (Vector3)RotatedSize * 0.5f) * 0.25f;
+        public Vector3 Center => ((Vector3)min + (Vector3)RotatedSize * 0.5f) * BlockCatalog.Cell;
 
         public Quaternion Rotation => GridOrientation.Rotation(orientation);
 
