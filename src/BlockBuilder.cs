@@ -891,8 +891,8 @@ namespace IxraTia
                     // lower middle for an even size: 4 cells gives 1.
                     min[axis] = cell[axis] - (grab.HasValue ? Mathf.Clamp(grab.Value[axis], 0, size[axis] - 1) : (size[axis] - 1) / 2);
                     // Kept inside the build area, where it fits there.
-                    int lo = axis == 1 ? 0 : -12;
-                    int hi = axis == 1 ? 16 : 12;
+                    int lo = axis == 1 ? 0 : -VehicleDesign.Half;
+                    int hi = axis == 1 ? VehicleDesign.Height : VehicleDesign.Half;
                     if (hi - lo >= size[axis]) min[axis] = Mathf.Clamp(min[axis], lo, hi - size[axis]);
                 }
             }
@@ -1164,7 +1164,7 @@ namespace IxraTia
                 return;
             }
             var rotated = b.RotatedSize;
-            rotated[worldAxis] = Mathf.Clamp(rotated[worldAxis] + delta, 1, 12);
+            rotated[worldAxis] = Mathf.Clamp(rotated[worldAxis] + delta, 1, BlockCatalog.MaxSize);
             b.size = LocalSize(b.orientation, rotated);
             string message = "Size " + rotated.x + " x " + rotated.y + " x " + rotated.z;
             if (Selected >= 0 && !Dragging) { EditSelected(b, message); return; }
@@ -1331,7 +1331,7 @@ namespace IxraTia
             var lo = handleStart.min;
             var hi = lo + handleStart.RotatedSize;
             // Longest block side in cells, the same as Resize's clamp.
-            int max = 12;
+            int max = BlockCatalog.MaxSize;
             if (handle == 4)
             {
                 // Moving the top: the base stays where it is.

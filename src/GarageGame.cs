@@ -2343,7 +2343,7 @@ namespace IxraTia
                 string v = "engine points " + points + "/" + max; if (points > max) v = "<color=#ff8a80>" + v + "</color>";
                 // 300 parts is also the most the server takes in a design it receives.
                 string status = "<b>Your garage</b>   " + b.Design.Count + "/"
-                    + 300 + " parts   " + v + "   power cores "
+                    + BlockCatalog.PartCap + " parts   " + v + "   power cores "
                     + b.Design.CountOf(BlockType.PowerCore) + "/" + BlockCatalog.MaxPowerCores
                     + (b.Mirror ? "   mirror on" : "");
                 if (b.Selected >= 0)
@@ -3841,7 +3841,7 @@ namespace IxraTia
                 reader.ReadValueSafe(out byte[] data);
                 VehicleDesign design = NetProtocol.Unpack(data);
                 // Designs over 300 parts, or ones that can't be read, are refused.
-                if (design == null || design.Count > 300)
+                if (design == null || design.Count > BlockCatalog.PartCap)
                 {
                     Debug.Log("[room] " + slot.Name + " test drives, but their design "
                         + (design == null ? "couldn't be read" : "has too many parts"));
@@ -4127,7 +4127,7 @@ namespace IxraTia
             VehicleDesign design = NetProtocol.Unpack(data);
             // A design that can't be read, or has over 300 parts, is ignored, and the old one is
             // kept.
-            if (design != null && design.Count <= 300) slot.Design = design;
+            if (design != null && design.Count <= BlockCatalog.PartCap) slot.Design = design;
         }
 
         private void OnMyCarMessage(ulong sender, FastBufferReader reader)

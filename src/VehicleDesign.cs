@@ -161,7 +161,7 @@ namespace IxraTia
         /// <summary>Why a block couldn't go in this place, or null if it can.</summary>
         public string CheckPlacement(BlockData block)
         {
-            if (blocks.Count >= 300) return "Part limit reached (" + 300 + ")";
+            if (blocks.Count >= BlockCatalog.PartCap) return "Part limit reached (" + BlockCatalog.PartCap + ")";
             if (block.type == BlockType.Seat && HasSeat()) return "Only one seat";
             if (block.type == BlockType.PowerCore && CountOf(BlockType.PowerCore) >= BlockCatalog.MaxPowerCores)
                 return "Power core limit reached (" + BlockCatalog.MaxPowerCores + ")";
@@ -217,7 +217,7 @@ namespace IxraTia
                 var type = blocks[i].type;
                 // Each connected power core gives exactly one point. Unattached cores and engines
                 // count for nothing.
-                if (type == BlockType.PowerCore) available += 1;
+                if (type == BlockType.PowerCore) available += BlockCatalog.PowerCorePoints;
                 else if (BlockCatalog.IsEngine(type)) used += EngineSpec.For(type).Points;
             }
         }
