@@ -617,11 +617,11 @@ namespace IxraTia
                 col.size = new Vector3(0.1f, 0.1f, 0.22f);
                 // 100 plus the direction keeps arrows apart from the resize handles 0 to 4 in
                 // PointerTarget and UpdateMouse.
-                o.AddComponent<HandleTag>().Index = 100 + axis;
+                o.AddComponent<HandleTag>().Index = HandleTag.Arrow + axis;
                 arrows.Add(o.transform);
             }
             var blockCenter = (back + fore) * 0.5f;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < arrowCount; i++)
             {
                 var w = (Vector3)ArrowDirs[i];
                 float push = 0.05f + (i == 2 && resizable ? 0.14f : 0);   // the top one clears the up handle
@@ -1300,7 +1300,7 @@ namespace IxraTia
 
             var back = (Vector3)handleStart.min * Cell;
             var fore = back + (Vector3)handleStart.RotatedSize * Cell;
-            if (index == 4)
+            if (index == HandleTag.Top)
             {
                 // The height handle targets a fixed y, so it drags through a plane facing the camera.
                 var facing = DesktopCamera ? DesktopCamera.transform.forward : transform.forward;
@@ -1332,7 +1332,7 @@ namespace IxraTia
             var hi = lo + handleStart.RotatedSize;
             // Longest block side in cells, the same as Resize's clamp.
             int max = BlockCatalog.MaxSize;
-            if (handle == 4)
+            if (handle == HandleTag.Top)
             {
                 // Moving the top: the base stays where it is.
                 hi.y = Mathf.Clamp(Mathf.RoundToInt(point.y), lo.y + 1, lo.y + max);
@@ -1452,8 +1452,8 @@ namespace IxraTia
                             PointerTarget(out int handle, out int block, out pressPoint);
                             // A press on an arrow beats a press on the block under it (a
                             // separate collider the block's box can't swallow).
-                            if (handle >= 100 && Selected >= 0)
-                                BeginArrowDrag(handle - 100);
+                            if (handle >= HandleTag.Arrow && Selected >= 0)
+                                BeginArrowDrag(handle - HandleTag.Arrow);
                             else if (handle >= 0 && Selected >= 0)
                                 BeginHandleDrag(handle);
                             else
