@@ -601,7 +601,7 @@ namespace IxraTia
             const int arrowCount = 6;   // one per direction, matching ArrowDirs below
             while (arrows.Count < arrowCount)
             {
-                int axis = arrows.Count;
+                int dir = arrows.Count;
                 var o = new GameObject("Move arrow");
                 o.layer = BuildLayer;
                 o.transform.SetParent(transform, false);
@@ -609,7 +609,7 @@ namespace IxraTia
                 o.AddComponent<MeshFilter>().sharedMesh = ArrowMesh;
                 var r = o.AddComponent<MeshRenderer>();
                 // Arrows 0 and 1 are red (x), 2 and 3 green (y), 4 and 5 blue (z).
-                r.sharedMaterial = ArrowMaterial(axis / 2);
+                r.sharedMaterial = ArrowMaterial(dir / 2);
                 r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 var col = o.AddComponent<BoxCollider>();
                 // The box covers the mesh from 0 to its 0.22 tip, before the 1.4 scale.
@@ -617,7 +617,7 @@ namespace IxraTia
                 col.size = new Vector3(0.1f, 0.1f, 0.22f);
                 // 100 plus the direction keeps arrows apart from the resize handles 0 to 4 in
                 // PointerTarget and UpdateMouse.
-                o.AddComponent<HandleTag>().Index = HandleTag.Arrow + axis;
+                o.AddComponent<HandleTag>().Index = HandleTag.Arrow + dir;
                 arrows.Add(o.transform);
             }
             var blockCenter = (back + fore) * 0.5f;
