@@ -889,7 +889,7 @@ namespace IxraTia
                     w.WriteValueSafe(value);
                     value = (byte)ModulePlan[position];
                     w.WriteValueSafe(value);
-                    Send("br.vote", 0, w, NetworkDelivery.ReliableSequenced);
+                    Send(NetProtocol.Vote, 0, w, NetworkDelivery.ReliableSequenced);
                 }
                 finally { w.Dispose(); }
 
@@ -2571,7 +2571,7 @@ namespace IxraTia
                 w.WriteValueSafe(Settings.Modules);
                 value = (byte)Settings.ModuleCount;
                 w.WriteValueSafe(value);
-                Send("br.settings", 0, w, NetworkDelivery.ReliableSequenced);
+                Send(NetProtocol.Settings, 0, w, NetworkDelivery.ReliableSequenced);
             }
             finally { w.Dispose(); }
         }
@@ -2583,7 +2583,7 @@ namespace IxraTia
             {
                 byte value = (byte)color;
                 w.WriteValueSafe(value);
-                Send("br.color", 0, w, NetworkDelivery.ReliableSequenced);
+                Send(NetProtocol.PickColor, 0, w, NetworkDelivery.ReliableSequenced);
             }
             finally { w.Dispose(); }
         }
@@ -2615,7 +2615,7 @@ namespace IxraTia
                 byte from = (byte)colorAskFrom;
                 w.WriteValueSafe(from);
                 w.WriteValueSafe(answer);
-                Send("br.colorreply", 0, w, NetworkDelivery.ReliableSequenced);
+                Send(NetProtocol.ColorReply, 0, w, NetworkDelivery.ReliableSequenced);
             }
             finally { w.Dispose(); }
             // Cleared once answered, so the popup closes.
@@ -2669,7 +2669,7 @@ namespace IxraTia
                 w.WriteValueSafe(action);
                 byte value = (byte)slot;
                 w.WriteValueSafe(value);
-                Send("br.admin", 0, w, NetworkDelivery.ReliableSequenced);
+                Send(NetProtocol.Admin, 0, w, NetworkDelivery.ReliableSequenced);
             }
             finally { w.Dispose(); }
         }
@@ -2715,12 +2715,12 @@ namespace IxraTia
 
             // Handlers are registered only after StartClient succeeded.
             CustomMessagingManager messages = manager.CustomMessagingManager;
-            messages.RegisterNamedMessageHandler("br.welcome", OnWelcome);
-            messages.RegisterNamedMessageHandler("br.room", OnRoom);
-            messages.RegisterNamedMessageHandler("br.design", OnDesign);
-            messages.RegisterNamedMessageHandler("br.cars", OnCars);
-            messages.RegisterNamedMessageHandler("br.colorask", OnColorAsk);
-            messages.RegisterNamedMessageHandler("br.notice", OnNotice);
+            messages.RegisterNamedMessageHandler(NetProtocol.Welcome, OnWelcome);
+            messages.RegisterNamedMessageHandler(NetProtocol.Room, OnRoom);
+            messages.RegisterNamedMessageHandler(NetProtocol.Design, OnDesign);
+            messages.RegisterNamedMessageHandler(NetProtocol.Cars, OnCars);
+            messages.RegisterNamedMessageHandler(NetProtocol.ColorAsk, OnColorAsk);
+            messages.RegisterNamedMessageHandler(NetProtocol.Notice, OnNotice);
             colorAskFrom = -1;
         }
 
@@ -3153,7 +3153,7 @@ namespace IxraTia
                 {
                     // Garage and version are left as 0. The server fills in its own values.
                     CarState.Of(local.Car, local.Index, 0, now).Write(ref w);
-                    Send("br.mycar", 0, w, NetworkDelivery.Unreliable);
+                    Send(NetProtocol.MyCar, 0, w, NetworkDelivery.Unreliable);
                     posesSent++;
                 }
                 finally { w.Dispose(); }
@@ -3170,7 +3170,7 @@ namespace IxraTia
             {
                 w.WriteValueSafe(data);
                 // Fragmented, because a design of up to 300 parts can be bigger than one packet.
-                Send("br.mydesign", 0, w, NetworkDelivery.ReliableFragmentedSequenced);
+                Send(NetProtocol.MyDesign, 0, w, NetworkDelivery.ReliableFragmentedSequenced);
             }
             finally { w.Dispose(); }
         }
@@ -3184,7 +3184,7 @@ namespace IxraTia
             {
                 w.WriteValueSafe(on);
                 if (on) w.WriteValueSafe(data);
-                Send("br.testing", 0, w, NetworkDelivery.ReliableFragmentedSequenced);
+                Send(NetProtocol.Testing, 0, w, NetworkDelivery.ReliableFragmentedSequenced);
             }
             finally { w.Dispose(); }
             // The design just sent counts as sent, so the once-a-second update does not send it
@@ -3600,14 +3600,14 @@ namespace IxraTia
 
             Net = Mode.Server;
             CustomMessagingManager messages = manager.CustomMessagingManager;
-            messages.RegisterNamedMessageHandler("br.testing", OnTestingMessage);
-            messages.RegisterNamedMessageHandler("br.vote", OnVoteMessage);
-            messages.RegisterNamedMessageHandler("br.mydesign", OnMyDesignMessage);
-            messages.RegisterNamedMessageHandler("br.mycar", OnMyCarMessage);
-            messages.RegisterNamedMessageHandler("br.settings", OnSettingsMessage);
-            messages.RegisterNamedMessageHandler("br.color", OnColorMessage);
-            messages.RegisterNamedMessageHandler("br.colorreply", OnColorReplyMessage);
-            messages.RegisterNamedMessageHandler("br.admin", OnAdminMessage);
+            messages.RegisterNamedMessageHandler(NetProtocol.Testing, OnTestingMessage);
+            messages.RegisterNamedMessageHandler(NetProtocol.Vote, OnVoteMessage);
+            messages.RegisterNamedMessageHandler(NetProtocol.MyDesign, OnMyDesignMessage);
+            messages.RegisterNamedMessageHandler(NetProtocol.MyCar, OnMyCarMessage);
+            messages.RegisterNamedMessageHandler(NetProtocol.Settings, OnSettingsMessage);
+            messages.RegisterNamedMessageHandler(NetProtocol.PickColor, OnColorMessage);
+            messages.RegisterNamedMessageHandler(NetProtocol.ColorReply, OnColorReplyMessage);
+            messages.RegisterNamedMessageHandler(NetProtocol.Admin, OnAdminMessage);
 
             // Bans, blocks and open asks belong to one room and start empty.
             joinOrder.Clear();
@@ -3755,7 +3755,7 @@ namespace IxraTia
                 w.WriteValueSafe(Settings.Modules);
                 value = (byte)Settings.ModuleCount;
                 w.WriteValueSafe(value);
-                Send("br.welcome", id, w, NetworkDelivery.ReliableFragmentedSequenced);
+                Send(NetProtocol.Welcome, id, w, NetworkDelivery.ReliableFragmentedSequenced);
             }
             finally { w.Dispose(); }
 
@@ -3962,7 +3962,7 @@ namespace IxraTia
                 // them. A missing color (-1) is offered as 0.
                 value = (byte)Mathf.Max(0, slot.ColorIndex);
                 w.WriteValueSafe(value);
-                Send("br.colorask", owner.ClientId, w, NetworkDelivery.ReliableSequenced);
+                Send(NetProtocol.ColorAsk, owner.ClientId, w, NetworkDelivery.ReliableSequenced);
             }
             finally { w.Dispose(); }
 
@@ -4027,7 +4027,7 @@ namespace IxraTia
             try
             {
                 w.WriteValueSafe(text, false);
-                Send("br.notice", to, w, NetworkDelivery.ReliableSequenced);
+                Send(NetProtocol.Notice, to, w, NetworkDelivery.ReliableSequenced);
             }
             finally { w.Dispose(); }
         }
@@ -4189,7 +4189,7 @@ namespace IxraTia
                 value = (byte)slot.DesignVersion;
                 w.WriteValueSafe(value);
                 w.WriteValueSafe(data);
-                Send("br.design", to, w, NetworkDelivery.ReliableFragmentedSequenced);
+                Send(NetProtocol.Design, to, w, NetworkDelivery.ReliableFragmentedSequenced);
             }
             finally { w.Dispose(); }
         }
@@ -4268,7 +4268,7 @@ namespace IxraTia
                 byte count = (byte)states.Count;
                 w.WriteValueSafe(count);
                 foreach (CarState state in states) state.Write(ref w);
-                network.CustomMessagingManager.SendNamedMessageToAll("br.cars", w, NetworkDelivery.Unreliable);
+                network.CustomMessagingManager.SendNamedMessageToAll(NetProtocol.Cars, w, NetworkDelivery.Unreliable);
             }
             finally { w.Dispose(); }
         }
@@ -4356,7 +4356,7 @@ namespace IxraTia
                     w.WriteValueSafe(result.BestLap);
                 }
 
-                network.CustomMessagingManager.SendNamedMessageToAll("br.room", w, NetworkDelivery.ReliableFragmentedSequenced);
+                network.CustomMessagingManager.SendNamedMessageToAll(NetProtocol.Room, w, NetworkDelivery.ReliableFragmentedSequenced);
             }
             finally { w.Dispose(); }
         }
