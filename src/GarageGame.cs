@@ -484,8 +484,8 @@ namespace IxraTia
             GUILayout.Label("The server sends a room code to share with friends. Rooms close when everyone has left.", notice);
 
             GUILayout.FlexibleSpace();
-            if (GUILayout.Button("Run a test server here (port " + 7777 + ")", GUILayout.Height(24)))
-                Later(() => StartServerRoom(7777));
+            if (GUILayout.Button("Run a test server here (port " + NetProtocol.DefaultPort + ")", GUILayout.Height(24)))
+                Later(() => StartServerRoom(NetProtocol.DefaultPort));
             GUI.enabled = true;
             GUILayout.EndArea();
 
@@ -1148,7 +1148,7 @@ namespace IxraTia
                 menuNotice = "";
             }, busy);
             Add(items, "Join with code", () => JoinWithCode(), busy && joinCode.Length == 4);
-            Add(items, "Test server here", () => StartServerRoom(7777), busy);
+            Add(items, "Test server here", () => StartServerRoom(NetProtocol.DefaultPort), busy);
             Add(items, "Name: " + playerName, () => OpenKeys(VrKey.Name), busy);
             Add(items, "Server: " + joinAddress, () => OpenKeys(VrKey.Address), busy);
 
@@ -2679,7 +2679,7 @@ namespace IxraTia
             LeaveRoom();
             menuNotice = "";
 
-            ushort port = 7777;
+            ushort port = NetProtocol.DefaultPort;
             int colon = address.LastIndexOf(':');
             // "host:7800" connects to host on 7800. Without a colon, or with a port that doesn't
             // parse, the whole text is the address and the port is 7777.
@@ -3519,7 +3519,7 @@ namespace IxraTia
             if (HasArg("-masterserver"))
             {
                 Application.targetFrameRate = 30;
-                gameObject.AddComponent<MasterServer>().Begin(IntArg("-port", 7777));
+                gameObject.AddComponent<MasterServer>().Begin(IntArg("-port", NetProtocol.DefaultPort));
                 if (perf > 0f)
                 {
                     ServerMonitor monitor = gameObject.AddComponent<ServerMonitor>();
@@ -3534,7 +3534,7 @@ namespace IxraTia
             if (perf > 0f)
             {
                 ServerMonitor monitor = gameObject.AddComponent<ServerMonitor>();
-                monitor.Label = "room " + (roomCode.Length > 0 ? roomCode : "port " + IntArg("-port", 7777));
+                monitor.Label = "room " + (roomCode.Length > 0 ? roomCode : "port " + IntArg("-port", NetProtocol.DefaultPort));
                 monitor.Interval = perf;
                 monitor.Extra = PerfState;
             }
@@ -3552,7 +3552,7 @@ namespace IxraTia
             Settings.Modules = RoomSettings.CleanModules(IntArg("-modules", CourseModules.AllMask));
             Settings.ModuleCount = Mathf.Clamp(IntArg("-sections", Settings.ModuleCount), 2, 12);
             // The port is clamped into the valid 1–65535 range.
-            StartServerRoom((ushort)Mathf.Clamp(IntArg("-port", 7777), 1, 65535));
+            StartServerRoom((ushort)Mathf.Clamp(IntArg("-port", NetProtocol.DefaultPort), 1, 65535));
         }
 
         private string PerfState()
@@ -3624,7 +3624,7 @@ namespace IxraTia
             // garages.
             for (int i = 0; i < Lobby.Slots && i < Settings.Bots; i++) AddSlot(NewBot(i));
 
-            Debug.Log("[server] listening on port " + transport.ConnectionData.Port + " (protocol 12), "
+            Debug.Log("[server] listening on port " + transport.ConnectionData.Port + " (protocol " + NetProtocol.Version + "), "
                 + Settings.Bots + " bots, dirt " + CourseGenerator.DirtLevels[Settings.DirtLevel] + ", "
                 + Settings.PowerCores + " power cores, " + Settings.BuildMinutes + " min build, "
                 + Settings.Laps + " laps");
@@ -3647,10 +3647,10 @@ namespace IxraTia
             }
             // The version in the payload must match this build exactly. The reason says which side
             // is older.
-            if (version != 12)
+            if (version != NetProtocol.Version)
             {
                 response.Approved = false;
-                response.Reason = version < 12 ? "Your game is out of date: update it to join this room." : "This server is out of date.";
+                response.Reason = version < NetProtocol.Version ? "Your game is out of date: update it to join this room." : "This server is out of date.";
                 return;
             }
             if (device.Length > 0 && bannedDevices.Contains(device))
