@@ -719,7 +719,7 @@ namespace IxraTia
             {
                 // The same 60 s wait the server enforces, checked here so the player sees it
                 // before sending.
-                float wait = 60f - (Time.time - colorAskedAt);
+                float wait = NetProtocol.ColorAskCooldown - (Time.time - colorAskedAt);
                 if (wait > 0f)
                 {
                     Say("You can ask for another player's color again in " + Mathf.CeilToInt(wait) + " s");
@@ -2598,7 +2598,7 @@ namespace IxraTia
             colorAskOffer = offer;
             // One second inside the server's 30 s limit, so a yes clicked as the countdown ends
             // still reaches the server in time.
-            colorAskUntil = Time.time + 30f - 1f;
+            colorAskUntil = Time.time + NetProtocol.ColorAskTimeout - 1f;
         }
 
         private void OnNotice(ulong sender, FastBufferReader r)
@@ -3147,7 +3147,7 @@ namespace IxraTia
             // 20 poses a second, sent unreliably, and only for this player's own car.
             if (sendTimer <= 0f && local.Car && !local.Proxy)
             {
-                sendTimer = 0.05f;
+                sendTimer = NetProtocol.SendInterval;
                 FastBufferWriter w = NetProtocol.Writer(64);
                 try
                 {
@@ -3368,7 +3368,7 @@ namespace IxraTia
             transport = go.AddComponent<UnityTransport>();
             // 131072 bytes is 128 KiB, room for a whole design message. 120000 ms is two minutes
             // without traffic before a connection counts as lost.
-            transport.MaxPayloadSize = 131072;
+            transport.MaxPayloadSize = NetProtocol.MaxMessage;
             transport.MaxPacketQueueSize = 512;
             transport.MaxSendQueueSize = 524288;
             transport.DisconnectTimeoutMS = 120000;
@@ -3942,15 +3942,15 @@ namespace IxraTia
             float now = Time.unscaledTime;
             // The 60 s wait counts only asks that were actually sent to a player. A blocked ask
             // does not start it.
-            if (lastColorAsk.TryGetValue(sender, out float last) && now - last < 60f)
+            if (lastColorAsk.TryGetValue(sender, out float last) && now - last < NetProtocol.ColorAskCooldown)
             {
-                SendNotice(sender, "You can ask for another player's color again in " + Mathf.CeilToInt(60f - (now - last)) + " s");
+                SendNotice(sender, "You can ask for another player's color again in " + Mathf.CeilToInt(NetProtocol.ColorAskCooldown - (now - last)) + " s");
                 return;
             }
             lastColorAsk[sender] = now;
             // One open ask per asker. A new one replaces the old.
             colorAsks.RemoveAll(a => a.From == sender);
-            colorAsks.Add(new ColorAskOpen { From = sender, To = owner.ClientId, Color = color, Until = now + 30f });
+            colorAsks.Add(new ColorAskOpen { From = sender, To = owner.ClientId, Color = color, Until = now + NetProtocol.ColorAskTimeout });
 
             FastBufferWriter w = NetProtocol.Writer(8);
             try
@@ -4211,7 +4211,7 @@ namespace IxraTia
             // Car poses go out 20 times a second.
             if (sendTimer <= 0f)
             {
-                sendTimer = 0.05f;
+                sendTimer = NetProtocol.SendInterval;
                 SendCars();
             }
             // The room goes out at least every 0.2 s. SendRoomNow resets the timer whenever it is
@@ -4277,7 +4277,7 @@ namespace IxraTia
         {
             // The timer resets even when nobody is connected, so an empty room doesn't retry every
             // frame.
-            roomTimer = 0.2f;
+            roomTimer = NetProtocol.RoomInterval;
             if (!network || !network.IsListening || network.ConnectedClientsIds.Count == 0) return;
 
             // The fields go out in a fixed order that OnRoom reads back one for one: phase, time
