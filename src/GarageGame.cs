@@ -764,8 +764,8 @@ namespace IxraTia
                 if (admin)
                 {
                     int index = slot.Index;
-                    if (GUI.Button(new Rect(x + 150, top + 1, 40, row - 2), "Kick")) SendAdmin(1, index);
-                    if (GUI.Button(new Rect(x + 192, top + 1, 40, row - 2), "Ban")) SendAdmin(2, index);
+                    if (GUI.Button(new Rect(x + 150, top + 1, 40, row - 2), "Kick")) SendAdmin(NetProtocol.Kick, index);
+                    if (GUI.Button(new Rect(x + 192, top + 1, 40, row - 2), "Ban")) SendAdmin(NetProtocol.Ban, index);
                 }
             }
             return height;
@@ -2645,12 +2645,12 @@ namespace IxraTia
                 "<b>" + asker.Name + "</b> would like your color " + mine + "\nOK to change yours to " + theirs
                 + "?  (" + Mathf.CeilToInt(colorAskUntil - Time.time) + " s)", text);
 
-            if (GUI.Button(new Rect(panel.x + 60, panel.y + 64, 130, 28), "Yes, swap")) { SendColorReply(1); return; }
-            if (GUI.Button(new Rect(panel.x + 210, panel.y + 64, 130, 28), "No, keep mine")) { SendColorReply(0); return; }
+            if (GUI.Button(new Rect(panel.x + 60, panel.y + 64, 130, 28), "Yes, swap")) { SendColorReply(NetProtocol.SwapYes); return; }
+            if (GUI.Button(new Rect(panel.x + 210, panel.y + 64, 130, 28), "No, keep mine")) { SendColorReply(NetProtocol.SwapNo); return; }
             if (GUI.Button(new Rect(panel.x + 10, panel.y + 100, 186, 26), "Don't let " + Short(asker.Name) + " ask again"))
-            { SendColorReply(2); return; }
+            { SendColorReply(NetProtocol.SwapBlockPlayer); return; }
             if (GUI.Button(new Rect(panel.x + 204, panel.y + 100, 186, 26), "Don't let anyone ask again"))
-                SendColorReply(3);
+                SendColorReply(NetProtocol.SwapBlockEveryone);
         }
 
         private static string Short(string name)
@@ -3986,22 +3986,22 @@ namespace IxraTia
             ColorAskOpen ask = colorAsks[index];
             colorAsks.RemoveAt(index);
 
-            if (answer == 2)
+            if (answer == NetProtocol.SwapBlockPlayer)
             {
                 if (!colorAskBlocked.TryGetValue(sender, out var blocked))
                     colorAskBlocked[sender] = blocked = new System.Collections.Generic.HashSet<ulong>();
                 blocked.Add(ask.From);
             }
-            else if (answer == 3)
+            else if (answer == NetProtocol.SwapBlockEveryone)
             {
                 colorAskBlockAll.Add(sender);
                 // Open asks to this player are dropped at once, not left to time out.
                 colorAsks.RemoveAll(a => a.To == sender);
             }
 
-            if (answer != 1)
+            if (answer != NetProtocol.SwapYes)
             {
-                SendNotice(ask.From, owner.Name + (answer == 0 ? " kept their color" : " kept their color and isn't taking color requests"));
+                SendNotice(ask.From, owner.Name + (answer == NetProtocol.SwapNo ? " kept their color" : " kept their color and isn't taking color requests"));
                 return;
             }
             // A yes after the 30 s limit is dropped silently. The client closes its popup at 29 s.
@@ -4043,7 +4043,7 @@ namespace IxraTia
             // The host can't kick themselves, and only remote players can be removed.
             if (target == null || !target.IsRemote || target == host) return;
 
-            bool ban = action == 2;
+            bool ban = action == NetProtocol.Ban;
             // Only a known, non-empty device id is banned. A player without one can only be
             // kicked.
             if (ban && deviceOf.TryGetValue(target.ClientId, out string device) && device.Length > 0)
