@@ -466,7 +466,7 @@ namespace IxraTia
                 s.BuildMinutes + " min", label);
             s.Laps = Stepper("Laps", s.Laps, 1, 5, s.Laps.ToString(), label);
 
-            s.ModuleCount = Stepper("Modules in the course", s.ModuleCount, 2, 12,
+            s.ModuleCount = Stepper("Modules in the course", s.ModuleCount, RoomSettings.MinModuleCount, RoomSettings.MaxModuleCount,
                 s.ModuleCount.ToString(), label);
 
             GUILayout.BeginHorizontal();
@@ -598,7 +598,7 @@ namespace IxraTia
             next.PowerCores = SmallStepper("Power cores", s.PowerCores, 1, 8, s.PowerCores.ToString(), label);
             next.BuildMinutes = SmallStepper("Build time", s.BuildMinutes, 1, 10, s.BuildMinutes + " min", label);
             next.Laps = SmallStepper("Laps", s.Laps, 1, 5, s.Laps.ToString(), label);
-            next.ModuleCount = SmallStepper("Modules", s.ModuleCount, 2, 12, s.ModuleCount.ToString(), label);
+            next.ModuleCount = SmallStepper("Modules", s.ModuleCount, RoomSettings.MinModuleCount, RoomSettings.MaxModuleCount, s.ModuleCount.ToString(), label);
 
             GUILayout.BeginHorizontal();
             GUILayout.Label("Sections", label, GUILayout.Width(84), GUILayout.Height(24));
@@ -1166,7 +1166,7 @@ namespace IxraTia
                 () => s.BuildMinutes = s.BuildMinutes % 10 + 1, column: 1);
             Add(items, "Laps: " + s.Laps, () => s.Laps = s.Laps % 5 + 1, column: 1);
             Add(items, "Modules: " + s.ModuleCount,
-                () => s.ModuleCount = s.ModuleCount >= 12 ? 2 : s.ModuleCount + 1, column: 1);
+                () => s.ModuleCount = s.ModuleCount >= RoomSettings.MaxModuleCount ? RoomSettings.MinModuleCount : s.ModuleCount + 1, column: 1);
         }
 
         private void OpenKeys(VrKey key)
@@ -3550,7 +3550,7 @@ namespace IxraTia
             Settings.BuildMinutes = Mathf.Clamp(IntArg("-build", Settings.BuildMinutes), 1, 10);
             Settings.Laps = Mathf.Clamp(IntArg("-laps", Settings.Laps), 1, 5);
             Settings.Modules = RoomSettings.CleanModules(IntArg("-modules", CourseModules.AllMask));
-            Settings.ModuleCount = Mathf.Clamp(IntArg("-sections", Settings.ModuleCount), 2, 12);
+            Settings.ModuleCount = Mathf.Clamp(IntArg("-sections", Settings.ModuleCount), RoomSettings.MinModuleCount, RoomSettings.MaxModuleCount);
             // The port is clamped into the valid 1–65535 range.
             StartServerRoom((ushort)Mathf.Clamp(IntArg("-port", NetProtocol.DefaultPort), 1, 65535));
         }
@@ -3877,7 +3877,7 @@ namespace IxraTia
             reader.ReadValueSafe(out byte moduleCount);
 
             RoomSettings next = Settings.Copy();
-            next.ModuleCount = Mathf.Clamp(moduleCount, 2, 12);
+            next.ModuleCount = Mathf.Clamp(moduleCount, RoomSettings.MinModuleCount, RoomSettings.MaxModuleCount);
             next.Bots = Mathf.Clamp(bots, 0, 7);
             next.DirtLevel = Mathf.Clamp(dirt, 0, CourseGenerator.DirtLevels.Length - 1);
             next.PowerCores = Mathf.Clamp(cores, 1, 8);
