@@ -258,8 +258,8 @@ namespace IxraTia
         /// CanDrive tells the menu whether the car can leave.</summary>
         public void Revalidate()
         {
-            Issues = Design.Validate(out bool connected);
-            CanDrive = connected;
+            Issues = Design.Validate(out bool drivable);
+            CanDrive = drivable;
         }
 
         public void SetActive(bool value)

@@ -146,10 +146,10 @@ namespace IxraTia
             var b = new Builder(ext) { Plain = true };
             // The hub radius is 55% of the wheel radius, or 48% on off-road wheels.
             var r = ext.y * 0.5f * (type == BlockType.OffroadWheel ? 0.48f : 0.55f);
-            const float visor = 0.02f;
+            const float overhang = 0.02f;
             b.CylinderX(Vector3.zero, r, ext.x, 8, 0f);
             // The cross-bar is 20mm longer than the hub, so it stands 10mm out of each end.
-            b.Box(Vector3.zero, new Vector3(ext.x + visor, r * 0.5f, r * 0.5f));
+            b.Box(Vector3.zero, new Vector3(ext.x + overhang, r * 0.5f, r * 0.5f));
             mesh = b.ToMesh($"Hub_{type}_{size.x}");
             cache[key] = mesh;
             return mesh;

@@ -104,11 +104,11 @@ namespace IxraTia
 
             Vector3 wantPosition;
             Quaternion wantRotation;
-            bool chase = Follow && FirstPerson;
-            cam.nearClipPlane = chase ? 0.04f : normalNear;  // thin pillars otherwise fill the whole view
+            bool seated = Follow && FirstPerson;
+            cam.nearClipPlane = seated ? 0.04f : normalNear;  // thin pillars otherwise fill the whole view
             // The seat view needs both a target and FirstPerson. A target alone gives the chase
             // view, and no target gives orbit.
-            if (chase) Seat(out wantPosition, out wantRotation);
+            if (seated) Seat(out wantPosition, out wantRotation);
             else if (Follow) Chase(out wantPosition, out wantRotation);
             else Orbit(out wantPosition, out wantRotation);
 
