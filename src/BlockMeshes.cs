@@ -261,10 +261,9 @@ namespace IxraTia
                 new Vector3(ext.x, dashTop - top, DashDepth));
 
             // Visor across the dash top.
-            const float visorThick = 0.02f;
             // It is centred 10mm up so its 20mm thickness rests on the dash top. It is 80mm deep
             // from the front edge, so it reaches 10mm past the dash back.
-            b.Box(new Vector3(0f, dashTop + 0.01f, h.z - 0.04f), new Vector3(ext.x * 0.5f, visorThick, 0.08f));
+            b.Box(new Vector3(0f, dashTop + 0.01f, h.z - 0.04f), new Vector3(ext.x * 0.5f, VisorThick, VisorDepth));
 
             // The steering column runs along the tilt from the wheel into the
             // dashboard.
@@ -277,7 +276,7 @@ namespace IxraTia
             // inside the front and the dash back 0.07 inside, so the z gap is always 0.07: 0.07 /
             // cos 25° ≈ 0.077, plus 0.02 gives about 0.097. The wheel must stay behind the dash
             // back, or the length goes negative.
-            var spokeLen = (dashBack - steeringPos.z) / spokeDir.z + visorThick;
+            var spokeLen = (dashBack - steeringPos.z) / spokeDir.z + VisorThick;
             b.Box(steeringPos + spokeDir * (spokeLen * 0.5f), new Vector3(0.035f, 0.035f, spokeLen), SteeringWheelTilt);
 
             b.Plain = false;

@@ -132,7 +132,7 @@ namespace IxraTia
 
                 // The throttle stands upright and the handbrake leans 62° about the seat's X axis.
                 Lever(go.transform, ThrottleLeverName, BlockMeshes.ThrottleLeverPosition(seatExtents), 0f, BlockMeshes.ThrottleLever(), overrideMaterial);
-                Lever(go.transform, HandbrakeLeverName, BlockMeshes.HandbrakeLeverPosition(seatExtents), 62f, BlockMeshes.HandbrakeLever(), overrideMaterial);
+                Lever(go.transform, HandbrakeLeverName, BlockMeshes.HandbrakeLeverPosition(seatExtents), BlockMeshes.HandbrakeOff, BlockMeshes.HandbrakeLever(), overrideMaterial);
             }
 
             if (block.type == BlockType.LicensePlate)
