@@ -1133,11 +1133,11 @@ namespace IxraTia
             // This is Settings itself, so the buttons below change it directly. It is saved when a
             // room is made.
             RoomSettings s = Settings;
-            bool busy = !VrBusy;
+            bool idle = !VrBusy;
 
             // Left column: the ways in and the name and server fields.
-            Add(items, "Play offline", () => { RememberMenu(); CreateRoom(); }, busy);
-            Add(items, "Create online room", () => CreateOnlineRoom(), busy);
+            Add(items, "Play offline", () => { RememberMenu(); CreateRoom(); }, idle);
+            Add(items, "Create online room", () => CreateOnlineRoom(), idle);
             Add(items, "Browse rooms", () =>
             {
                 RememberMenu();
@@ -1146,14 +1146,14 @@ namespace IxraTia
                 listings.Clear();
                 nextRefresh = 0;
                 menuNotice = "";
-            }, busy);
-            Add(items, "Join with code", () => JoinWithCode(), busy && joinCode.Length == 4);
-            Add(items, "Test server here", () => StartServerRoom(NetProtocol.DefaultPort), busy);
-            Add(items, "Name: " + playerName, () => OpenKeys(VrKey.Name), busy);
-            Add(items, "Server: " + joinAddress, () => OpenKeys(VrKey.Address), busy);
+            }, idle);
+            Add(items, "Join with code", () => JoinWithCode(), idle && joinCode.Length == 4);
+            Add(items, "Test server here", () => StartServerRoom(NetProtocol.DefaultPort), idle);
+            Add(items, "Name: " + playerName, () => OpenKeys(VrKey.Name), idle);
+            Add(items, "Server: " + joinAddress, () => OpenKeys(VrKey.Address), idle);
 
             // Right column: the room code and the settings.
-            Add(items, "Room code: " + (joinCode.Length == 0 ? "----" : joinCode), () => OpenKeys(VrKey.Code), busy, 1);
+            Add(items, "Room code: " + (joinCode.Length == 0 ? "----" : joinCode), () => OpenKeys(VrKey.Code), idle, 1);
             // Each press steps up and wraps: bots 7 → 0, cores 8 → 1, build 10 → 1 min, laps 5 →
             // 1, modules 12 → 2.
             Add(items, "Bots: " + (s.Bots == 0 ? "none" : s.Bots.ToString()),
