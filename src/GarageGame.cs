@@ -1784,7 +1784,7 @@ namespace IxraTia
             {
                 bool was = slot.Ready;
                 slot.Ready = slot.Car && ReadyCheck(slot, out Vector3 seat, out float speed, out double poseAge)
-                    && Lobby.InReadyArea(seat) && speed < 1.388889f;
+                    && Lobby.InReadyArea(seat) && speed < LobbyBuilder.ReadySpeed;
 
                 // humans counts every slot without a bot, so the local player counts too offline.
                 // A dedicated server has no local slot.
