@@ -53,7 +53,7 @@ namespace IxraTia
         /// </summary>
         float surfaceGrip = 1f, surfaceRolling = 1f, lastCompression;
 
-        public readonly Rigidbody Rig;      // the car body (sprung) — holds the collider, meshes and aero
+        public readonly Rigidbody Body;     // the car body (sprung) — holds the collider, meshes and aero
         public Rigidbody Chassis;           // the flex chassis block the suspension acts on; null = the car rigid body
         public bool OnSprungPart;           // mounted on a part the chassis springs (+3 front/rear)
         public Quaternion SpinnerBase = Quaternion.identity;
@@ -61,10 +61,10 @@ namespace IxraTia
         static readonly RaycastHit[] hits = new RaycastHit[8];
         float spinAngle;
 
-        public RaycastWheel(WheelSpec spec, bool steers, bool suspended, Vector3 anchor, Vector3 axleLocal, Transform pivot, Transform spinner, Rigidbody rig)
+        public RaycastWheel(WheelSpec spec, bool steers, bool suspended, Vector3 anchor, Vector3 axleLocal, Transform pivot, Transform spinner, Rigidbody body)
         {
             Spec = spec; Steers = steers; Suspended = suspended; Anchor = anchor;
-            AxleLocal = axleLocal; Pivot = pivot; Spinner = spinner; Rig = rig;
+            AxleLocal = axleLocal; Pivot = pivot; Spinner = spinner; Body = body;
         }
 
         /// <summary>
